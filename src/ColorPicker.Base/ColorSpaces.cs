@@ -1,0 +1,1030 @@
+using System;
+using System.Drawing;
+
+namespace ColorPicker.Base
+{
+  public class ColorSpaces
+  {
+    private ColorSpaces()
+    {
+    }
+
+    public static Color SetBrightness(Color c, float brightness)
+    {
+      var hsb = ColorSpaces.ColorToHSB(c);
+      hsb.B = brightness;
+      return ColorSpaces.HSB_ToColor(hsb);
+    }
+
+    public static Color ScaleBrightness(Color c, float theScale)
+    {
+      var hsb = ColorSpaces.ColorToHSB(c);
+      hsb.B = hsb.B * theScale;
+      return ColorSpaces.HSB_ToColor(hsb);
+    }
+
+    public static Color SetSaturation(Color c, float Saturation)
+    {
+      var hsb = ColorSpaces.ColorToHSB(c);
+      hsb.S = Saturation;
+      return ColorSpaces.HSB_ToColor(hsb);
+    }
+
+    public static Color ScaleSaturation(Color c, float theScale)
+    {
+      var hsb = ColorSpaces.ColorToHSB(c);
+      hsb.S = hsb.S * theScale;
+      return ColorSpaces.HSB_ToColor(hsb);
+    }
+
+    public static Color SetHue(Color c, float Hue)
+    {
+      var hsb = ColorSpaces.ColorToHSB(c);
+      hsb.H = Hue;
+      return ColorSpaces.HSB_ToColor(hsb);
+    }
+
+    public static Color ScaleHue(Color c, float theScale)
+    {
+      var hsb = ColorSpaces.ColorToHSB(c);
+      hsb.H = hsb.H * theScale;
+      return ColorSpaces.HSB_ToColor(hsb);
+    }
+
+    public static Color ContrastColor(Color color)
+    {
+      var num = color.R * 0.299 + color.G * 0.587 + color.B * 0.114;
+      var val = 1.0 - num / byte.MaxValue >= 0.5 ? 250 : 5;
+      return Color.FromArgb(val, val, val);
+    }
+
+    public static Color HSL_ToColor(ColorSpaces.HSL theItem)
+    {
+      return ColorSpaces.HslConverter.ToColor(theItem);
+    }
+
+    public static ColorSpaces.HSL ColorToHSL(Color theColor)
+    {
+      var theItem = new ColorSpaces.HSL();
+      ColorSpaces.HslConverter.ToColorSpace(theColor, ref theItem);
+      return theItem;
+    }
+
+    public static ColorSpaces.HSB ColorToHSB(Color theColor)
+    {
+      return ColorSpaces.ColorToHSB(theColor, (byte)0);
+    }
+
+    public static ColorSpaces.HSB ColorToHSB(Color theColor, byte theWhiteValue)
+    {
+      var theItem = new ColorSpaces.HSB();
+      theItem.W = theWhiteValue;
+      ColorSpaces.HsvConverter.ToColorSpace(theColor, ref theItem);
+      return theItem;
+    }
+
+    public static Color HSB_ToColor(ColorSpaces.HSB theColor)
+    {
+      if ((double)theColor.H < 0.0 || (double)theColor.S < 0.0 || ((double)theColor.B < 0.0 || (double)theColor.H > 360.0) || ((double)theColor.S > 1.0 || (double)theColor.B > 1.0))
+        throw new Exception("Illegal Argument.");
+      return ColorSpaces.HsvConverter.ToColor(theColor);
+    }
+
+    public static ColorSpaces.HSL HSB_ToHSL(ColorSpaces.HSB theItem)
+    {
+      var hsl = new ColorSpaces.HSL();
+      hsl.H = theItem.H;
+      hsl.S = 0.0f;
+      hsl.L = (float)(0.5 * (double)theItem.B * (2.0 - (double)theItem.S));
+      hsl.S = (float)((double)theItem.B * (double)theItem.S / (1.0 - (double)Math.Abs(2f *hsl.L - 1)));
+      return hsl;
+    }
+
+    public static ColorSpaces.HSB HSL_ToHSB(ColorSpaces.HSL theItem)
+    {
+      var hsb = new ColorSpaces.HSB();
+      hsb.H = theItem.H;
+      hsb.S = 0.0f;
+      hsb.B = (float)(theItem.L + 0.5 * (double)theItem.S * (1.0 - (double)Math.Abs(2f * theItem.L -1)));
+      hsb.S = (float)(2.0 * (1.0 -theItem.L / hsb.B));
+      return hsb;
+    }
+
+    public static ColorSpaces.CMYK ColorToCMYK(Color c)
+    {
+      var cmyk = new ColorSpaces.CMYK();
+      var num = 1f;
+      cmyk.C = (float)((byte) ~c.R) / byte.MaxValue;
+      if ((double) num > (double)cmyk.C)
+        num = cmyk.C;
+      cmyk.M = (float)((byte) ~c.G) / byte.MaxValue;
+      if ((double) num > (double)cmyk.M)
+        num = cmyk.M;
+      cmyk.Y = (float)((byte) ~c.B) / byte.MaxValue;
+      if ((double) num > (double)cmyk.Y)
+        num = cmyk.Y;
+      if ((double) num > 0.0)
+        cmyk.K = num;
+      return cmyk;
+    }
+
+    public static Color CMYK_ToColor(ColorSpaces.CMYK theCMYK)
+    {
+      var r = (255f - 255f * theCMYK.C).Round();
+      var g = (255f - 255f * theCMYK.M).Round();
+      var b = (255f - 255f * theCMYK.Y).Round();
+      return Color.FromArgb(r, g, b);
+    }
+
+    public static Color Temperature_ToColor(int theTemperature)
+    {
+      if (theTemperature < 1000)
+        theTemperature = 1000;
+      else if (theTemperature > 10000)
+        theTemperature = 10000;
+      var num1 = theTemperature / 100.0;
+      double num2;
+      if (num1 < 66.0)
+      {
+        num2 = byte.MaxValue;
+      }
+      else
+      {
+        var num3 = num1 - 55.0;
+        num2 = 351.97690566805693 + 0.114206453784165 * num3 - 40.25366309332127 * Math.Log(num3);
+        if (num2 < 0.0)
+          num2 = 0.0;
+        if (num2 > byte.MaxValue)
+          num2 = byte.MaxValue;
+      }
+      double num4;
+      if (num1 < 66.0)
+      {
+        var num3 = num1 - 2.0;
+        num4 = -155.25485562709179 - 0.44596950469579133 * num3 + 104.49216199393888 * Math.Log(num3);
+        if (num4 < 0.0)
+          num4 = 0.0;
+        if (num4 > byte.MaxValue)
+          num4 = byte.MaxValue;
+      }
+      else
+      {
+        var num3 = num1 - 50.0;
+        num4 = 325.4494125711974 + 0.07943456536662342 * num3 - 28.0852963507957 * Math.Log(num3);
+        if (num4 < 0.0)
+          num4 = 0.0;
+        if (num4 > byte.MaxValue)
+          num4 = byte.MaxValue;
+      }
+      double num5;
+      if (num1 >= 66.0)
+      {
+        num5 = byte.MaxValue;
+      }
+      else if (num1 <= 20.0)
+      {
+        num5 = 0.0;
+      }
+      else
+      {
+        var num3 = num1 - 10.0;
+        num5 = -254.76935184120902 + 0.8274096064007395 * num3 + 115.67994401066147 * Math.Log(num3);
+        if (num5 < 0.0)
+          num5 = 0.0;
+        if (num5 > byte.MaxValue)
+          num5 = byte.MaxValue;
+      }
+      return Color.FromArgb(((float)num2).Round(), ((float)num5).Round(), ((float)num4).Round());
+    }
+
+    public static int ColorToTemperature(Color theColor)
+    {
+      float num1 = 0.0f;
+      float num2 = 0.0f;
+      var num3 = 0.4f;
+      var num4 = 1000f;
+      var num5 = 10000f;
+      var num6 = theColor.R == (byte)0 ? (byte)1 : theColor.R;
+      while ((double)num5 - (double)num4 > (double)num3)
+      {
+        num2 = (float)(((double)num5 + (double)num4) * 0.5);
+        if ((double)num1 != (double)num2)
+        {
+          var color = ColorSpaces.Temperature_ToColor((int)num2);
+          var num7 = color.R == (byte)0 ? (byte)1 : color.R;
+          if ((double)color.B / num7 >= (double)theColor.B / num6)
+          {
+            if ((double)num2 >= (double)num4)
+              num5 = num2;
+            else
+              num4 = num2;
+          }
+          else if ((double)num2 <= (double)num5)
+            num4 = num2;
+          else
+            num5 = num2;
+          num1 = num2;
+        }
+        else
+          break;
+      }
+      return num2.Round();
+    }
+
+    private static float Max(float a, float b)
+    {
+      if ((double)a > (double)b)
+        return a;
+      return b;
+    }
+
+    private static float Min(float a, float b)
+    {
+      if ((double)a < (double)b)
+        return a;
+      return b;
+    }
+
+    internal static class XyzConverter
+    {
+      public static ColorSpaces.XYZ WhiteReference
+      {
+        get;
+        private set;
+      }
+
+      static XyzConverter()
+      {
+        ColorSpaces.XyzConverter.WhiteReference = new ColorSpaces.XYZ()
+        {
+          X = 1f,
+          Y = 1f,
+          Z = 1f
+        };
+      }
+
+      internal static float CubicRoot(float n)
+      {
+        return (float)Math.Pow(n, 0.333333343267441);
+      }
+
+      internal static void ToColorSpace(Color color, ref ColorSpaces.XYZ item)
+      {
+        var num1 = ColorSpaces.XyzConverter.PivotRgb(color.R / (float)byte.MaxValue);
+        var num2 = ColorSpaces.XyzConverter.PivotRgb(color.G / (float)byte.MaxValue);
+        var num3 = ColorSpaces.XyzConverter.PivotRgb(color.B / (float)byte.MaxValue);
+        item.X = (float)((double)num1 * 0.412400001287461 + (double)num2 * 0.357600003480911 + (double)num3 * 0.180499997735023);
+        item.Y = (float)((double)num1 * 0.212599992752075 + (double)num2 * 0.715200006961823 + (double)num3 * 0.0722000002861023);
+        item.Z = (float)((double)num1 * 0.0193000007420778 + (double)num2 * 0.119200003147125 + (double)num3 * 0.949500024318695);
+      }
+
+      internal static void ToColorSpace(Color color, ref ColorSpaces.XY item)
+      {
+        var theItem = new ColorSpaces.XYZ();
+        ColorSpaces.XyzConverter.ToColorSpace(color, ref theItem);
+        item.X = theItem.IsNull() ? 0.0f : theItem.X / theItem.Sum();
+        item.Y = theItem.IsNull() ? 0.0f : theItem.Y / theItem.Sum();
+      }
+
+      internal static Color ToColor(ColorSpaces.XY theXY)
+      {
+        return ColorSpaces.XyzConverter.ToColor(theXY.ToXYZ());
+      }
+
+      internal static Color ToColor(ColorSpaces.YXY theXY)
+      {
+        return ColorSpaces.XyzConverter.ToColor(theXY.X, theXY.Y2, theXY.Y1);
+      }
+
+      internal static Color ToColor(float theX, float theY)
+      {
+        ColorSpaces.XYZ xyz = new ColorSpaces.XYZ();
+        return ColorSpaces.XyzConverter.ToColor(xyz.InitWithGamut(theX, theY, 1f));
+      }
+
+      internal static Color ToColor(float theX, float theY, float theBrightness)
+      {
+        ColorSpaces.XYZ xyz = new ColorSpaces.XYZ();
+        return ColorSpaces.XyzConverter.ToColor(xyz.InitWithGamut(theX, theY, theBrightness));
+      }
+
+      internal static Color ToColor(ColorSpaces.XYZ item)
+      {
+        var num1 = item.X;
+        var num2 = item.Y;
+        var num3 = item.Z;
+        var num4 = (float)((double)num1 * 3.24060010910034 + (double)num2 * -1.53720003366470 + (double)num3 * -0.498599988222122);
+        var num5 = (float)((double)num1 * -0.968899965286255 + (double)num2 * 1.87579998970032 + (double)num3 * 0.0414999984204769);
+        var num6 = (float)((double)num1 * 0.0557000003755093 + (double)num2 * -0.203999999165535 + (double)num3 * 1.05700004100800);
+        var num7 = (double)num4 <= 0.0 ? 0.0f : ((double)num4 > 0.00313079985231161 ? (float)(1.05499994754791 * (double)Math.Pow(num4, 0.416666656732559) - 0.0549999997019768) : 12.9200000762939f * num4);
+        var num8 = (double)num5 <= 0.0 ? 0.0f : ((double)num5 > 0.00313079985231161 ? (float)(1.05499994754791 * (double)Math.Pow(num5, 0.416666656732559) - 0.0549999997019768) : 12.9200000762939f * num5);
+        var num9 = (double)num6 <= 0.0 ? 0.0f : ((double)num6 > 0.00313079985231161 ? (float)(1.05499994754791 * (double)Math.Pow(num6, 0.416666656732559) - 0.0549999997019768) : 12.9200000762939f * num6);
+        return Color.FromArgb(ColorSpaces.XyzConverter.ToRgbRange(num7), ColorSpaces.XyzConverter.ToRgbRange(num8), ColorSpaces.XyzConverter.ToRgbRange(num9));
+      }
+
+      private static int ToRgbRange(float n)
+      {
+        var num = byte.MaxValue * (double)n;
+        if (double.IsNaN(num) || num < 0.0)
+          return 0;
+        return num > byte.MaxValue ? byte.MaxValue : (int)num;
+      }
+
+      private static float PivotRgb(float n)
+      {
+        if ((double)n <= 0.0404500030375272)
+          return n / 12.9200000762939f;
+        return (float)Math.Pow(((double)n + 0.0549999997019768) / 1.05499994754791, 2.4000000953674316);
+      }
+    }
+
+    internal static class YxyConverter
+    {
+      internal static void ToColorSpace(Color color, ref ColorSpaces.YXY item)
+      {
+        var theItem = new ColorSpaces.XYZ();
+        ColorSpaces.XyzConverter.ToColorSpace(color, ref theItem);
+        var num = theItem.Sum();
+        item.Y1 = theItem.Y;
+        item.X = num.NearBy(0.0f) ? 0.0f : theItem.X / num;
+        item.Y2 = num.NearBy(0.0f) ? 0.0f : theItem.Y / num;
+      }
+
+      internal static Color ToColor(ColorSpaces.YXY item)
+      {
+        return ColorSpaces.XyzConverter.ToColor(new ColorSpaces.XYZ()
+        {
+          X = (double)item.Y2 == 0.0 ? 0.0f : item.X * (item.Y1 / item.Y2),
+          Y = item.Y1,
+          Z = (double)item.Y2 == 0.0 ? 0.0f : (1f - item.X - item.Y2) * (item.Y1 / item.Y2)
+        });
+      }
+    }
+
+    internal static class HslConverter
+    {
+      internal static void ToColorSpace(Color theColor, ref ColorSpaces.HSL theItem)
+      {
+        var num1 = theColor.R / (float)byte.MaxValue;
+        var num2 = theColor.G / (float)byte.MaxValue;
+        var num3 = theColor.B / (float)byte.MaxValue;
+        var a = ColorSpaces.Max(ColorSpaces.Max(num1, num2), num3);
+        var b = ColorSpaces.Min(ColorSpaces.Min(num1, num2), num3);
+        var num4 = a - b;
+        theItem.H = 0.0f;
+        if ((double)num4 != 0.0)
+        {
+          theItem.L = (a + b) / 2f;
+          theItem.S = (double)theItem.L > 0.5 ? 2f - num4 : num4 / (a + b);
+          float num5;
+          if ((double)num1 == (double)a)
+            num5 = (float)(((double)num2 - (double)num3) / (double)num4 + ((double)num2 < (double)num3 ? 6.0 : 0.0));
+          else if ((double)num2 == (double)a)
+            num5 = (float)(2.0 + ((double)num3 - (double)num1) / (double)num4);
+          else
+            num5 = (float)(4.0 + ((double)num1 - (double)num2) / (double)num4);
+          theItem.H = num5 / 6f;
+        }
+        else
+          theItem.S = theItem.L = 0.0f;
+      }
+
+      internal static Color ToColor(ColorSpaces.HSL theItem)
+      {
+        float a;
+        float b;
+        float c;
+        if (theItem.S.NearBy(0.0f))
+        {
+          c = b = (a = 1f);
+        }
+        else
+        {
+          var num1 = (double)theItem.L < 0.5 ? theItem.L * (1f + theItem.S) : (float)((double)theItem.L + (double)theItem.S - (double)theItem.L * (double)theItem.S);
+          var num2 = 2f * theItem.L - num1;
+          a = ColorSpaces.HslConverter.Hue2Rgb(num2, num1, theItem.H + 0.333333343f);
+          b = ColorSpaces.HslConverter.Hue2Rgb(num2, num1, theItem.H);
+          c = ColorSpaces.HslConverter.Hue2Rgb(num2, num1, theItem.H - 0.333333343f);
+        }
+        return Color.FromArgb((a * byte.MaxValue).Round(), (b * byte.MaxValue).Round(), (c * byte.MaxValue).Round());
+      }
+
+      internal static float Hue2Rgb(float p, float q, float t)
+      {
+        if ((double)t < 0.0)
+          ++t;
+        else if ((double)t > 1.0)
+          --t;
+        if ((double)t < 0.166666672f)
+          return p + (q - p) * 6f * t;
+        if ((double)t < 0.5)
+          return q;
+        if ((double)t < 0.666666687f)
+          return p + (q - p) * (0.666666687f - t) * 6f;
+        return p;
+      }
+    }
+
+    internal static class HsvConverter
+    {
+      internal static void ToColorSpace(Color theColor, ref ColorSpaces.HSB theItem)
+      {
+        var num1 = theColor.R / (float)byte.MaxValue;
+        var num2 = theColor.G / (float)byte.MaxValue;
+        var num3 = theColor.B / (float)byte.MaxValue;
+        var a = ColorSpaces.Max(ColorSpaces.Max(num1, num2), num3);
+        var b = ColorSpaces.Min(ColorSpaces.Min(num1, num2), num3);
+        var num4 = a - b;
+        theItem.H = 0.0f;
+        theItem.B = a;
+        theItem.S = (double)a == 0.0 ? 0.0f : num4 / a;
+        if ((double)num4 == 0.0)
+          return;
+        float num5;
+        if ((double)num1 == (double)a)
+          num5 = (float)(((double)num2 - (double)num3) / (double)num4 + ((double)num2 < (double)num3 ? 6.0 : 0.0));
+        else if ((double)num2 == (double)a)
+          num5 = (float)(2.0 + ((double)num3 - (double)num1) / (double)num4);
+        else
+          num5 = (float)(4.0 + ((double)num1 - (double)num2) / (double)num4);
+        theItem.H = num5 / 6f;
+      }
+
+      internal static Color ToColor(ColorSpaces.HSB theItem)
+      {
+        var num1 = theItem.H * 6f;
+        var intVal = Convert.ToInt32(Math.Floor(num1)) % 6;
+        var n = num1 - (float)Math.Floor(num1);
+        var num2 = theItem.B * (float)byte.MaxValue;
+        var num3 = num2 * (1f - theItem.S);
+        var num4 = num2 * (1f - n * theItem.S);
+        var num5 = num2 * (1f - (1f - n) * theItem.S);
+        switch (intVal)
+        {
+            case 0:
+            return Color.FromArgb(num2.Round(), num5.Round(), num3.Round());
+            case 1:
+            return Color.FromArgb(num4.Round(), num2.Round(), num3.Round());
+            case 2:
+            return Color.FromArgb(num3.Round(), num2.Round(), num5.Round());
+            case 3:
+            return Color.FromArgb(num3.Round(), num4.Round(), num2.Round());
+            case 4:
+            return Color.FromArgb(num5.Round(), num3.Round(), num2.Round());
+            default:
+            return Color.FromArgb(num2.Round(), num3.Round(), num4.Round());
+        }
+      }
+    }
+
+    public struct HSL
+    {
+      private float mH;
+      private float mS;
+      private float mL;
+
+      public float H
+      {
+        get
+        {
+          return this.mH;
+        }
+        set
+        {
+          this.mH = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float S
+      {
+        get
+        {
+          return this.mS;
+        }
+        set
+        {
+          this.mS = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float L
+      {
+        get
+        {
+          return this.mL;
+        }
+        set
+        {
+          this.mL = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public override bool Equals(object obj)
+      {
+        if (obj == null)
+          return false;
+        if (this.GetType() == obj.GetType())
+          return (double)this.mH == (double)((ColorSpaces.HSL)obj).mH && (double)this.mS == (double)((ColorSpaces.HSL)obj).mS && (double)this.mL == (double)((ColorSpaces.HSL)obj).mL;
+        return false;
+      }
+
+      public override int GetHashCode()
+      {
+        return this.GetType().GetHashCode() + this.mH.GetHashCode() + this.mS.GetHashCode() + this.mL.GetHashCode();
+      }
+    }
+
+    public struct HSB
+    {
+      private float mH;
+      private float mS;
+      private float mB;
+      private byte mW;
+
+      public float H
+      {
+        get
+        {
+          return this.mH;
+        }
+        set
+        {
+          this.mH = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float S
+      {
+        get
+        {
+          return this.mS;
+        }
+        set
+        {
+          this.mS = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float B
+      {
+        get
+        {
+          return this.mB;
+        }
+        set
+        {
+          this.mB = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public byte W
+      {
+        get
+        {
+          return this.mW;
+        }
+        set
+        {
+          this.mW = value;
+        }
+      }
+
+      public override bool Equals(object obj)
+      {
+        if (obj == null)
+          return false;
+        if (this.GetType() == obj.GetType())
+          return (double)this.mH == (double)((ColorSpaces.HSB)obj).mH && (double)this.mS == (double)((ColorSpaces.HSB)obj).mS && (double)this.mB == (double)((ColorSpaces.HSB)obj).mB;
+        return false;
+      }
+
+      public override int GetHashCode()
+      {
+        return this.GetType().GetHashCode() + this.mH.GetHashCode() + this.mS.GetHashCode() + this.mB.GetHashCode();
+      }
+    }
+
+    public struct CMYK
+    {
+      private float mC;
+      private float mM;
+      private float mY;
+      private float mK;
+
+      public float C
+      {
+        get
+        {
+          return this.mC;
+        }
+        set
+        {
+          this.mC = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float M
+      {
+        get
+        {
+          return this.mM;
+        }
+        set
+        {
+          this.mM = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float Y
+      {
+        get
+        {
+          return this.mY;
+        }
+        set
+        {
+          this.mY = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float K
+      {
+        get
+        {
+          return this.mK;
+        }
+        set
+        {
+          this.mK = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public override bool Equals(object obj)
+      {
+        if (obj == null)
+          return false;
+        if (this.GetType() == obj.GetType())
+          return (double)this.mC == (double)((ColorSpaces.CMYK)obj).mC && (double)this.mM == (double)((ColorSpaces.CMYK)obj).mM && (double)this.mY == (double)((ColorSpaces.CMYK)obj).mY && (double)this.mK == (double)((ColorSpaces.CMYK)obj).mK;
+        return false;
+      }
+
+      public override int GetHashCode()
+      {
+        return this.GetType().GetHashCode() + this.mC.GetHashCode() + this.mM.GetHashCode() + this.mY.GetHashCode() + this.mK.GetHashCode();
+      }
+    }
+
+    public struct XYZ
+    {
+      private float mX;
+      private float mY;
+      private float mZ;
+
+      public ColorSpaces.XYZ InitWithGamut(float theX, float theY, int theBrightness)
+      {
+        return this.InitWithGamut(theX, theY, (float)theBrightness / 100f);
+      }
+
+      public ColorSpaces.XYZ InitWithGamut(ColorSpaces.XY theXY, int theBrightness)
+      {
+        return this.InitWithGamut(theXY, (float)theBrightness / 100f);
+      }
+
+      public ColorSpaces.XYZ InitWithGamut(ColorSpaces.XY theXY, float theBrightness)
+      {
+        return this.InitWithGamut(theXY.X, theXY.Y, theBrightness);
+      }
+
+      public ColorSpaces.XYZ InitWithGamut(float theX, float theY, float theBrightness)
+      {
+        this.Y = theBrightness;
+        this.X = (double)theY == 0.0 ? 0.0f : this.mY / theY * theX;
+        this.Z = (double)theX == 0.0 ? 0.0f : this.mX / theX - this.mX - this.mY;
+        return this;
+      }
+
+      public float X
+      {
+        get
+        {
+          return this.mX;
+        }
+        set
+        {
+          this.mX = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float Y
+      {
+        get
+        {
+          return this.mY;
+        }
+        set
+        {
+          this.mY = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float Z
+      {
+        get
+        {
+          return this.mZ;
+        }
+        set
+        {
+          this.mZ = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public bool IsNull()
+      {
+        return this.Sum().NearBy(0.0f);
+      }
+
+      public float Sum()
+      {
+        return this.mX + this.mY + this.mZ;
+      }
+
+      public ColorSpaces.XY ToXY()
+      {
+        return new ColorSpaces.XY()
+        {
+          X = this.IsNull() ? 0.0f : this.mX / this.Sum(),
+          Y = this.IsNull() ? 0.0f : this.mY / this.Sum()
+        };
+      }
+
+      public void ToXY(ref ColorSpaces.XY theXY)
+      {
+        theXY.X = this.IsNull() ? 0.0f : this.mX / this.Sum();
+        theXY.Y = this.IsNull() ? 0.0f : this.mY / this.Sum();
+      }
+
+      public void ToYXY(ref ColorSpaces.YXY theXY)
+      {
+        var num = this.Sum();
+        theXY.Y1 = this.Y;
+        theXY.X = this.IsNull() ? 0.0f : this.X / num;
+        theXY.Y2 = this.IsNull() ? 0.0f : this.Y / num;
+      }
+
+      public override bool Equals(object obj)
+      {
+        if (obj == null)
+          return false;
+        if (this.GetType() == obj.GetType())
+          return (double)this.mX == (double)((ColorSpaces.XYZ)obj).mX && (double)this.mY == (double)((ColorSpaces.XYZ)obj).mY && (double)this.mZ == (double)((ColorSpaces.XYZ)obj).mZ;
+        return false;
+      }
+
+      public override int GetHashCode()
+      {
+        return this.GetType().GetHashCode() + this.mX.GetHashCode() + this.mY.GetHashCode() + this.mZ.GetHashCode();
+      }
+
+      public static bool operator ==(ColorSpaces.XYZ a, ColorSpaces.XYZ b)
+      {
+        if ((object)a == (object)b)
+          return true;
+        if ((object)a == null || (object)b == null)
+          return false;
+        return a.Equals((object)b);
+      }
+
+      public static bool operator !=(ColorSpaces.XYZ a, ColorSpaces.XYZ b)
+      {
+        return !(a == b);
+      }
+    }
+
+    public struct YXY
+    {
+      private float mY1;
+      private float mX;
+      private float mY2;
+
+      public float X
+      {
+        get
+        {
+          return this.mX;
+        }
+        set
+        {
+          this.mX = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float Y1
+      {
+        get
+        {
+          return this.mY1;
+        }
+        set
+        {
+          this.mY1 = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float Y2
+      {
+        get
+        {
+          return this.mY2;
+        }
+        set
+        {
+          this.mY2 = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      internal static void ToColorSpace(Color color, ref ColorSpaces.YXY item)
+      {
+        var theItem = new ColorSpaces.XYZ();
+        ColorSpaces.XyzConverter.ToColorSpace(color, ref theItem);
+        var num = theItem.Sum();
+        item.Y1 = theItem.Y;
+        item.X = num.NearBy(0.0f) ? 0.0f : theItem.X / num;
+        item.Y2 = num.NearBy(0.0f) ? 0.0f : theItem.Y / num;
+      }
+
+      internal static Color ToColor(ColorSpaces.YXY item)
+      {
+        return ColorSpaces.XyzConverter.ToColor(new ColorSpaces.XYZ()
+        {
+          X = (double)item.Y2 == 0.0 ? 0.0f : item.X * (item.Y1 / item.Y2),
+          Y = item.Y1,
+          Z = (double)item.Y2 == 0.0 ? 0.0f : (1f - item.X - item.Y2) * (item.Y1 / item.Y2)
+        });
+      }
+
+      public ColorSpaces.XYZ ToXYZ()
+      {
+        return new ColorSpaces.XYZ()
+        {
+          X = (double)this.Y2 == 0.0 ? 0.0f : this.X * (this.Y1 / this.Y2),
+          Y = this.Y1,
+          Z = (double)this.Y2 == 0.0 ? 0.0f : (1f - this.X - this.Y2) * (this.Y1 / this.Y2)
+        };
+      }
+
+      public void ToXYZ(ref ColorSpaces.XYZ theXYZ)
+      {
+        theXYZ.X = (double)this.Y2 == 0.0 ? 0.0f : this.X * (this.Y1 / this.Y2);
+        theXYZ.Y = this.Y1;
+        theXYZ.Z = (double)this.Y2 == 0.0 ? 0.0f : (1f - this.X - this.Y2) * (this.Y1 / this.Y2);
+      }
+
+      public override bool Equals(object obj)
+      {
+        if (obj == null)
+          return false;
+        if (this.GetType() == obj.GetType())
+          return (double)this.mX == (double)((ColorSpaces.YXY)obj).mX && (double)this.mY1 == (double)((ColorSpaces.YXY)obj).mY1 && (double)this.mY2 == (double)((ColorSpaces.YXY)obj).mY2;
+        return false;
+      }
+
+      public override int GetHashCode()
+      {
+        return this.GetType().GetHashCode() + this.mX.GetHashCode() + this.mY1.GetHashCode() + this.mY2.GetHashCode();
+      }
+
+      public static bool operator ==(ColorSpaces.YXY a, ColorSpaces.YXY b)
+      {
+        if ((object)a == (object)b)
+          return true;
+        if ((object)a == null || (object)b == null)
+          return false;
+        return a.Equals((object)b);
+      }
+
+      public static bool operator !=(ColorSpaces.YXY a, ColorSpaces.YXY b)
+      {
+        return !(a == b);
+      }
+    }
+
+    public struct RGBW
+    {
+      public byte R;
+      public byte G;
+      public byte B;
+      public byte W;
+
+      public override bool Equals(object obj)
+      {
+        if (obj == null)
+          return false;
+        if (this.GetType() == obj.GetType())
+          return this.R == ((ColorSpaces.RGBW)obj).R && this.G == ((ColorSpaces.RGBW)obj).G && this.B == ((ColorSpaces.RGBW)obj).B && this.W == ((ColorSpaces.RGBW)obj).W;
+        return false;
+      }
+
+      public override int GetHashCode()
+      {
+        return this.GetType().GetHashCode() + this.R.GetHashCode() + this.G.GetHashCode() + this.B.GetHashCode() + this.W.GetHashCode();
+      }
+
+      public static bool operator ==(ColorSpaces.RGBW a, ColorSpaces.RGBW b)
+      {
+        if ((object)a == (object)b)
+          return true;
+        if ((object)a == null || (object)b == null)
+          return false;
+        return a.Equals((object)b);
+      }
+
+      public static bool operator !=(ColorSpaces.RGBW a, ColorSpaces.RGBW b)
+      {
+        return !(a == b);
+      }
+    }
+
+    public struct XY
+    {
+      private float mX;
+      private float mY;
+
+      public float X
+      {
+        get
+        {
+          return this.mX;
+        }
+        set
+        {
+          this.mX = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public float Y
+      {
+        get
+        {
+          return this.mY;
+        }
+        set
+        {
+          this.mY = (double) value > 1.0 ? 1f : ((double) value < 0.0 ? 0.0f : value);
+        }
+      }
+
+      public void InitWith(float theX, float theY)
+      {
+        this.X = theX;
+        this.Y = theY;
+      }
+
+      public ColorSpaces.XYZ ToXYZ()
+      {
+        var xyz = new ColorSpaces.XYZ();
+        xyz.Y = 1f;
+        xyz.X = (double) this.mY == 0.0 ? (this.mX == 0.0 ? 0.0f : 1f) : this.mX / this.mY;
+        xyz.Z = (double) this.mX == 0.0 ? 0.0f : xyz.X / this.mX - xyz.X - xyz.Y;
+        return xyz;
+      }
+
+      public void ToXYZ(ref ColorSpaces.XYZ theXYZ)
+      {
+        theXYZ.Y = 1f;
+        theXYZ.X = (double) this.mY == 0.0 ? (this.mX == 0.0 ? 0.0f : 1f) : this.mX / this.mY;
+        theXYZ.Z = (double) this.mX == 0.0 ? 0.0f : theXYZ.X / this.mX - theXYZ.X - theXYZ.Y;
+      }
+
+      public override bool Equals(object obj)
+      {
+        if (obj == null)
+          return false;
+        if (this.GetType() != obj.GetType())
+          return false;
+        if ((double) this.X == (double) ((ColorSpaces.XY)obj).X)
+          return (double) this.Y == (double) ((ColorSpaces.XY)obj).Y;
+        return false;
+      }
+
+      public override int GetHashCode()
+      {
+        return this.GetType().GetHashCode() + this.X.GetHashCode() + this.Y.GetHashCode();
+      }
+
+      public static bool operator ==(ColorSpaces.XY a, ColorSpaces.XY b)
+      {
+        if ((object)a == (object)b)
+          return true;
+        if ((object)a == null || (object)b == null)
+          return false;
+        return a.Equals((object)b);
+      }
+
+      public static bool operator !=(ColorSpaces.XY a, ColorSpaces.XY b)
+      {
+        return !(a == b);
+      }
+    }
+  }
+}

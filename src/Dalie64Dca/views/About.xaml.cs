@@ -1,0 +1,56 @@
+namespace Dalie64.DcaApp
+{
+    using System;
+    using System.Reflection;
+    using System.Windows;
+    using System.Windows.Controls;
+
+    using Dalie64.Primitive;
+
+    public partial class About : Window
+    {
+        public About()
+        {
+            InitializeComponent();
+            this.Loaded += new RoutedEventHandler(this.About_Loaded);
+        }
+
+        private void About_Loaded(object sender, RoutedEventArgs e)
+        {
+            Window owner = Application.Current.MainWindow;
+            this.Left = owner.Left + ((owner.Width - this.ActualWidth) / 2);
+            this.Top = owner.Top + ((owner.Height - this.ActualHeight) / 2);
+            // load assembly
+            Assembly thisApp = Assembly.GetExecutingAssembly();
+            // Get the name and version
+            textVersion.Text = "Version: " + thisApp.GetName().Version;
+            // Get custom attributes from the assembly
+            Object[] objArray = thisApp.GetCustomAttributes(typeof(AssemblyCompanyAttribute), true);
+            if ((objArray != null) && (objArray.Length > 0))
+            {
+                textCompany.Text = ((AssemblyCompanyAttribute)objArray[0]).Company;
+            }
+            objArray = thisApp.GetCustomAttributes(typeof(AssemblyProductAttribute), true);
+            if ((objArray != null) && (objArray.Length > 0))
+            {
+                textName.Text = ((AssemblyProductAttribute)objArray[0]).Product;
+            }
+            objArray = thisApp.GetCustomAttributes(typeof(AssemblyTitleAttribute), true);
+            if ((objArray != null) && (objArray.Length > 0))
+            {
+                Title = ((AssemblyTitleAttribute)objArray[0]).Title;
+            }
+            objArray = thisApp.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true);
+            if ((objArray != null) && (objArray.Length > 0))
+            {
+                textCopyright.Text = "Copyright: " + ((AssemblyCopyrightAttribute)objArray[0]).Copyright;
+            }
+            
+        }
+
+        private void ButtonOK_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
