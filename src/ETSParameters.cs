@@ -1,7 +1,5 @@
 using Dalie64.Localization;
 using Knx.Ets.Sdk;
-using Knx.Ets.Sdk.AddIns;
-using Knx.Ets.Sdk.Common;
 using Knx.Ets.Sdk.Project;
 using System;
 using System.Collections.Generic;
@@ -190,6 +188,16 @@ namespace Dalie64.DcaApp
       public byte Target;
       public byte Index;
       public byte MembersHi;
+    }
+
+    /// <summary>
+    /// Targets of CommandExtProp.Target
+    /// </summary>
+    public static class TargetMode
+    {
+      public const byte Template = 0;
+      public const byte Ecg = 1;
+      public const byte Group = 2;
     }
 
     /// <summary>

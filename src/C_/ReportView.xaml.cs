@@ -1,4 +1,4 @@
-using Dalie64.ETSParameters;
+using static Dalie64.DcaApp.ETSParameters;
 using Dalie64.Localization;
 using Microsoft.Win32;
 using System;

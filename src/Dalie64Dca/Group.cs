@@ -8,7 +8,7 @@ namespace Dalie64.DcaApp
 
     using ColorPicker.Base;
 
-    public class Group : ControllerItem, ColorPicker.Base.IColorItem
+    public class Group : ControllerItem, IColorItem
     {
         public static readonly ushort MAX_GROUP_COUNT = 16;
         public static readonly int GROUP_MISSING = 255;

@@ -2,7 +2,6 @@ namespace Dalie64.DcaApp
 {
     using System;
 
-    using Kmt.Ets.Dca;
 
     using Knx.Ets.Common.Types;
     using Knx.Ets.Common.Types.Enumerations;
@@ -53,8 +52,8 @@ namespace Dalie64.DcaApp
                     }
                     else
                     {
-                        throw new DcaException(Device.HasIndividualAddress ? DcaException.Kind.NOT_SUPPORTED
-                                                                           : DcaException.Kind.ADDRESS_UNKNOWN);
+                        throw new DcaException(Device.HasIndividualAddress ? DcaException.Kind.MissingInterface
+                                                                           : DcaException.Kind.MissingIndividualId);
                     }
                 }
                 if (!IsConnected)
@@ -127,7 +126,7 @@ namespace Dalie64.DcaApp
                 }
                 IsConnected = false;
 
-                throw new DcaException(ex is DcaException ? (ex as DcaException).Reason : DcaException.Kind.FAILED,
+                throw new DcaException(ex is DcaException ? (ex as DcaException).Reason : DcaException.Kind.Unknown,
                                        XmlLangDictionary.Get("ERR_CONNECTION_FAILED", "Device connection failed!\nPlease check physical address of device"),
                                        ex);
             }

@@ -1,7 +1,5 @@
 using Dalie64.Localization;
 using Knx.Ets.Sdk.Project;
-using Knx.Ets.Sdk.Project.ProjectEvents;
-using Knx.Ets.Sdk.Project.ProjectStructure;
 using System;
 using System.Globalization;
 using System.Xml;

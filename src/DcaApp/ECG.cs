@@ -1,6 +1,5 @@
 using ColorPicker.Base;
 using static ColorPicker.Base.ColorSpaces;
-using Dalie64.Config.Xml;
 using Dalie64.Diagnostics;
 using Dalie64.Localization;
 using Knx.Ets.Sdk.Project;

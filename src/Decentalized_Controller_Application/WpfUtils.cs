@@ -127,7 +127,7 @@ namespace Dalie64.DcaApp
             return TryFindParent<T>(element);
         }
 
-        public static T GetFirstVisualChild<T>(DependencyObject theElement) where T : DependencyObject
+        public static T GetFirstVisualChild<T>(this DependencyObject theElement) where T : DependencyObject
         {
             if (theElement != null)
             {

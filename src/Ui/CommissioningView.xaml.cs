@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Dalie64.Localization;
-using Knx.Ets.Sdk.AddIns.AddInViews;
 using Briritor.Dalie64.DcaApp;
 
 namespace Dalie64.DcaApp

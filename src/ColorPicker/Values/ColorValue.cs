@@ -1,8 +1,6 @@
 using System;
 using System.Drawing;
 using System.Globalization;
-using Knx.Ets.Common.Tools;
-using Knx.Ets.Sdk.AddInProcess;
 using static ColorPicker.Base.ColorSpaces;
 namespace ColorPicker.Base
 {

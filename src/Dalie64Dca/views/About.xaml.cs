@@ -5,7 +5,6 @@ namespace Dalie64.DcaApp
     using System.Windows;
     using System.Windows.Controls;
 
-    using Dalie64.Primitive;
 
     public partial class About : Window
     {

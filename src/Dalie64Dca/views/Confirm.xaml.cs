@@ -3,7 +3,6 @@ namespace Dalie64.DcaApp
     using System;
     using System.Windows;
 
-    using Dalie64.Primitive;
 
     public partial class Confirm : Window
     {

@@ -1,5 +1,4 @@
 using ColorPicker.Base;
-using Dalie64.DcaApp.Coupler;
 using Dalie64.DcaApp.Scenes;
 using Dalie64.Localization;
 using BRATAZO.ColorPicker;
@@ -16,7 +15,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using static ETSParameters;
+using static Dalie64.DcaApp.ETSParameters;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using SysFormDlgResults = System.Windows.Forms.DialogResult;
 
@@ -459,7 +458,7 @@ namespace Dalie64.DcaApp
 
       // the sceneitem must exist, be a keep value along with a valid color type. This allows background servo, fxservo
       // and color dial operation
-      e.CanExecute = selItem != null && selItem.SettingFlag != SettingFlags.KeepColor && selItem.ColorValue.CurrentType != ColorValueType.None && (selItem.ColorValue.CurrentType >= ColorValueType.ColorDial);
+      e.CanExecute = selItem != null && selItem.SettingFlag != SettingFlags.KeepColor && selItem.ColorValue.CurrentType != ColorValueType.None && (selItem.ColorValue.CurrentType >= ColorValueType.ColorXY);
       e.Handled = true;
     }
 
@@ -657,12 +656,12 @@ namespace Dalie64.DcaApp
             }
 
             // now do our color setting - the keepcolor flag removes the color control from the box
-            if ((item.SettingFlag != SettingFlags.KeepColor) && item.IsColorItem && (item.ColorValue.CurrentType != ColorValueType.None) && (item.ColorValue.CurrentType >= ColorValueType.ColorDial))
+            if ((item.SettingFlag != SettingFlags.KeepColor) && item.IsColorItem && (item.ColorValue.CurrentType != ColorValueType.None) && (item.ColorValue.CurrentType >= ColorValueType.ColorXY))
             {
               cm.ActiveChannel.SendCommand(new CommandExtProp()
               {
                 CmdFunc = item.ColorValue.CurrentType.ToDeviceExtCommand(),
-                Target = (byte)((item.Item is Group) ? CommandExtProp.TargetType.ColorGroup : CommandExtProp.TargetType.ColorEcg),
+                Target = (byte)((item.Item is Group) ? TargetMode.Group : TargetMode.Ecg),
                 ColorVal = item.ColorValue.ColorToProperty(),
                 Index = (byte)item.ItemIndex,
                 MembersHi = 0,
@@ -835,7 +834,7 @@ namespace Dalie64.DcaApp
 
     #region INotifyPropertyChanged Members
 
-    public event PropertyChangedEventHandler PropertyChanged;
+    public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
     protected void OnPropertyChanged([CallerMemberName] string thePropertyName = null)
     {

@@ -1,5 +1,4 @@
 using ColorPicker.Base;
-using Dalie64.DcaApp.IndexedCollection;
 using Dalie64.Localization;
 using System;
 using System.Collections.Generic;

@@ -207,7 +207,7 @@ namespace Dalie64.DcaApp.Effects
             element.Attributes.Append(attr);
           
             if (mColoredValue.CurrentType != ColorPicker.Base.ColorValueType.None &&
-                mColoredValue.CurrentType >= ColorPicker.Base.ColorValueType.CCT) {
+                mColoredValue.CurrentType >= ColorPicker.Base.ColorValueType.ColorXY) {
                 attr = doc.CreateAttribute("color-type");
                 attr.Value = Convert.ToString((int)mColoredValue.CurrentType);
                 element.Attributes.Append(attr);
@@ -331,15 +331,15 @@ namespace Dalie64.DcaApp.Effects
                         IColorItem item = mItem as IColorItem;
                         ColorPicker.Base.ColorValueType oldType = mColoredValue.CurrentType;
                         mColoredValue.CurrentType = item.DefaultColorType;
-                        if (mColoredValue.CurrentType == ColorPicker.Base.ColorValueType.Undefined) {
+                        if (mColoredValue.CurrentType == ColorPicker.Base.ColorValueType.NoColor) {
                             mColoredValue.CurrentType = ColorPicker.Base.ColorValueType.None;
-                            if (oldType >= ColorPicker.Base.ColorValueType.CCT && oldType != ColorPicker.Base.ColorValueType.None) {
+                            if (oldType >= ColorPicker.Base.ColorValueType.ColorXY && oldType != ColorPicker.Base.ColorValueType.None) {
                                 SettingFlag = Scenes.SettingFlags.None;
                                 NotifyPropertyChanged("IsColorItem");
                             }
                         }
-                        if (oldType == ColorPicker.Base.ColorValueType.Undefined || oldType == ColorPicker.Base.ColorValueType.None) {
-                            if (item.DefaultColorType >= ColorPicker.Base.ColorValueType.CCT && item.DefaultColorType != ColorPicker.Base.ColorValueType.None) {
+                        if (oldType == ColorPicker.Base.ColorValueType.NoColor || oldType == ColorPicker.Base.ColorValueType.None) {
+                            if (item.DefaultColorType >= ColorPicker.Base.ColorValueType.ColorXY && item.DefaultColorType != ColorPicker.Base.ColorValueType.None) {
                                 item.InitColor.CopyTo(ColorValue);
                                 NotifyPropertyChanged("IsColorItem");
                             }

@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using ColorPicker.Base;
 using Dalie64.Localization;
-using Knx.Ets.Addins;
 using Knx.Ets.Sdk;
 using Knx.Ets.Sdk.Project;
 using Briritor.Dalie64.DcaApp;
@@ -149,7 +148,7 @@ namespace Dalie64.DcaApp
 
         #region Color-Handling
 
-        public static ETSParameters.ColorProp ColorToProperty(ColorValue theValue)
+        public static ETSParameters.ColorProp ColorToProperty(this ColorValue theValue)
         {
             ETSParameters.ColorProp lResult = new ETSParameters.ColorProp();
 
@@ -187,7 +186,7 @@ namespace Dalie64.DcaApp
             return lResult;
         }
 
-        public static byte[] ColorToBytes(ColorValue TheValue)
+        public static byte[] ColorToBytes(this ColorValue TheValue)
         {
             byte[] lResult = new byte[4];
 
@@ -247,7 +246,7 @@ namespace Dalie64.DcaApp
             return lResult;
         }
 
-        public static ETSParameters.DeviceExtCommand ToDeviceExtCommand(ColorValueType theType)
+        public static ETSParameters.DeviceExtCommand ToDeviceExtCommand(this ColorValueType theType)
         {
             switch (theType)
             {
@@ -386,7 +385,7 @@ namespace Dalie64.DcaApp
         /// Find the description attribute of an enum
         /// If non exists, return the string representation of the enum
         /// </summary>
-        public static string GetEnumDescription(Enum theValue)
+        public static string GetEnumDescription(this Enum theValue)
         {
 
             if (theValue == null)
@@ -480,7 +479,7 @@ namespace Dalie64.DcaApp
             return theValue(rAttribute);
         }
 
-        public static void SortedInsert(IList theCollection, ControllerItem theItem)
+        public static void SortedInsert(this IList theCollection, ControllerItem theItem)
         {
             if (theCollection != null && theItem != null)
             {

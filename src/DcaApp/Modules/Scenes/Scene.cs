@@ -1,6 +1,6 @@
 using Dalie64.DcaApp.Templates;
 using Dalie64.Localization;
-using ETSParameters;
+using static Dalie64.DcaApp.ETSParameters;
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;

@@ -1,7 +1,7 @@
 using ColorPicker.Base;
 using Dalie64.DcaApp.Templates;
 using Dalie64.Localization;
-using ETSParameters;
+using static Dalie64.DcaApp.ETSParameters;
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows;

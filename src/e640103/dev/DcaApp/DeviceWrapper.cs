@@ -18,7 +18,6 @@ using Dalie64.DcaApp.Templates;
 using Dalie64.Diagnostics;
 using Dalie64.Localization;
 
-using Knx.Ets.Sdk.AddIns.AddInViews;
 using Knx.Ets.Sdk.Project;
 
 using Briritor.Dalie64.DcaApp;
@@ -391,7 +390,7 @@ namespace Dalie64.DcaApp
 
             if ((mTplCmdCount >= MAX_TPL_COMMANDS) != wasExceeding)
             {
-                NotifyPropertyChanged("TemplateCountExceeded");
+                NotifyPropertyChanged("TemplateCountExceeds");
             }
         }
 
@@ -1076,7 +1075,7 @@ namespace Dalie64.DcaApp
 
         public bool SendCommand(ETSParameters.CommandProp theCommand, DeviceConnection theConnection, Func<DeviceConnection, bool> theAction)
         {
-            if (theCommand.Cmd != ETSParameters.DeviceCommand.NONE)
+            if (theCommand.Cmd != ETSParameters.DeviceCommand.None)
             {
                 if (theConnection != null)
                 {
@@ -1091,7 +1090,7 @@ namespace Dalie64.DcaApp
 
         public bool SendCommand(ETSParameters.CommandExtProp theCommand, DeviceConnection theConnection)
         {
-            if (theCommand.CmdFunc != ETSParameters.TemplateCommand.NONE)
+            if (theCommand.CmdFunc != ETSParameters.DeviceExtCommand.None)
             {
                 if (theConnection != null)
                 {
@@ -2993,8 +2992,8 @@ namespace Dalie64.DcaApp
                             if ((result != null) && (result.Length == 3))
                             {
                                 byte error = result[1];
-                                if (error >= (byte)ETSParameters.EasyReplaceResponse.DsmNotFinished &&
-                                    error <= (byte)ETSParameters.EasyReplaceResponse.ResetAdrNotFinished)
+                                if (error >= (byte)ETSParameters.EasyReplaceResponse.NoEcgFailure &&
+                                    error <= (byte)ETSParameters.EasyReplaceResponse.MultipleNewEcgs)
                                 {
                                     String strResult = Utils.GetEnumDescription((ETSParameters.EasyReplaceResponse)result[1]);
 

@@ -21,8 +21,7 @@ using Briritor.Dalie64.DcaApp;
 using Dalie64.DcaApp.Templates;
 using Dalie64.Localization;
 
-using ETSParameters;
-using ETSParameters.Config;
+using static Dalie64.DcaApp.ETSParameters;
 
 using System.Windows.Controls.Primitives;
 
@@ -56,7 +55,7 @@ namespace Dalie64.DcaApp
         #endregion
         #region Events
 
-        public event PropertyChangedEventHandler PropertyChanged;
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
         protected void OnPropertyChanged([CallerMemberName] string thePropertyName = null)
         {
@@ -380,7 +379,7 @@ namespace Dalie64.DcaApp
         {
             ChannelManager myMgr = DataContext as ChannelManager;
             TplCmd myCmd = new TplCmd(myMgr.ActiveChannel.ActiveTemplate.Index, TplFunc.SetValue);
-            myCmd.setWeekdays(Weekdays.All);
+            myCmd.setWeekdays((byte)Weekdays.All);
             myMgr.ActiveChannel.ActiveTemplate.Commands.Add(myCmd);
             myMgr.ActiveChannel.UpdateTplCmdCount(1);
 
@@ -392,7 +391,7 @@ namespace Dalie64.DcaApp
             var myMgr = DataContext as ChannelManager;
             if (myMgr != null)
             {
-                e.CanExecute = myMgr.ActiveChannel.TplCmdCount <= ChannelManager.MAX_TPL_COMMANDS - 1;
+                e.CanExecute = myMgr.ActiveChannel.TplCmdCount <= DeviceWrapper.MAX_TPL_COMMANDS - 1;
             }
             e.Handled = true;
         }
@@ -404,7 +403,7 @@ namespace Dalie64.DcaApp
             {
                 int index = myMgr.ActiveChannel.ActiveTemplate.Commands.IndexOf((TplCmd)dgTemplates.SelectedItem);
                 TplCmd myCmd = new TplCmd(myMgr.ActiveChannel.ActiveTemplate.Index, TplFunc.SetValue);
-                myCmd.setWeekdays(Weekdays.All);
+                myCmd.setWeekdays((byte)Weekdays.All);
                 if (index >= 0)
                 {
                     myMgr.ActiveChannel.ActiveTemplate.Commands.Insert(index, myCmd);
@@ -497,7 +496,7 @@ namespace Dalie64.DcaApp
             if (_mgr != null)
             {
                 var myCmd = dgTemplates.SelectedItem as TplCmd;
-                if (myCmd != null && myCmd.CmdFunc != TplFunc.End && _mgr.ActiveChannel.ValidateTplFunc4Group(myCmd, null))
+                if (myCmd != null && myCmd.CmdFunc != TplFunc.None && _mgr.ActiveChannel.ValidateTplFunc4Group(myCmd, null))
                 {
                     ProgressTask myTask = new ProgressTask((IProgressIndicator)DcaAppMain.Instance.ActiveUI.DataContext);
                     myTask.DoWork += (worker, param) =>
@@ -540,7 +539,7 @@ namespace Dalie64.DcaApp
             if (_mgr != null)
             {
                 var myCmd = dgTemplates.SelectedItem as TplCmd;
-                e.CanExecute = myCmd != null && myCmd.CmdFunc != TplFunc.End && _mgr.ActiveChannel.ActiveTemplate.HasMembers;
+                e.CanExecute = myCmd != null && myCmd.CmdFunc != TplFunc.None && _mgr.ActiveChannel.ActiveTemplate.HasMembers;
             }
             e.Handled = true;
         }
@@ -551,7 +550,7 @@ namespace Dalie64.DcaApp
             if (_mgr != null)
             {
                 var myCmd = dgTemplates.SelectedItem as TplCmd;
-                if (myCmd != null && myCmd.CmdFunc != TplFunc.End && _mgr.ActiveChannel.ValidateTplFunc4Group(myCmd, _mgr.ActiveChannel.Groups[Convert.ToInt16(e.Parameter)]))
+                if (myCmd != null && myCmd.CmdFunc != TplFunc.None && _mgr.ActiveChannel.ValidateTplFunc4Group(myCmd, _mgr.ActiveChannel.Groups[Convert.ToInt16(e.Parameter)]))
                 {
                     ProgressTask myTask = new ProgressTask((IProgressIndicator)DcaAppMain.Instance.ActiveUI.DataContext);
                     myTask.DoWork += (worker, param) =>
@@ -589,7 +588,7 @@ namespace Dalie64.DcaApp
             if (DataContext is ChannelManager)
             {
                 var myCmd = dgTemplates.SelectedItem as TplCmd;
-                e.CanExecute = myCmd != null && myCmd.CmdFunc != TplFunc.End;
+                e.CanExecute = myCmd != null && myCmd.CmdFunc != TplFunc.None;
             }
             e.Handled = true;
         }

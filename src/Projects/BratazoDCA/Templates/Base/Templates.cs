@@ -18,6 +18,7 @@ namespace Dalie64.DcaApp.Templates
       Friday = 0b_0001_0000,
       Saturday = 0b_0010_0000,
       Sunday = 0b_0100_0000,
+      All = 0b_0111_1111,
    }
 
    #region Effect

@@ -1,5 +1,4 @@
 using ColorPicker.Base;
-using Knx.Ets.Sdk.DataModel.Properties;
 using System;
 using System.ComponentModel;
 using System.Xml;
