@@ -215,6 +215,9 @@ namespace Dalie64.DcaApp.Effects
                 attr.Value = mColoredValue.ToCsvString();
                 element.Attributes.Append(attr);
             }
+            attr = doc.CreateAttribute("fadetime");
+            attr.Value = ((int)ColorFadeTime).ToString();
+            element.Attributes.Append(attr);
             attr = doc.CreateAttribute("delay");
             attr.Value = ((int)mDelay).ToString();
             element.Attributes.Append(attr);

@@ -437,7 +437,7 @@ namespace Dalie64.DcaApp
 
         public bool HasNoTemplates
         {
-            get { return mFirmware.IsValid && !mFirmware.HasTemplates; }
+            get { return mChannelManager.HasNoTemplates; }
         }
 
         #endregion
@@ -1398,6 +1398,7 @@ namespace Dalie64.DcaApp
                             {
                                 scene.KnxSceneNumber = knxMap[idxBytes];
                             }
+                            lastIndex = idxBytes;
                             progress += 5;
                             progressIndicator.ShowProgress(progress);
                         }
@@ -1531,7 +1532,7 @@ namespace Dalie64.DcaApp
 
                     Array.Copy(bytes, 0, names,
                         (i * DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeScene_Name)),
-                        bytes.Length);
+                        Math.Min(bytes.Length, DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeScene_Name)));
                 }
                 Thread.Sleep(500);
                 connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_Name, names, MAX_SCENES);
@@ -1680,6 +1681,7 @@ namespace Dalie64.DcaApp
                         if (lastIndex != idxBytes)
                         {
                             efx.Mode = modes[idxBytes];
+                            lastIndex = idxBytes;
                             progress += 5;
                             progressIndicator.ShowProgress(progress);
                         }
@@ -1793,7 +1795,7 @@ namespace Dalie64.DcaApp
 
                         Int32 _idx = bytes[0];
                         Byte fncBytes = bytes[1];
-                        if (_idx > MAX_TEMPLATES || fncBytes == 0 || fncBytes > 9)
+                        if (_idx >= MAX_TEMPLATES || fncBytes == 0 || fncBytes > 9)
                         {
                             /* not a valid index */
                             break;
@@ -1835,7 +1837,7 @@ namespace Dalie64.DcaApp
                         {
                             mTemplateItems[i].setMembers(bytesColourC_Assign, i);
                         }
-                        UpdateTplCmdCount(pos, true);
+                        UpdateTplCmdCount(pos - 1, true);
                     }));
                 }
             }
@@ -1890,7 +1892,7 @@ namespace Dalie64.DcaApp
                             lstAllCommands.AddRange(tpl.Commands);
                         }
                     }
-                    Int32 number = lstAllCommands.Count + 1;
+                    Int32 number = Math.Min(lstAllCommands.Count, MAX_TPL_COMMANDS) + 1;
                     byte[] allCmds = new byte[number * DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Event)];
                     if (number > 1)
                     {
