@@ -782,6 +782,8 @@ namespace Dalie64.DcaApp
     public static readonly Command CmdColor = Command.Create(nameof(CmdColor), ModifierKeys.None, Key.None);
     public static readonly Command CmdApplySettings = Command.Create(nameof(CmdApplySettings), ModifierKeys.None, Key.None);
     public static readonly Command CmdDeleteItem = Command.Create(nameof(CmdDeleteItem), ModifierKeys.None, Key.None);
+    public static readonly Command CmdDownload = Command.Create(nameof(CmdDownload), ModifierKeys.None, Key.None);
+    public static readonly Command CmdExecuteScene = Command.Create(nameof(CmdExecuteScene), ModifierKeys.None, Key.None);
 
     #endregion
 

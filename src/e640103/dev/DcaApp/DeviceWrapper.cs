@@ -187,6 +187,7 @@ namespace Dalie64.DcaApp
                     for (int i = 0; i < MAX_EFFECTS; i++)
                     {
                         mEffectItems.Add(new Effect(this, i));
+                        mEffectItems[i].PropertyChanged += Effect_PropertyChanged;
                     }
                 }
                 return mEffectItems;
@@ -3218,7 +3219,7 @@ namespace Dalie64.DcaApp
         {
             if (sender is Effect && e.PropertyName == "IsDirty" && (sender as Effect).IsDirty == true)
             {
-                if (!mHasDirtyScene)
+                if (!mHasDirtyEffect)
                 {
                     HasDirtyEffect = true;
                 }
