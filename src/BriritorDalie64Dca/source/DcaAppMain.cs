@@ -50,11 +50,12 @@ namespace Briritor.Dalie64.DcaApp
             {
                 theProject.AddinData.Add(ProjectNotesId);
             }
-            mViewModel = new DaliDcaVM(theDevices, theTitleFunc, theProject);
-            ActiveUI = new MainDialog { DataContext = mViewModel };
-            foreach (ChannelManager theDevice in mViewModel.Devices)
+            DaliDcaVM theViewModel = new DaliDcaVM(theDevices, theTitleFunc, theProject);
+            mViewModel = theViewModel;
+            ActiveUI = new MainDialog { DataContext = theViewModel };
+            foreach (ChannelManager theDevice in theViewModel.Devices)
             {
-                Task.Run(() => theDevice.Initialize(mViewModel));
+                Task.Run(() => theDevice.Initialize(theViewModel));
             }
             return ActiveUI;
         }
