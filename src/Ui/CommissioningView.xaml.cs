@@ -142,7 +142,7 @@ namespace Dalie64.DcaApp
         task.DoWork += new System.ComponentModel.DoWorkEventHandler((worker, param) =>
         {
           var channel = param.Argument as ChannelManager;
-          (worker as IProgressIndicator).LogMessage(Localization.XmlLangDictionary.Get("LOG_EXEC_RESTORE", "Replacing device data"));
+          (worker as IProgressIndicator).LogMessage(Localization.XmlLangDictionary.Get("LOG_EXEC_REPLACE", "Replacing device data"));
           channel.ActiveChannel.EasyReplace(worker as IProgressIndicator);
         });
         task.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(BackgroundWork_Completed);
@@ -1057,7 +1057,7 @@ namespace Dalie64.DcaApp
                         return;
                       unlinkInfoHasbeenShown = true;
                     }
-                    (item as Group).AddECG(ecg);
+                    (item as ECG).Group.AddECG(ecg);
                   }
                 }
               }
@@ -1071,7 +1071,7 @@ namespace Dalie64.DcaApp
                     if (abortGroupAssign())
                       return;
                   }
-                  (item as Group).AddECG(ecg);
+                  (item as ECG).Group.AddECG(ecg);
                 }
               }
             }

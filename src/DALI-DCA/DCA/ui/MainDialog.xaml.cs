@@ -558,7 +558,7 @@ namespace Dalie64.DcaApp
 
 		private void ReadScenesMenuItem_Click(object sender, EventArgs e)
 		{
-			if (MessageBox.Show(Window.GetWindow(DcaAppMain.Instance.ActiveUI), XmlLangDictionary.Get("MSGBOX_TEXT_RDNAMES", "Reading scenes data from device.\nExisting data will be overwritten.\nAre you sure?"), XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
+			if (MessageBox.Show(Window.GetWindow(DcaAppMain.Instance.ActiveUI), XmlLangDictionary.Get("MSGBOX_TEXT_RDSCENES", "Reading scenes data from device.\nExisting data will be overwritten.\nAre you sure?"), XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
 			{
 
 				ProgressTask namesTask = new ProgressTask(this.DataContext as DaliDcaVM);
