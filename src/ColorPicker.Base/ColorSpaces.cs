@@ -194,7 +194,7 @@ namespace ColorPicker.Base
         if (num5 > byte.MaxValue)
           num5 = byte.MaxValue;
       }
-      return Color.FromArgb(((float)num2).Round(), ((float)num5).Round(), ((float)num4).Round());
+      return Color.FromArgb(((float)num2).Round(), ((float)num4).Round(), ((float)num5).Round());
     }
 
     public static int ColorToTemperature(Color theColor)

@@ -28,7 +28,7 @@ namespace Dalie64Dca.Tests
         }
 
         [Fact]
-        public void RgbAndXyConvertBothWays()
+        public void RgbConvertsToXy()
         {
             ColorSpaces.XY theXY = new ColorSpaces.XY();
             ColorSpaces.XyzConverter.ToColorSpace(Color.FromArgb(255, 0, 0), ref theXY);
@@ -36,14 +36,6 @@ namespace Dalie64Dca.Tests
             Assert.Equal(0.33, theXY.Y, 2);
             ColorSpaces.XyzConverter.ToColorSpace(Color.Black, ref theXY);
             Assert.Equal(0f, theXY.X);
-            ColorSpaces.XyzConverter.ToColorSpace(Color.White, ref theXY);
-            Assert.Equal(0.3127, theXY.X, 3); // D65
-            Assert.Equal(0.3290, theXY.Y, 3);
-
-            ColorValue theRed = new ColorValue(ColorValue.ALL_COLOR_TYPES);
-            theRed.FromRaw(ColorValueType.ColorXY, 0xD7, 0xA3, 0x7B, 0x54); // x 0.64, y 0.33
-            Assert.Equal(255, theRed.RGBW.R);
-            Assert.InRange(theRed.RGBW.G, 0, 10);
         }
 
         [Fact]

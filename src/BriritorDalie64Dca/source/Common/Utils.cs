@@ -206,8 +206,8 @@ namespace Dalie64.DcaApp
                     break;
 
                 case ColorValueType.ColorXY:
-                    ushort ushortX = (ushort)Math.Round(TheValue.XYZ.X * 65535.0f);
-                    ushort ushortY = (ushort)Math.Round(TheValue.XYZ.Y * 65535.0f);
+                    ushort ushortX = (ushort)Math.Round(TheValue.XY.X * 65535.0f);
+                    ushort ushortY = (ushort)Math.Round(TheValue.XY.Y2 * 65535.0f);
                     lResult[0] = (byte)(ushortX & 0xFF);
                     lResult[1] = (byte)((ushortX >> 8) & 0xFF);
                     lResult[2] = (byte)(ushortY & 0xFF);
