@@ -42,6 +42,15 @@ namespace Dalie64.DcaApp
 
         private void ReportExport_Click(object sender, RoutedEventArgs e)
         {
+            if ((this.DataContext as ChannelManager).ActiveChannel.Report == null)
+            {
+                Briritor.Dalie64.DcaApp.DcaAppMain.Instance.ActiveUI.ShowMessageBox(
+                    XmlLangDictionary.Get("MSGBOX_REPORT_EMPTY", "There is no report to export.\nPlease refresh the report first."),
+                    XmlLangDictionary.Get("DIALOG_CAPTION_INFO", "Information"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+                return;
+            }
             Microsoft.Win32.SaveFileDialog saveDialog = new Microsoft.Win32.SaveFileDialog();
             saveDialog.Title = XmlLangDictionary.Get("DIALOG_EXPORT_TITLE", "Export");
             saveDialog.Filter = "xml files (*.xml)|*.xml|All files (*.*)|*.*";

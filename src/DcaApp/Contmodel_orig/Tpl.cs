@@ -485,7 +485,7 @@ namespace Dalie64.DcaApp.Templates {
 		}
 
 		protected override void NotifyPropertyChanged( [CallerMemberName] String thePropertyName = "" ) {
-			IsDirty = true; 
+			if (thePropertyName != "IsDirty") IsDirty = true;
 			base.NotifyPropertyChanged( thePropertyName );
 		}
 

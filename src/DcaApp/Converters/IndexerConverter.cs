@@ -11,8 +11,9 @@ namespace Dalie64.DcaApp.Converters
             //array: multivalue
             //first element: array value
             //second element: indexer key
+            //parameter (optional): second indexer key
 
-            return ((dynamic)value[0])[((dynamic)value[1])];
+            return parameter == null ? ((dynamic)value[0])[((dynamic)value[1])] : ((dynamic)value[0])[((dynamic)value[1]), ((dynamic)parameter)];
         }
 
         public System.Object[] ConvertBack(System.Object value, Type[] targetType, Object parameter, System.Globalization.CultureInfo culture)

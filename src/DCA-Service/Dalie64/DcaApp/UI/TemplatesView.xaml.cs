@@ -340,7 +340,7 @@ namespace Dalie64.DcaApp
                 if (myMgr != null)
                 {
                     bool Ok = false;
-                    using (DeviceConnection myConn = myMgr.GetConnection())
+                    using (DeviceConnection myConn = myMgr.GetConnection(false))
                     {
                         Ok = myMgr.ActiveChannel.WriteTemplates(myConn, worker as IProgressIndicator);
                     }
@@ -432,6 +432,7 @@ namespace Dalie64.DcaApp
             var myMgr = DataContext as ChannelManager;
             TplCmd myCmd = (dgTemplates.SelectedItem as TplCmd).Clone();
             myMgr.ActiveChannel.ActiveTemplate.Commands.Add(myCmd);
+            myMgr.ActiveChannel.UpdateTplCmdCount(1);
             e.Handled = true;
         }
 
@@ -695,6 +696,7 @@ namespace Dalie64.DcaApp
                 if (MessageBox.Show(Window.GetWindow(DcaAppMain.Instance.ActiveUI), XmlLangDictionary.Get("MSGBOX_TPLCMD_EMPTY", "All template actions will be deleted.\nAre you sure?"),
                     XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                 {
+                    myMgr.ActiveChannel.UpdateTplCmdCount(-myMgr.ActiveChannel.ActiveTemplate.Commands.Count);
                     myMgr.ActiveChannel.ActiveTemplate.Commands.Clear();
                 }
             }
@@ -745,7 +747,7 @@ namespace Dalie64.DcaApp
         void ComboBox_LostFocus(Object sender, RoutedEventArgs e)
         {
             DataGridCell myCell = WpfUtils.FindAncestor<DataGridCell>(sender as ComboBox);
-            if (myCell != null)
+            if (myCell != null && !(sender as ComboBox).IsKeyboardFocusWithin)
             {
                 myCell.IsEditing = false;
             }

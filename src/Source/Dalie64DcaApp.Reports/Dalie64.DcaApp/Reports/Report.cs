@@ -109,6 +109,7 @@ namespace Dalie64.DcaApp.Reports
                 NotifyPropertyChanged("LampFailRate");
                 NotifyPropertyChanged("EcgFailRate");
                 NotifyPropertyChanged("ConverterFailRate");
+                NotifyPropertyChanged("TotalFailRate");
             }
 
             NotifyPropertyChanged("HasItems");

@@ -210,6 +210,7 @@ namespace Dalie64.DcaApp.Reports
                     }
                 }
 
+                NotifyPropertyChanged("DateAndTime");
                 NotifyPropertyChanged("Result");
                 NotifyPropertyChanged("Mode");
                 NotifyPropertyChanged("FailConverter");
