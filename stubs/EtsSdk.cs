@@ -51,22 +51,24 @@ namespace Knx.Ets.Sdk.Project
         public NamedDataCollection<AddinData> AddinData { get; } = new NamedDataCollection<AddinData>();
     }
 
-    public class AddinData
+    /// <summary>Named data kept in the project.</summary>
+    public class NamedData
     {
         public string Name { get; set; }
 
         public byte[] Data { get; set; }
     }
 
-    public class DeviceBinaryData
+    public class AddinData : NamedData
     {
-        public string Name { get; set; }
+    }
 
-        public byte[] Data { get; set; }
+    public class DeviceBinaryData : NamedData
+    {
     }
 
     /// <summary>Named items: the indexer throws for an unknown name.</summary>
-    public class NamedDataCollection<T> : IEnumerable<T> where T : new()
+    public class NamedDataCollection<T> : IEnumerable<T> where T : NamedData, new()
     {
         private readonly Dictionary<string, T> mItems = new Dictionary<string, T>();
 
@@ -81,8 +83,7 @@ namespace Knx.Ets.Sdk.Project
 
         public T Add(string theName)
         {
-            T item = new T();
-            typeof(T).GetProperty("Name").SetValue(item, theName);
+            T item = new T { Name = theName };
             mItems.Add(theName, item);
             return item;
         }
