@@ -24,6 +24,7 @@ namespace Dalie64.Stubs
         private const byte PidEcgStatic = 204;
         private const byte PidEcgStatus = 205;
         private const byte PidCommand = 218;
+        private const byte PidTestResult = 221;
         private const byte PidCommissionSync = 224;
 
         private readonly Ballast[] mBallasts;
@@ -44,7 +45,7 @@ namespace Dalie64.Stubs
         public byte[] ReadProperty(byte theObjectIndex, byte thePropertyId, ushort theStart, ushort theCount, int theElementSize)
         {
             int size = Math.Max(0, theElementSize);
-            byte[] result = Filled(theCount * size, 0xFF);
+            byte[] result = Filled(theCount * size, Blank(thePropertyId));
             lock (mTables)
             {
                 Table table = GetTable(theObjectIndex, thePropertyId);
@@ -89,7 +90,7 @@ namespace Dalie64.Stubs
                     byte[] row;
                     if (!table.Rows.TryGetValue(theStart + i, out row) || row.Length < size)
                     {
-                        byte[] grown = Filled(size, 0xFF);
+                        byte[] grown = Filled(size, Blank(thePropertyId));
                         if (row != null)
                         {
                             Array.Copy(row, grown, row.Length);
@@ -114,10 +115,31 @@ namespace Dalie64.Stubs
             switch (theCommand[0])
             {
                 case 0x01: // NewInstallation
-                case 0x02: // PostInstallation
+                case 0x02: // PostInstallation: commissioned slots (group code 0..16) keep their rows
+                    Table ecgProps = GetTable(theObjectIndex, PidEcgProp);
+                    Table ecgStatics = GetTable(theObjectIndex, PidEcgStatic);
+                    List<Ballast> unplaced = new List<Ballast>(mBallasts);
+                    bool[] kept = new bool[Slots];
+                    for (int slot = 0; theCommand[0] == 0x02 && slot < Slots; slot++)
+                    {
+                        byte[] prop;
+                        byte[] stat;
+                        if (ecgProps.Rows.TryGetValue(slot + 1, out prop) && prop.Length >= 3 && prop[2] <= 16
+                            && ecgStatics.Rows.TryGetValue(slot + 1, out stat) && stat.Length >= 3)
+                        {
+                            kept[slot] = true;
+                            uint address = (uint)((stat[0] << 16) | (stat[1] << 8) | stat[2]);
+                            unplaced.RemoveAll(theBallast => theBallast.LongAddress == address);
+                        }
+                    }
+                    int next = 0;
                     for (int slot = 0; slot < Slots; slot++)
                     {
-                        Ballast ballast = slot < mBallasts.Length ? mBallasts[slot] : null;
+                        if (kept[slot])
+                        {
+                            continue;
+                        }
+                        Ballast ballast = next < unplaced.Count ? unplaced[next++] : null;
                         if (ballast == null)
                         {
                             EmptySlot(theObjectIndex, slot);
@@ -132,6 +154,21 @@ namespace Dalie64.Stubs
                             (byte)ballast.TcMax, (byte)(ballast.TcMax >> 8),
                         });
                         SetRow(theObjectIndex, PidEcgStatus, slot + 1, new byte[5]);
+                    }
+                    break;
+
+                case 0x14: // ConverterTest
+                case 0x15: // duration tests
+                case 0x16:
+                case 0x17: // BatteryTest: the slot's 221 row (value, type, failure bits, -, h, m, s, day, month, year-2000)
+                    if (theCommand.Length > 1 && theCommand[1] < Slots)
+                    {
+                        DateTime now = DateTime.Now;
+                        byte type = (byte)(theCommand[0] == 0x14 ? 1 : theCommand[0] == 0x17 ? 4 : 2);
+                        SetRow(theObjectIndex, PidTestResult, theCommand[1] + 1, new byte[]
+                        {
+                            0, type, 0, 0, (byte)now.Hour, (byte)now.Minute, (byte)now.Second, (byte)now.Day, (byte)now.Month, (byte)(now.Year - 2000)
+                        });
                     }
                     break;
 
@@ -207,6 +244,16 @@ namespace Dalie64.Stubs
                 case 216: return 500;
                 case 225: return 300;
                 default: return 0;
+            }
+        }
+
+        /// <summary>What a fresh gateway holds in a row never written: 0xFF in the slot tables and the 0xFF-ended lists.</summary>
+        private static byte Blank(byte thePropertyId)
+        {
+            switch (thePropertyId)
+            {
+                case 203: case 204: case 214: case 216: case 225: return 0xFF;
+                default: return 0x00;
             }
         }
 

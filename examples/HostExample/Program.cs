@@ -17,14 +17,19 @@ namespace Dalie64.HostExample
         [STAThread]
         public static void Main()
         {
-            // ETS is a WPF application: the add-in's view models take Application.Current's dispatcher
+            // ETS is a WPF application and calls the add-in from its running dispatcher: the add-in's view models take
+            // Application.Current's dispatcher, its collections the synchronization context current when they are built
             Application theApplication = new Application();
-            Project theProject = new Project("Host example");
-            Device theDevice = CreateDevice();
-            Window theWindow = new Window { Title = theProject.Name + " - " + theDevice.Name, Width = 1024, Height = 768 };
-            theWindow.Content = DcaAppMain.Instance.Start(theProject, new[] { theDevice }, () => theWindow.Title);
-            theWindow.Closed += (theSender, theArgs) => DcaAppMain.Instance.Close();
-            theApplication.Run(theWindow);
+            theApplication.Startup += (theSender, theArgs) =>
+            {
+                Project theProject = new Project("Host example");
+                Device theDevice = CreateDevice();
+                Window theWindow = new Window { Title = theProject.Name + " - " + theDevice.Name, Width = 1024, Height = 768 };
+                theWindow.Content = DcaAppMain.Instance.Start(theProject, new[] { theDevice }, () => theWindow.Title);
+                theWindow.Closed += (theWindowSender, theWindowArgs) => DcaAppMain.Instance.Close();
+                theWindow.Show();
+            };
+            theApplication.Run();
         }
 
         /// <summary>
