@@ -999,6 +999,7 @@ namespace Dalie64.DcaApp
       if (e.Data.GetDataPresent(typeof(DragInfo)))
       {
         var info = e.Data.GetData(typeof(DragInfo)) as DragInfo;
+        e.Handled = true;
 
         Point position = e.GetPosition(sender as IInputElement);
         TreeViewItem treeViewItem = WpfUtils.FindAncestor<TreeViewItem>(VisualTreeHelper.HitTest(sender as Visual, position).VisualHit);

@@ -75,6 +75,16 @@ namespace Dalie64Dca.Tests
             Assert.Equal(theWritten, Hex(theValue.ColorToBytes()));
         }
 
+        // A level without colour, as the saved configuration holds it (TplCmd, SceneItem, Effect: ToCsvString / FromStrings).
+        [Fact]
+        public void PlainLevelSurvivesTheSavedConfiguration()
+        {
+            ColorValue theSaved = new ColorValue(ColorValue.ALL_COLOR_TYPES, ColorValueType.NoColor) { ScaleVal = 42 };
+            ColorValue theRead = new ColorValue(ColorValue.ALL_COLOR_TYPES, ColorValueType.NoColor);
+            theRead.FromStrings(theSaved.ToCsvString().Split(';'));
+            Assert.Equal(42, theRead.ScaleVal);
+        }
+
         [Fact]
         public void ColourTypesMapToTheExtendedCommandCodes()
         {

@@ -571,7 +571,7 @@ namespace ColorPicker.Base
 			{
 				return;
 			}
-			if (mCurrentType == ColorValueType.None)
+			if (mCurrentType == ColorValueType.None || mCurrentType == ColorValueType.NoColor)
 			{
 				byte theVal;
 				if (byte.TryParse(theParts[0], out theVal))

@@ -50,7 +50,7 @@ namespace Dalie64.DcaApp.Scenes
         {
             Items = new ObservableCollectionEx<SceneItem>();
             mDevice = theDevice;
-            KnxSceneNumber = index + 1;
+            mKnxSceneNumber = (byte)(index + 1);
             Items.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(Items_CollectionChanged);
             mIsDirty = false;
         }
@@ -197,6 +197,7 @@ namespace Dalie64.DcaApp.Scenes
                         mKnxSceneNumber = (byte)value;
                         NotifyPropertyChanged("KnxSceneNumber");
                         NotifyPropertyChanged("DisplayName");
+                        IsDirty = true;
                     }
                 }
             }

@@ -508,6 +508,13 @@ namespace Dalie64.DcaApp
                 mTemplateItems.Clear();
                 mTemplateItems = null;
             }
+            mActiveScene = null;
+            mActiveEffect = null;
+            mActiveTemplate = null;
+            foreach (string theName in new[] { "Scenes", "Effects", "Templates", "ActiveScene", "ActiveEffect", "ActiveTemplate" })
+            {
+                NotifyPropertyChanged(theName);
+            }
             CanRestore = false;
             IsInitialized = false;
         }

@@ -798,6 +798,7 @@ namespace Dalie64.DcaApp
                     theEvent.Handled = WpfUtils.ValidateTextBoxInt(theBox, theMinValue, theMaxValue);
                     if (theEvent.Handled)
                     {
+                        theBox.GetBindingExpression(TextBox.TextProperty).UpdateSource();
                         dgTemplates.CancelEdit();
                         theBox.CaretBrush = Brushes.Transparent;
                         return;
