@@ -504,8 +504,8 @@ namespace Dalie64.DcaApp
 
             NotifyPropertyChanged("Type");
             NotifyPropertyChanged("SubType");
-            NotifyPropertyChanged("TypeString");
-            NotifyPropertyChanged("SubTypeString");
+            NotifyPropertyChanged("TypeText");
+            NotifyPropertyChanged("SubTypeText");
             NotifyPropertyChanged("State");
             NotifyPropertyChanged("MinValue");
             NotifyPropertyChanged("ColorPropVisibility");

@@ -705,20 +705,21 @@ namespace Dalie64.DcaApp
                     // Assert that the mapping "lamp-to-address" is still symmetric
                     if (devECG.ShortAddress == Index)
                     {
+                        int devGroupIndex = devECG.GroupIndex; // the setter below overwrites it
                         DeviceEcg = devECG;
 
-                        if (GroupIndex != devECG.GroupIndex)
+                        if (GroupIndex != devGroupIndex)
                         {
-                            if (devECG.GroupIndex == Group.GROUP_MISSING)
+                            if (devGroupIndex == Group.GROUP_MISSING)
                             {
                                 ShortAddress = DevECG.UNASSIGNED_ADDR;
                                 devECG.ShortAddress = DevECG.UNASSIGNED_ADDR; // is a symmetric mapping
                             }
-                            else if (devECG.GroupIndex == Group.GROUP_UNASSIGNED)
+                            else if (devGroupIndex == Group.GROUP_UNASSIGNED)
                             {
                                 ShortAddress = DevECG.UNASSIGNED_ADDR;
                             }
-                            else if (Group.IsAssigned(GroupIndex) && Group.IsAssigned(devECG.GroupIndex))
+                            else if (Group.IsAssigned(GroupIndex) && Group.IsAssigned(devGroupIndex))
                             {
                                 // unlink conflicting group-mapping
                                 UnlinkGroup();

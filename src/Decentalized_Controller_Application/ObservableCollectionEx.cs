@@ -41,14 +41,14 @@ namespace Dalie64.DcaApp
         // Handling INotifyPropertyChanged for T items
         void ObservableCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            if (e.Action == NotifyCollectionChangedAction.Add && e.NewItems != null)
+            if ((e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Replace) && e.NewItems != null)
             {
                 foreach (T item in e.NewItems)
                 {
                     item.PropertyChanged += ItemPropertyChanged;
                 }
             }
-            else if (e.Action == NotifyCollectionChangedAction.Remove && e.OldItems != null)
+            if ((e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Replace) && e.OldItems != null)
             {
                 foreach (T item in e.OldItems)
                 {

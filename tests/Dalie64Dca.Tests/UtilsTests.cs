@@ -1,5 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.ComponentModel;
 using System.IO;
 using Dalie64.DcaApp;
 using Dalie64.DcaApp.Templates;
@@ -61,6 +63,28 @@ namespace Dalie64Dca.Tests
             }
             Assert.Contains("[Area] Comp: Go: 3 done", theText.ToString());
             Assert.DoesNotContain("Quiet", theText.ToString());
+        }
+
+        private class Item : INotifyPropertyChanged
+        {
+            public event PropertyChangedEventHandler PropertyChanged;
+            public void Touch() { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Value")); }
+        }
+
+        [Fact]
+        public void ObservableCollectionExFollowsAnItemReplacedThroughTheIndexer()
+        {
+            Item theOld = new Item(), theNew = new Item();
+            ObservableCollectionEx<Item> theItems = new ObservableCollectionEx<Item> { theOld };
+            theItems[0] = theNew;
+            List<NotifyCollectionChangedEventArgs> theEvents = new List<NotifyCollectionChangedEventArgs>();
+            theItems.CollectionChanged += (s, e) => theEvents.Add(e);
+
+            theOld.Touch();
+            theNew.Touch();
+            theNew.Touch();
+            Assert.Equal(2, theEvents.Count);
+            Assert.All(theEvents, e => Assert.Same(theNew, e.NewItems[0]));
         }
     }
 }

@@ -27,8 +27,7 @@ namespace Dalie64.DcaApp.Templates {
 			Commands.CollectionChanged += Notify_CollectionChanged;
 			Members = new ObservableCollection<ControllerItem>();
 			Members.CollectionChanged += Notify_CollectionChanged;
-			mMode = TplMode.Disabled;
-			Mode = TplMode.Enabled;
+			mMode = TplMode.Enabled;
 			mEtsParamMode = null;
 			mIsDirty = false;
 		}
@@ -78,10 +77,10 @@ namespace Dalie64.DcaApp.Templates {
 				return this == mDevice.ActiveTemplate;
 			}
 			set {
-				NotifyPropertyChanged( "IsActive" );
-				NotifyPropertyChanged( "DisplayName" );
-				NotifyPropertyChanged( "Mode" );
-				NotifyPropertyChanged( "IsDirty" );
+				base.NotifyPropertyChanged( "IsActive" );
+				base.NotifyPropertyChanged( "DisplayName" );
+				base.NotifyPropertyChanged( "Mode" );
+				base.NotifyPropertyChanged( "IsDirty" );
 			}
 		}
 
@@ -368,7 +367,7 @@ namespace Dalie64.DcaApp.Templates {
 				{
 					this.Members.Clear();
 					this.Commands.Clear();
-					foreach (XmlElement tplProps in element.ChildNodes) {
+					foreach (XmlNode tplProps in element.ChildNodes) {
 						if (tplProps.Name.Equals( "Members", StringComparison.InvariantCultureIgnoreCase )) {
 							if (tplProps.HasChildNodes) {
 								XmlNodeList members = tplProps.SelectNodes( "TplItem" );
@@ -401,8 +400,7 @@ namespace Dalie64.DcaApp.Templates {
 											XmlLangDictionary.Get( "DIALOG_CAPTION_INFO", "Information" ), MessageBoxButton.OK, MessageBoxImage.Asterisk );
 										break; // for
 									}
-									else if (funcAttr != null && !string.IsNullOrEmpty(funcAttr.Value)) {
-										TplFunc func = (TplFunc)Enum.Parse( typeof( TplFunc ), funcAttr.Value, true );
+									else if (funcAttr != null && !string.IsNullOrEmpty(funcAttr.Value) && Enum.TryParse( funcAttr.Value, true, out TplFunc func )) {
 										TplCmd newCmd = new TplCmd( Index, func );
 										newCmd.InitWithXml( theDevice, tplCmd );
 										this.Commands.Add( newCmd );
@@ -439,7 +437,7 @@ namespace Dalie64.DcaApp.Templates {
 				}
 				else {
 					if (cmd.CmdValue.CurrentType == ColorValueType.ColorXY) {
-						line.Append( cmd.CmdValue.XY.X ).Append( ';' ).Append( cmd.CmdValue.XY.Y2 ).Append( cmd.CmdValue.XY.Y1 ).Append( ";0;" );
+						line.Append( cmd.CmdValue.XY.X ).Append( ';' ).Append( cmd.CmdValue.XY.Y2 ).Append( ';' ).Append( cmd.CmdValue.XY.Y1 ).Append( ";0;" );
 					}
 					else if (cmd.CmdFunc == TplFunc.ColourRGBW) {
 						line.Append( cmd.CmdValue.RGBW.R ).Append( ';' ).Append( cmd.CmdValue.RGBW.G ).Append( ';' ).Append( cmd.CmdValue.RGBW.B ).Append( ';' ).Append( cmd.CmdValue.RGBW.W ).Append( ';' );

@@ -115,6 +115,12 @@ namespace Dalie64.DcaApp
         {
             get
             {
+                ParameterInstanceRef refPar = mEtsParameters[ETSParameters.NORM_PARAM_NAME];
+                if (refPar != null && !String.IsNullOrEmpty(refPar.Value as string))
+                {
+                    return refPar.Value as string;
+                }
+
                 if (String.IsNullOrEmpty(mName))
                 {
                     // set a default for the group

@@ -233,7 +233,7 @@ namespace Dalie64.DcaApp.Effects
             XmlAttribute attr = element.Attributes["itemtype"];
             if (attr != null && !string.IsNullOrEmpty(attr.Value)) {
                 try {
-                    theType = Type.GetType(attr.Value);
+                    theType = Type.GetType(attr.Value, true);
                 } catch {
                     theType = (attr.Value.EndsWith("ECG") == true) ? typeof(ECG) : typeof(Group);
                 }
@@ -325,6 +325,8 @@ namespace Dalie64.DcaApp.Effects
                         var theGroup = mItem as Group;
                         if (theGroup != null && theGroup.HasColorECG) {
                             theGroup.InitColor.CopyTo(ColorValue);
+                            NotifyPropertyChanged("ColorValue");
+                            NotifyPropertyChanged("IsColorItem");
                         } else {
                             mColoredValue.CurrentType = ColorPicker.Base.ColorValueType.None;
                             NotifyPropertyChanged("ColorValue");
@@ -362,7 +364,6 @@ namespace Dalie64.DcaApp.Effects
         {
             if (mItem != null) {
                 mItem.PropertyChanged -= ItemPropertyChanged;
-                mItem.Dispose();
                 mItem = null;
             }
             base.Dispose();

@@ -402,7 +402,7 @@ namespace Dalie64.DcaApp.Templates
             {
                 try
                 {
-                    mFadeIn.VFadeTime = (ValueFadeIn)TheValue;
+                    mFadeIn.VFadeTime = Enum.IsDefined(typeof(ValueFadeIn), (ValueFadeIn)TheValue) ? (ValueFadeIn)TheValue : ValueFadeIn.VFadeIn0;
                 }
                 catch
                 {
@@ -413,7 +413,7 @@ namespace Dalie64.DcaApp.Templates
             {
                 try
                 {
-                    mFadeIn.CFadeTime = (ColourFadeIn)TheValue;
+                    mFadeIn.CFadeTime = Enum.IsDefined(typeof(ColourFadeIn), (ColourFadeIn)TheValue) ? (ColourFadeIn)TheValue : ColourFadeIn.CFadeIn1;
                 }
                 catch
                 {

@@ -138,7 +138,7 @@ namespace Dalie64.DcaApp.Effects
             {
                 if (IsRepeatable != value)
                 {
-                    mMode = ((byte)(value ? 1 : 0));
+                    mMode = (byte)(value ? (mMode | 0x01) : (mMode & ~0x01));
                     IsDirty = true;
                     NotifyPropertyChanged("IsRepeatable");
                 }

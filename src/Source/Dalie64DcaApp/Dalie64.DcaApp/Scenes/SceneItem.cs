@@ -430,6 +430,8 @@ namespace Dalie64.DcaApp.Scenes
                         if (aGrp != null && aGrp.HasColorECG)
                         {
                             aGrp.InitColor.CopyTo(ColorValue);
+                            NotifyPropertyChanged("ColorValue");
+                            NotifyPropertyChanged("IsColorItem");
                             return;
                         }
 
@@ -484,7 +486,6 @@ namespace Dalie64.DcaApp.Scenes
             if (mItem != null)
             {
                 mItem.PropertyChanged -= ItemPropertyChanged;
-                mItem.Dispose();
                 mItem = null;
             }
 
