@@ -37,7 +37,7 @@ namespace Dalie64.DcaApp
                     {
                         CommitEdit();
                         DataGridCell cell = (DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(colIndex);
-                        cell.MoveFocus(new TraversalRequest(NavigationDirection) { Wrapped = true });
+                        cell?.MoveFocus(new TraversalRequest(NavigationDirection) { Wrapped = true });
                     }
                     this.SelectedItem = CurrentItem;
                     e.Handled = true;

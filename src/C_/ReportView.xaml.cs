@@ -107,6 +107,12 @@ namespace Dalie64.DcaApp
         void BackgroundWork_Completed(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             this.IsEnabled = true;
+            if (e.Error != null)
+                Briritor.Dalie64.DcaApp.DcaAppMain.Instance.ActiveUI.ShowMessageBox(
+                    e.Error.Message,
+                    XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Stop);
         }
 
         private void DataGridRow_DblClicked(object sender, MouseButtonEventArgs e)
@@ -212,7 +218,7 @@ namespace Dalie64.DcaApp
                                     reportItem.updateState(data);
                             }
                         }
-                        else
+                        else if (data.Length == DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeConverterStatus))
                     	{
                             (worker as IProgressIndicator).ShowMessageBox(
                                 XmlLangDictionary.Get("MSGBOX_REPORT_PENDING", "A test is already scheduled/running"),

@@ -278,7 +278,7 @@ namespace Dalie64.DcaApp
                     if (cell == null)
                     {
                         //Terminates recycling of the container
-                        theDataGrid.ScrollIntoView(rowContainer, theDataGrid.Columns[theColumnIndex]);
+                        theDataGrid.ScrollIntoView(rowContainer.Item, theDataGrid.Columns[theColumnIndex]);
                         cell = (DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(theColumnIndex);
                     }
                     return cell;

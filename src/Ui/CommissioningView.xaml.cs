@@ -658,6 +658,10 @@ namespace Dalie64.DcaApp
     private void BackgroundWork_Completed(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
     {
       IsEnabled = true;
+      if (e.Error != null)
+      {
+        DcaAppMain.Instance.ActiveUI.ShowMessageBox(e.Error.Message, Localization.XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+      }
     }
 
     private void StartCommissioning(object sender, System.ComponentModel.DoWorkEventArgs e)
@@ -828,18 +832,25 @@ namespace Dalie64.DcaApp
     private void Exec_FuncTest(DevECG theEcg)
     {
       var channelMgr = DataContext as ChannelManager;
-      using (DeviceConnection deviceConnection = channelMgr.GetConnection(true /*construct internal*/))
+      try
       {
-        var propBuffer = deviceConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeConverterStatus, (ushort)(theEcg.Index + 1), 1);
-        //If TT sack size OK check for busy state
-        if (propBuffer.Length == DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeConverterStatus))
+        using (DeviceConnection deviceConnection = channelMgr.GetConnection(true /*construct internal*/))
         {
-          var convStatus = Utils.ToStructure<ETSParameters.ConvStatusProp>(propBuffer);
-          if ((convStatus.State != ETSParameters.ConvMachineState.FT_Running) && ((convStatus.Flags & ETSParameters.ConvMachineFlags.FT_Pending) == 0))
+          var propBuffer = deviceConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeConverterStatus, (ushort)(theEcg.Index + 1), 1);
+          //If TT sack size OK check for busy state
+          if (propBuffer.Length == DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeConverterStatus))
           {
-            channelMgr.ActiveChannel.SendCommand(new ETSParameters.CommandProp { Cmd = ETSParameters.DeviceCommand.ConverterTest, Param1 = (byte)theEcg.Index, Param2 = 0 }, deviceConnection);
+            var convStatus = Utils.ToStructure<ETSParameters.ConvStatusProp>(propBuffer);
+            if ((convStatus.State != ETSParameters.ConvMachineState.FT_Running) && ((convStatus.Flags & ETSParameters.ConvMachineFlags.FT_Pending) == 0))
+            {
+              channelMgr.ActiveChannel.SendCommand(new ETSParameters.CommandProp { Cmd = ETSParameters.DeviceCommand.ConverterTest, Param1 = (byte)theEcg.Index, Param2 = 0 }, deviceConnection);
+            }
           }
         }
+      }
+      catch (Exception ex)
+      {
+        DcaAppMain.Instance.ActiveUI.ShowMessageBox(ex.Message, Localization.XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
       }
     }
 

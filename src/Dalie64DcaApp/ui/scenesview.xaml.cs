@@ -542,6 +542,11 @@ namespace Dalie64.DcaApp
     private void TransmitSceneData_Completed(object sender, RunWorkerCompletedEventArgs e)
     {
       toolBar.IsEnabled = true;
+      if (e.Error != null)
+      {
+        DcaAppMain.Instance.ActiveUI.ShowMessageBox(e.Error.Message,
+          XmlLangDictionary.Get("MSGBOX_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+      }
     }
 
     private void CmdDownload_CanExecute(object sender, CanExecuteRoutedEventArgs e)
@@ -615,7 +620,7 @@ namespace Dalie64.DcaApp
     {
       // the active scene decides
       ChannelManager cm = DataContext as ChannelManager;
-      e.CanExecute = cm.ActiveChannel.ActiveScene.CanExecute;
+      e.CanExecute = (cm.ActiveChannel.ActiveScene != null) && cm.ActiveChannel.ActiveScene.CanExecute;
       e.Handled = true;
     }
 
@@ -752,6 +757,8 @@ namespace Dalie64.DcaApp
       var cbCombo = sender as ComboBox;
       if (cbCombo != null)
       {
+        cbCombo.DropDownOpened -= new EventHandler(OnDropDownOpened);
+        cbCombo.DropDownClosed -= new EventHandler(OnDropDownClosed);
         cbCombo.DropDownOpened += new EventHandler(OnDropDownOpened);
         cbCombo.DropDownClosed += new EventHandler(OnDropDownClosed);
       }

@@ -55,7 +55,7 @@ namespace Dalie64.DcaApp.Converters
 
         public Object[] ConvertBack(Object value, Type[] targetTypes, Object parameter, System.Globalization.CultureInfo culture)
         {
-            return (Object[])Binding.DoNothing; ;
+            return Array.ConvertAll(targetTypes, t => Binding.DoNothing);
         }
 
         #endregion

@@ -18,7 +18,7 @@ namespace Dalie64.DcaApp.Converters
 
         public System.Object[] ConvertBack(System.Object value, Type[] targetType, Object parameter, System.Globalization.CultureInfo culture)
         {
-            return (object[])Binding.DoNothing;
+            return Array.ConvertAll(targetType, t => Binding.DoNothing);
         }
     }
 }

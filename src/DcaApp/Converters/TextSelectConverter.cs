@@ -11,12 +11,12 @@ namespace Dalie64.DcaApp.Converters
         public Object Convert(Object[] value, Type targetType, Object parameter, CultureInfo culture)
         {
             int index = System.Convert.ToInt32(parameter);
-            return index < 0 || index >= value.Length ? "" : value[index].ToString();
+            return index < 0 || index >= value.Length ? "" : (value[index]?.ToString() ?? "");
         }
 
         public Object[] ConvertBack(Object value, Type[] targetType, Object parameter, System.Globalization.CultureInfo culture)
         {
-            return (object[])Binding.DoNothing; ;
+            return Array.ConvertAll(targetType, t => Binding.DoNothing);
         }
 
         #endregion

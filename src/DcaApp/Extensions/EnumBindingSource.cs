@@ -51,8 +51,8 @@ namespace Dalie64.DcaApp.Extensions
                 return enumValues;
             }
 
-            Array tempArray = Array.CreateInstance(actualEnumType, enumValues.Length);
-            enumValues.CopyTo(tempArray, 0);
+            Array tempArray = Array.CreateInstance(typeof(object), enumValues.Length + 1);
+            enumValues.CopyTo(tempArray, 1);
             return tempArray;
         }
     }

@@ -114,7 +114,7 @@ namespace Dalie64.DcaApp
 				if (mContentView != null)
 				{	
 					this.mContentView.VerticalAlignment = VerticalAlignment.Stretch;
-					this.mContentView.Height = e.NewSize.Height > mMinContentHeight ? e.NewSize.Height - mHeightOffset : mMinContentHeight;
+					this.mContentView.Height = e.NewSize.Height - mHeightOffset > mMinContentHeight ? e.NewSize.Height - mHeightOffset : mMinContentHeight;
 				}
 			}
 
@@ -626,6 +626,10 @@ namespace Dalie64.DcaApp
 		{
 			this.IsEnabled = true;
 			this.toolBar.IsEnabled = true;
+			if (theArguments.Error != null)
+			{
+				this.ShowMessageBox(theArguments.Error.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Hand);
+			}
 		}
 		#endregion
 		

@@ -373,6 +373,8 @@ namespace Dalie64.DcaApp
         void TransmitTplData_Completed(Object sender, RunWorkerCompletedEventArgs e)
         {
             toolBar.IsEnabled = true;
+            if (e.Error != null)
+                MessageBox.Show(Window.GetWindow(DcaAppMain.Instance.ActiveUI), e.Error.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         void CmdAdd_Execute(Object sender, ExecutedRoutedEventArgs e)
@@ -631,6 +633,10 @@ namespace Dalie64.DcaApp
                                 myMgr.ActiveChannel.ActiveTemplate.IsDirty = true;
                             }
                         }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show(Window.GetWindow(DcaAppMain.Instance.ActiveUI), ex.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
                         finally
                         {
                             IsEnabled = true;
@@ -683,7 +689,7 @@ namespace Dalie64.DcaApp
             ChannelManager myMgr = DataContext as ChannelManager;
             if (myMgr != null)
             {
-                e.CanExecute = myMgr.ActiveChannel.ActiveTemplate.Commands.Count > 1;
+                e.CanExecute = myMgr.ActiveChannel.ActiveTemplate.Commands.Count > 0;
             }
             e.Handled = true;
         }
@@ -691,7 +697,7 @@ namespace Dalie64.DcaApp
         void CmdEmpty_Execute(Object sender, ExecutedRoutedEventArgs e)
         {
             var myMgr = DataContext as ChannelManager;
-            if (myMgr != null && myMgr.ActiveChannel.ActiveTemplate.Commands.Count > 1)
+            if (myMgr != null && myMgr.ActiveChannel.ActiveTemplate.Commands.Count > 0)
             {
                 if (MessageBox.Show(Window.GetWindow(DcaAppMain.Instance.ActiveUI), XmlLangDictionary.Get("MSGBOX_TPLCMD_EMPTY", "All template actions will be deleted.\nAre you sure?"),
                     XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
@@ -709,7 +715,7 @@ namespace Dalie64.DcaApp
             var myMgr = DataContext as ChannelManager;
             if (myMgr != null)
             {
-                e.CanExecute = myMgr.ActiveChannel.ActiveTemplate.Commands.Count > 1;
+                e.CanExecute = myMgr.ActiveChannel.ActiveTemplate.Commands.Count > 0;
             }
             e.Handled = true;
         }
@@ -738,6 +744,8 @@ namespace Dalie64.DcaApp
             {
                 myBox.SelectionChanged -= FadeIn_SelectionChanged;
                 myBox.SelectedIndex = TplUtils.VEnum2Index(myCmd.CmdFadeTime.VFadeTime);
+                myBox.DropDownOpened -= OnDropDownOpened;
+                myBox.DropDownClosed -= OnDropDownClosed;
                 myBox.DropDownOpened += OnDropDownOpened;
                 myBox.DropDownClosed += OnDropDownClosed;
                 myBox.SelectionChanged += FadeIn_SelectionChanged;
@@ -893,6 +901,8 @@ namespace Dalie64.DcaApp
         void BackgroundWork_Completed(Object sender, RunWorkerCompletedEventArgs e)
         {
             IsEnabled = true;
+            if (e.Error != null)
+                MessageBox.Show(Window.GetWindow(DcaAppMain.Instance.ActiveUI), e.Error.Message, XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
         #endregion
 
