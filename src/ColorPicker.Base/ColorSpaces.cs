@@ -96,7 +96,7 @@ namespace ColorPicker.Base
       hsl.H = theItem.H;
       hsl.S = 0.0f;
       hsl.L = (float)(0.5 * (double)theItem.B * (2.0 - (double)theItem.S));
-      hsl.S = (float)((double)theItem.B * (double)theItem.S / (1.0 - (double)Math.Abs(2f *hsl.L - 1)));
+      hsl.S = (double)hsl.L == 0.0 || (double)hsl.L == 1.0 ? 0.0f : (float)((double)theItem.B * (double)theItem.S / (1.0 - (double)Math.Abs(2f *hsl.L - 1)));
       return hsl;
     }
 
@@ -106,7 +106,7 @@ namespace ColorPicker.Base
       hsb.H = theItem.H;
       hsb.S = 0.0f;
       hsb.B = (float)(theItem.L + 0.5 * (double)theItem.S * (1.0 - (double)Math.Abs(2f * theItem.L -1)));
-      hsb.S = (float)(2.0 * (1.0 -theItem.L / hsb.B));
+      hsb.S = (double)hsb.B == 0.0 ? 0.0f : (float)(2.0 * (1.0 -theItem.L / hsb.B));
       return hsb;
     }
 
@@ -372,10 +372,10 @@ namespace ColorPicker.Base
         var b = ColorSpaces.Min(ColorSpaces.Min(num1, num2), num3);
         var num4 = a - b;
         theItem.H = 0.0f;
+        theItem.L = (a + b) / 2f;
         if ((double)num4 != 0.0)
         {
-          theItem.L = (a + b) / 2f;
-          theItem.S = (double)theItem.L > 0.5 ? 2f - num4 : num4 / (a + b);
+          theItem.S = (double)theItem.L > 0.5 ? num4 / (2f - a - b) : num4 / (a + b);
           float num5;
           if ((double)num1 == (double)a)
             num5 = (float)(((double)num2 - (double)num3) / (double)num4 + ((double)num2 < (double)num3 ? 6.0 : 0.0));
@@ -386,7 +386,7 @@ namespace ColorPicker.Base
           theItem.H = num5 / 6f;
         }
         else
-          theItem.S = theItem.L = 0.0f;
+          theItem.S = 0.0f;
       }
 
       internal static Color ToColor(ColorSpaces.HSL theItem)
@@ -396,7 +396,7 @@ namespace ColorPicker.Base
         float c;
         if (theItem.S.NearBy(0.0f))
         {
-          c = b = (a = 1f);
+          c = b = (a = theItem.L);
         }
         else
         {
@@ -594,7 +594,7 @@ namespace ColorPicker.Base
         if (obj == null)
           return false;
         if (this.GetType() == obj.GetType())
-          return (double)this.mH == (double)((ColorSpaces.HSB)obj).mH && (double)this.mS == (double)((ColorSpaces.HSB)obj).mS && (double)this.mB == (double)((ColorSpaces.HSB)obj).mB;
+          return (double)this.mH == (double)((ColorSpaces.HSB)obj).mH && (double)this.mS == (double)((ColorSpaces.HSB)obj).mS && (double)this.mB == (double)((ColorSpaces.HSB)obj).mB && this.mW == ((ColorSpaces.HSB)obj).mW;
         return false;
       }
 

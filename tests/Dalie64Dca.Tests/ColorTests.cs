@@ -28,6 +28,25 @@ namespace Dalie64Dca.Tests
         }
 
         [Fact]
+        public void HslConvertsBothWaysAndFromHsb()
+        {
+            ColorSpaces.HSL theGrey = ColorSpaces.ColorToHSL(Color.FromArgb(128, 128, 128));
+            Assert.Equal(128f / 255f, theGrey.L, 4);
+            Assert.Equal(0f, theGrey.S);
+            Assert.Equal(0.375f, ColorSpaces.ColorToHSL(Color.FromArgb(230, 200, 200)).S, 3); // lightness above one half
+            foreach (Color theColor in new[] { Color.FromArgb(128, 128, 128), Color.White, Color.FromArgb(230, 200, 200), Color.FromArgb(10, 90, 60) })
+            {
+                Assert.Equal(theColor.ToArgb(), ColorSpaces.HSL_ToColor(ColorSpaces.ColorToHSL(theColor)).ToArgb());
+            }
+
+            Assert.Equal(0f, ColorSpaces.HSB_ToHSL(new ColorSpaces.HSB()).S); // black
+            ColorSpaces.HSL theWhite = ColorSpaces.HSB_ToHSL(new ColorSpaces.HSB { B = 1f });
+            Assert.Equal(1f, theWhite.L);
+            Assert.Equal(0f, theWhite.S);
+            Assert.Equal(0f, ColorSpaces.HSL_ToHSB(new ColorSpaces.HSL { S = 0.5f }).S);
+        }
+
+        [Fact]
         public void RgbConvertsToXy()
         {
             ColorSpaces.XY theXY = new ColorSpaces.XY();
@@ -83,6 +102,24 @@ namespace Dalie64Dca.Tests
             ColorValue theRead = new ColorValue(ColorValue.ALL_COLOR_TYPES, ColorValueType.NoColor);
             theRead.FromStrings(theSaved.ToCsvString().Split(';'));
             Assert.Equal(42, theRead.ScaleVal);
+        }
+
+        [Fact]
+        public void ColorValuesDifferingInHsvOrXyzAreNotEqual()
+        {
+            ColorValue theRed = new ColorValue(ColorValue.ALL_COLOR_TYPES, ColorValueType.ColorHSVW) { HSV = new ColorSpaces.HSB { S = 1f, B = 1f } };
+            ColorValue theOther = (ColorValue)theRed.Clone();
+            Assert.Equal(theRed, theOther);
+            theOther.HSV = new ColorSpaces.HSB { H = 1f / 6f, S = 1f, B = 1f }; // yellow
+            Assert.NotEqual(theRed, theOther);
+            theOther.HSV = new ColorSpaces.HSB { S = 1f, B = 1f, W = 9 };
+            Assert.NotEqual(theRed, theOther);
+
+            ColorValue theXyz = new ColorValue(ColorValue.ALL_COLOR_TYPES, ColorValueType.ColorXYZ) { XYZ = new ColorSpaces.XYZ { X = 0.3f, Y = 0.3f, Z = 0.3f } };
+            theOther = (ColorValue)theXyz.Clone();
+            Assert.Equal(theXyz, theOther);
+            theOther.XYZ = new ColorSpaces.XYZ { X = 0.3f, Y = 0.30001f, Z = 0.3f }; // same temperature
+            Assert.NotEqual(theXyz, theOther);
         }
 
         [Fact]

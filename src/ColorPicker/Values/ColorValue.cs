@@ -500,12 +500,14 @@ namespace ColorPicker.Base
 			       && mSupportedTypes == theOther.mSupportedTypes
 			       && mRGBW == theOther.mRGBW
 			       && mYXY == theOther.mYXY
+			       && mXYZ == theOther.mXYZ
+			       && mHSV.Equals(theOther.mHSV)
 			       && ScaleVal == theOther.ScaleVal
 			       && Temperature == theOther.Temperature;
 		}
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return (int)mCurrentType ^ mRGBW.GetHashCode() ^ mYXY.GetHashCode() ^ mXYZ.GetHashCode() ^ mHSV.GetHashCode() ^ ScaleVal ^ Temperature;
 		}
 
 		public override string ToString()
@@ -598,6 +600,7 @@ namespace ColorPicker.Base
 				if (float.TryParse(theParts[0].Replace(',', '.'),
 				                   NumberStyles.Float,
 				                   NumberFormatInfo.InvariantInfo, out theX)
+				    && theParts.Length > 1
 				    && float.TryParse(theParts[1].Replace(',', '.'),
 				                      NumberStyles.Float,
 				                      NumberFormatInfo.InvariantInfo, out theY))
@@ -626,6 +629,10 @@ namespace ColorPicker.Base
 						mYXY.X = theX;
 						mYXY.Y2 = theY;
 						mYXY.Y1 = 1.0f;
+						if (mCurrentType == ColorValueType.ColorXYZ)
+						{
+							mYXY.ToXYZ(ref mXYZ);
+						}
 					}
 				}
 			}
@@ -674,8 +681,8 @@ namespace ColorPicker.Base
 					if (Byte.TryParse(theParts[0], out theR) &&
 					    Byte.TryParse(theParts[1], out theG) &&
 					    Byte.TryParse(theParts[2], out theB) &&
-					    theParts.Length > 3 &&
-					    Byte.TryParse(theParts[3], out theW))
+					    (theParts.Length < 4 ||
+					    Byte.TryParse(theParts[3], out theW)))
 					{
 						mRGBW.R = theR;
 						mRGBW.G = theG;

@@ -47,6 +47,10 @@ namespace ColorPicker.Base
 			{
 				result++;
 			}
+			else if (fraction <= -50)
+			{
+				result--;
+			}
 			return result;
 		}
 		#endregion
