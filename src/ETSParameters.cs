@@ -277,9 +277,9 @@ namespace Dalie64.DcaApp
     }
 
     /// <summary>
-    /// ECG status structure (6247/6448) - 4 bytes
+    /// ECG status structure (6247/6448) - 5 bytes
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Size = 4, Pack = 1)]
+    [StructLayout(LayoutKind.Sequential, Size = 5, Pack = 1)]
     public struct EcgStatusProp
     {
       public EcgModeFlags Mode;

@@ -84,6 +84,7 @@ namespace Dalie64.DcaApp
                             if (ex is System.NotSupportedException)
                             {
                                 mDeviceManagement.Disconnect();
+                                mDeviceManagement.Dispose();
                                 mDeviceManagement = DcaAppMain.Instance.ActiveProject.Root.CreateDeviceManagement(Device, false);
                                 IsConnectionLess = false;
                             }
@@ -104,9 +105,13 @@ namespace Dalie64.DcaApp
                                         mDeviceManagement.MaxUsedApduLength = length;
                                     }
                                 }
-                                catch (UnauthorizedAccessException)
+                                catch (UnauthorizedAccessException theAuthException)
                                 {
-                                    --trials;
+                                    ex = theAuthException;
+                                    if (--trials < 0)
+                                    {
+                                        throw;
+                                    }
                                     continue;
                                 }
                                 IsConnected = true;

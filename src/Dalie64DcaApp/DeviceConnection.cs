@@ -47,8 +47,8 @@ namespace Dalie64.DcaApp
             Int32 size = 0;
             switch (type)
             {
-                case PropertyType.PropertyFirmware:          size = 2; break; // PropertyType.PropertyFirmware = 65
-                case PropertyType.PropertyHawkFirmware:      size = 3; break; // PropertyType.PropertyHawkFirmware = 25
+                case PropertyType.PropertyFirmware:          size = 3; break; // PropertyType.PropertyFirmware = 65
+                case PropertyType.PropertyHawkFirmware:      size = 2; break; // PropertyType.PropertyHawkFirmware = 25
 
                 case PropertyType.PropertyTypeEVG_Name:      size = 10; break;
                 case PropertyType.PropertyTypeEVG_Prop:      size = 4; break; // PropertyType.PropertyTypeEVG_Prop = 203

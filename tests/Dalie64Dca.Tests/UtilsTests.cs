@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using Dalie64.DcaApp;
 using Dalie64.DcaApp.Templates;
 using Xunit;
@@ -41,6 +42,20 @@ namespace Dalie64Dca.Tests
             Assert.Equal(2, theList.Count);
             Assert.Equal(TplFunc.ColourTemp, ((KeyValuePair<TplFunc, string>)theList[0]).Key);
             Assert.Equal(TplFunc.ColourRGBW, ((KeyValuePair<TplFunc, string>)theList[1]).Key);
+        }
+
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        private struct NamedLevel { public string Name; public byte Level; }
+
+        [Fact]
+        public void StructsWithReferenceFieldsConvertToBytes()
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                byte[] theBytes = new NamedLevel { Name = "Lamp", Level = 200 }.ToByteArray();
+                Assert.Equal(Marshal.SizeOf(typeof(NamedLevel)), theBytes.Length);
+                Assert.Equal(200, theBytes[theBytes.Length - 1]);
+            }
         }
 
         [Fact]

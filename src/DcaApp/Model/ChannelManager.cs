@@ -312,10 +312,16 @@ namespace Dalie64.DcaApp
                 }
                 if (TheConnection != null)
                 {
-                    mFirmware.buildFromArray(TheConnection.ReadFirmwareProperty());
-                    if (isLocalConn)
+                    try
                     {
-                        TheConnection.Dispose();
+                        mFirmware.buildFromArray(TheConnection.ReadFirmwareProperty());
+                    }
+                    finally
+                    {
+                        if (isLocalConn)
+                        {
+                            TheConnection.Dispose();
+                        }
                     }
                 }
             }

@@ -49,8 +49,8 @@ namespace Dalie64.DcaApp
         {          
             switch (Type.GetTypeCode(theType))
             {
-                case TypeCode.Byte:
-                case TypeCode.SByte: return theValue[0];
+                case TypeCode.Byte: return theValue[0];
+                case TypeCode.SByte: return (sbyte)theValue[0];
                 case TypeCode.Int16: return BitConverter.ToInt16(theValue, 0);
                 case TypeCode.UInt16: return BitConverter.ToUInt16(theValue, 0);
                 case TypeCode.Int32: return BitConverter.ToInt32(theValue, 0);
@@ -74,7 +74,7 @@ namespace Dalie64.DcaApp
 
         public static void SetPropertyBytes(this ParameterInstanceRef theParameter, byte[] theBytes)
         {
-            if (theParameter != null && theParameter.Value.IsNumeric() == true)
+            if (theParameter != null && theParameter.Value != null && theParameter.Value.IsNumeric() == true)
                 theParameter.Value = SetNumericBytes(theParameter.Value.GetType(), theBytes);
         }
 
@@ -87,7 +87,7 @@ namespace Dalie64.DcaApp
             int aSize = Marshal.SizeOf(theObject);
             byte[] lResult = new byte[aSize];
             IntPtr aSourceArrayPointer = Marshal.AllocHGlobal(aSize);
-            Marshal.StructureToPtr(theObject, aSourceArrayPointer, true);
+            Marshal.StructureToPtr(theObject, aSourceArrayPointer, false);
             Marshal.Copy(aSourceArrayPointer, lResult, 0, aSize);
             Marshal.FreeHGlobal(aSourceArrayPointer);
             return lResult;

@@ -982,6 +982,13 @@ namespace Dalie64.DcaApp
 
                 theIndicator.ShowProgress(40);
 
+                foreach (ECG theEcg in mECGItems)
+                {
+                    theEcg.OnGroupChanged += HandleEcg_PropertyChanged;
+                    theEcg.OnMappingChanged += HandleEcg_PropertyChanged;
+                    UpdateECGListItems(theEcg);
+                }
+
                 subNode = xmlNode["Effects"];
                 if (subNode != null)
                 {
@@ -1064,6 +1071,10 @@ namespace Dalie64.DcaApp
                     MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
+            finally
+            {
+                mBlobLoaded = true;
+            }
         }
 
         public bool SendCommand(ETSParameters.CommandProp theCommand, DeviceConnection theConnection = null)
@@ -1121,13 +1132,13 @@ namespace Dalie64.DcaApp
             try
             {
                 this.IsBusy = true;
-                while ((result == null) || ((result[0] != 0xFF) && (result[0] != 0)))
+                while ((result == null) || (result.Length < 3) || ((result[0] != 0xFF) && (result[0] != 0)))
                 {
                     theProgressIndicator.ShowProgress(progress);
                     progress += 5;
                     Thread.Sleep(sleepValue);
                     result = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeCommand, 1);
-                    if (!String.IsNullOrEmpty(theMessage))
+                    if (!String.IsNullOrEmpty(theMessage) && (result != null) && (result.Length >= 3))
                     {
                         theProgressIndicator.ShowProgress(progress, String.Format(theMessage, result[1].ToString(), result[2].ToString()));
                     }
@@ -1165,13 +1176,13 @@ namespace Dalie64.DcaApp
             try
             {
                 this.IsBusy = true;
-                while ((result == null) || (result[0] != 0xFF && result[0] != 0))
+                while ((result == null) || (result.Length < 3) || (result[0] != 0xFF && result[0] != 0))
                 {
                     theProgressIndicator.ShowProgress(progress);
                     progress += 5;
                     Thread.Sleep(2000);
                     result = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeExtCommand, 1);
-                    if (!String.IsNullOrEmpty(theMessage))
+                    if (!String.IsNullOrEmpty(theMessage) && (result != null) && (result.Length >= 3))
                     {
                         theProgressIndicator.ShowProgress(progress, String.Format(theMessage, result[1].ToString(), result[2].ToString()));
                     }
@@ -1876,7 +1887,7 @@ namespace Dalie64.DcaApp
             }
             bool result = false;
             bool beforeBusy = IsBusy;
-            IsBusy = beforeBusy;
+            IsBusy = true;
             try
             {
                 Trace.Enter("WriteTemplates");
@@ -2123,7 +2134,7 @@ namespace Dalie64.DcaApp
         {
             String message = String.Empty;
             bool proceed = true;
-            foreach (Tpl template in mTemplateItems)
+            foreach (Tpl template in Templates)
             {
                 ColorValueType based = ColorValueType.NoColor;
                 ColorValueType foundBased = ColorValueType.NoColor;
