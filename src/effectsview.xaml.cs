@@ -419,6 +419,11 @@ namespace Dalie64.DcaApp
 		private void TransmitEfxData_Completed(Object sender, RunWorkerCompletedEventArgs e)
 		{
 			toolBar.IsEnabled = true;
+			if (e.Error != null)
+			{
+				DcaAppMain.Instance.ActiveUI.ShowMessageBox(e.Error.Message,
+					XmlLangDictionary.Get("MSGBOX_CAPTION_ERROR", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+			}
 		}
 
 		public static readonly Command CmdDeleteItem =
