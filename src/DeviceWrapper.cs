@@ -816,7 +816,7 @@ namespace Dalie64.DcaApp
                     {
                         try
                         {
-                            attr = effectNode.Attributes["index"];
+                            attr = effectNode.Attributes[ControllerItem.XML_ATTR_INDEX];
                             if (attr != null && !String.IsNullOrEmpty(attr.Value) &&
                                 int.TryParse(attr.Value, out theValue) && theValue >= 0 && theValue < Effects.Count)
                             {
@@ -996,7 +996,7 @@ namespace Dalie64.DcaApp
                     {
                         try
                         {
-                            XmlAttribute attr = effectNode.Attributes["index"];
+                            XmlAttribute attr = effectNode.Attributes[ControllerItem.XML_ATTR_INDEX];
                             if (attr != null && !String.IsNullOrEmpty(attr.Value) &&
                                 int.TryParse(attr.Value, out theValue) && theValue >= 0 && theValue < Effects.Count)
                             {
