@@ -1340,10 +1340,10 @@ namespace Dalie64.DcaApp
                         Thread.Sleep(250);
                     }
 
-                    connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_KnxMap, sceneKnxMap, Dalie64.DcaApp.DeviceWrapper.MAX_SCENES);
+                    connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_KnxMap, sceneKnxMap, MAX_SCENES);
                 }
                 Thread.Sleep(500);
-                connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_DimmTime, sceneNames, Dalie64.DcaApp.DeviceWrapper.MAX_SCENES);
+                connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_DimmTime, sceneNames, MAX_SCENES);
                 progressIndicator.ShowProgress(50);
                 Thread.Sleep(500);
                 connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_ItemValue, sceneItems, (ushort)sceneNamesIndex);
@@ -1406,7 +1406,7 @@ namespace Dalie64.DcaApp
                     }
 
                     UInt16 idxBytes = bytes[0];
-                    if (idxBytes < Dalie64.DcaApp.DeviceWrapper.MAX_SCENES)
+                    if (idxBytes < MAX_SCENES)
                     {
                         Scene scene = Scenes[idxBytes];
 
@@ -1693,7 +1693,7 @@ namespace Dalie64.DcaApp
                     }
 
                     UInt16 idxBytes = bytes[0];
-                    if (idxBytes < Dalie64.DcaApp.DeviceWrapper.MAX_EFFECTS)
+                    if (idxBytes < MAX_EFFECTS)
                     {
                         Effect efx = Effects[idxBytes];
 
