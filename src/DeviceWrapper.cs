@@ -2504,7 +2504,7 @@ namespace Dalie64.DcaApp
                 byte type = eps[pos + 0];
                 byte subType = eps[pos + 1];
                 byte groupIndex = (byte)Group.ToIndex(eps[pos + 2]);
-                byte shortAdress = eps[pos + 3];
+                byte shortAddress = eps[pos + 3];
                 if (theDevEcg.IsAssigned)
                 {
                     ECG theEcg = mECGItems[theDevEcg.ShortAddress];
@@ -2524,14 +2524,14 @@ namespace Dalie64.DcaApp
                             }
                         }
                     }
-                    else if (theDevEcg.IsAssigned && theDevEcg.ShortAddress != shortAdress)
+                    else if (theDevEcg.IsAssigned && theDevEcg.ShortAddress != shortAddress)
                     {
                         theEcg.StateFlag = ECG.CommissioningFlag.NotAssigned;
                         if (!abort)
                         {
                             if (theProgressIndicator.ShowMessageBox(
                                 String.Format(XmlLangDictionary.Get("MSG_VERIFY_ADR", "Device ECG ({0}): Verfification error on short address. Expected {1}, received {2}. Abort?"),
-                                    theDevEcg.Index, theDevEcg.ShortAddress, shortAdress),
+                                    theDevEcg.Index, theDevEcg.ShortAddress, shortAddress),
                                     XmlLangDictionary.Get("DIALOG_CAPTION_VERIFY", "Verify"),
                                     MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                             {
@@ -2573,9 +2573,9 @@ namespace Dalie64.DcaApp
                             ECG.CommissioningFlag.Assigned : ECG.CommissioningFlag.NotAssigned;
                     }
                 }
-                else if (DevECG.IsValid(shortAdress) && theDevEcg.GroupIndex != groupIndex)
+                else if (DevECG.IsValid(shortAddress) && theDevEcg.GroupIndex != groupIndex)
                 {
-                    mECGItems[shortAdress].StateFlag = (groupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.NotPresent : ECG.CommissioningFlag.NotAssigned;
+                    mECGItems[shortAddress].StateFlag = (groupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.NotPresent : ECG.CommissioningFlag.NotAssigned;
                     if (!abort)
                     {
                         if (theProgressIndicator.ShowMessageBox(
@@ -2696,7 +2696,7 @@ namespace Dalie64.DcaApp
                     int type = eps[pos];
                     byte subType = eps[pos + 1];
                     int groupIndex = Group.ToIndex(eps[pos + 2]);
-                    int shortAdress = eps[pos + 3];
+                    int shortAddress = eps[pos + 3];
                     pos += DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeEVG_Prop);
                     if (!Group.IsValid(groupIndex))
                     {
@@ -2711,7 +2711,7 @@ namespace Dalie64.DcaApp
                     {
                         theDevEcg.Type = type;
                         theDevEcg.SubType = subType;
-                        theDevEcg.ShortAddress = shortAdress;
+                        theDevEcg.ShortAddress = shortAddress;
                         theDevEcg.GroupIndex = groupIndex;
                         ListDeviceEcg(theDevEcg);
                         continue;
@@ -2727,7 +2727,7 @@ namespace Dalie64.DcaApp
                                 if (theEcg.StateFlag == ECG.CommissioningFlag.Assigned || theEcg.StateFlag == ECG.CommissioningFlag.PlanAssign)
                                 {
                                     if (theEcg.StateFlag == ECG.CommissioningFlag.Assigned &&
-                                        (theDevEcg.GroupIndex != groupIndex || theDevEcg.ShortAddress != shortAdress || theDevEcg.Type != type || theDevEcg.SubType != subType))
+                                        (theDevEcg.GroupIndex != groupIndex || theDevEcg.ShortAddress != shortAddress || theDevEcg.Type != type || theDevEcg.SubType != subType))
                                     {
                                         string errMessage = String.Format(
                                             XmlLangDictionary.Get("MSGBOX_VALIDATION_ERR", "Validation error on ECG {0}.\nDo you want to overwrite ECG data?"), theEcg.Number);
@@ -2745,7 +2745,7 @@ namespace Dalie64.DcaApp
                                         {
                                             theDevEcg.Type = type;
                                             theDevEcg.SubType = subType;
-                                            theDevEcg.ShortAddress = shortAdress;
+                                            theDevEcg.ShortAddress = shortAddress;
                                             theDevEcg.GroupIndex = groupIndex;
                                             AssignEcg(theEcg, theDevEcg);
                                             continue;
@@ -2758,7 +2758,7 @@ namespace Dalie64.DcaApp
                             {
                                 theDevEcg.Type = type;
                                 theDevEcg.SubType = subType;
-                                theDevEcg.ShortAddress = shortAdress;
+                                theDevEcg.ShortAddress = shortAddress;
                                 theDevEcg.GroupIndex = Group.GROUP_UNASSIGNED;
                                 ListDeviceEcg(theDevEcg);
                                 continue;
@@ -2768,7 +2768,7 @@ namespace Dalie64.DcaApp
                         theDevEcg.Init();
                         theDevEcg.Type = type;
                         theDevEcg.SubType = subType;
-                        theDevEcg.ShortAddress = shortAdress;
+                        theDevEcg.ShortAddress = shortAddress;
                         theDevEcg.GroupIndex = Group.GROUP_UNASSIGNED;
                         ListDeviceEcg(theDevEcg);
                     }
@@ -2880,7 +2880,7 @@ namespace Dalie64.DcaApp
                     int type = eps[pos];
                     byte subType = eps[pos + 1];
                     int groupIndex = Group.ToIndex(eps[pos + 2]);
-                    int shortAdress = eps[pos + 3];
+                    int shortAddress = eps[pos + 3];
                     pos += DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeEVG_Prop);
                     if (!Group.IsValid(groupIndex))
                     {
@@ -2895,7 +2895,7 @@ namespace Dalie64.DcaApp
                     {
                         theDevEcg.Type = type;
                         theDevEcg.SubType = subType;
-                        theDevEcg.ShortAddress = shortAdress;
+                        theDevEcg.ShortAddress = shortAddress;
                         theDevEcg.GroupIndex = groupIndex;
                         if (groupIndex == Group.GROUP_SINGLE && theDevEcg.ShortAddress < DevECG.MAX_ECG_COUNT)
                         {
@@ -2914,7 +2914,7 @@ namespace Dalie64.DcaApp
                     {
                         theDevEcg.Type = type;
                         theDevEcg.SubType = subType;
-                        theDevEcg.ShortAddress = shortAdress;
+                        theDevEcg.ShortAddress = shortAddress;
                         theDevEcg.GroupIndex = groupIndex;
                         if (theDevEcg.ShortAddress < DevECG.MAX_ECG_COUNT)
                         {
