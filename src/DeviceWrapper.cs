@@ -1230,10 +1230,10 @@ namespace Dalie64.DcaApp
             try
             {
                 Trace.Enter("WriteScenes");
-                byte[] sceneNames = new byte[DeviceConnection.ByteCountTotal(DeviceConnection.PropertyType.PropertyTypeScene_DimmTime)];
+                byte[] sceneFadeTimes = new byte[DeviceConnection.ByteCountTotal(DeviceConnection.PropertyType.PropertyTypeScene_DimmTime)];
                 byte[] sceneItems = new byte[DeviceConnection.ByteCountTotal(DeviceConnection.PropertyType.PropertyTypeScene_ItemValue)];
                 byte[] sceneKnxMap = new byte[DeviceConnection.ByteCountTotal(DeviceConnection.PropertyType.PropertyTypeScene_KnxMap)];
-                int sceneNamesIndex = 0;
+                int sceneItemIndex = 0;
                 bool ecgGroups = false;
                 UInt64 _lockedCellMask = 0;
 
@@ -1252,7 +1252,7 @@ namespace Dalie64.DcaApp
                 }
 
                 progressIndicator.ShowProgress(10, XmlLangDictionary.Get("PROGRESS_CONNECTDEVICE", "Connecting to device..."));
-                using (MemoryStream sceneNamesStream = new MemoryStream(sceneNames))
+                using (MemoryStream sceneFadeTimesStream = new MemoryStream(sceneFadeTimes))
                 using (MemoryStream sceneStream = new MemoryStream(sceneItems))
                 {
                     for (int i = 0; i < MAX_SCENES; i++)
@@ -1260,7 +1260,7 @@ namespace Dalie64.DcaApp
                         Scene theScene = Scenes[i];
                         byte[] bytes = theScene.ToPropertyBytes();
 
-                        sceneNamesStream.Write(bytes, 0, bytes.Length);
+                        sceneFadeTimesStream.Write(bytes, 0, bytes.Length);
 
                         /* check and set knx scene number */
                         if (mapKnx && theScene.KnxSceneNumber > 0 && theScene.KnxSceneNumber <= 64) {
@@ -1312,17 +1312,17 @@ namespace Dalie64.DcaApp
                                 {
                                     bytes = sceneItem.ToPropertyBytes(i);
                                     sceneStream.Write(bytes, 0, bytes.Length);
-                                    sceneNamesIndex++;
+                                    sceneItemIndex++;
                                 }
                             }
                         }
                     }
                 }
                 Int32 itemSize = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeScene_ItemValue);
-                Int32 sceneItemsEndOffset = sceneNamesIndex * itemSize;
+                Int32 sceneItemsEndOffset = sceneItemIndex * itemSize;
                 if (sceneItemsEndOffset < sceneItems.Length)
                 {
-                    sceneNamesIndex++;
+                    sceneItemIndex++;
                     /* Need to send an incomplete row to set the final index */
                     for (int i = 0; i < itemSize && sceneItemsEndOffset < sceneItems.Length; i++)
                     {
@@ -1343,10 +1343,10 @@ namespace Dalie64.DcaApp
                     connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_KnxMap, sceneKnxMap, MAX_SCENES);
                 }
                 Thread.Sleep(500);
-                connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_DimmTime, sceneNames, MAX_SCENES);
+                connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_DimmTime, sceneFadeTimes, MAX_SCENES);
                 progressIndicator.ShowProgress(50);
                 Thread.Sleep(500);
-                connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_ItemValue, sceneItems, (ushort)sceneNamesIndex);
+                connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_ItemValue, sceneItems, (ushort)sceneItemIndex);
                 progressIndicator.ShowProgress(95);
                 return true;
             }
