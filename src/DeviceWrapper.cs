@@ -1591,7 +1591,7 @@ namespace Dalie64.DcaApp
                 progressIndicator.ShowProgress(10, XmlLangDictionary.Get("PROGRESS_CONNECTDEVICE", "Connecting to device..."));
                 using (MemoryStream stepsStream = new MemoryStream(efxSteps))
                 {
-                    for (int i = 0; i < MAX_SCENES; i++)
+                    for (int i = 0; i < MAX_EFFECTS; i++)
                     {
                         Effect theEffect = Effects[i];
 
@@ -1623,14 +1623,14 @@ namespace Dalie64.DcaApp
                     }
                 }
                 Int32 itemSize = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeEFX_Step);
-                Int32 sceneItemsEndOffset = stepIndex * itemSize;
-                if (sceneItemsEndOffset < efxSteps.Length)
+                Int32 stepsEndOffset = stepIndex * itemSize;
+                if (stepsEndOffset < efxSteps.Length)
                 {
                     stepIndex++;
                     /* Need to send an incomplete row to set the final index */
-                    for (int i = 0; i < itemSize && sceneItemsEndOffset < efxSteps.Length; i++)
+                    for (int i = 0; i < itemSize && stepsEndOffset < efxSteps.Length; i++)
                     {
-                        efxSteps[sceneItemsEndOffset++] = 0xFF;
+                        efxSteps[stepsEndOffset++] = 0xFF;
                     }
                 }
 
