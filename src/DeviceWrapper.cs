@@ -1998,7 +1998,6 @@ namespace Dalie64.DcaApp
                 if (theTarget == 0)
                 {
                     theProgressIndicator.ShowProgress(20, XmlLangDictionary.Get("PROGRESS_WRITETPLMEMBERS", "Write Template Members..."));
-                    Int32 actualSize = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Assign);
                     Tpl theTemplate = mTemplateItems[theIndex];
 
                     theProgressIndicator.ShowProgress(50);
