@@ -1995,7 +1995,7 @@ namespace Dalie64.DcaApp
             {
                 theProgressIndicator.ShowProgress(10, XmlLangDictionary.Get("PROGRESS_CONNECTDEVICE", "Connecting to device..."));
                 Trace.Enter("WriteTemplateTestCommand");
-                if (theTarget == 0)
+                if (theTarget == ETSParameters.TargetMode.Template)
                 {
                     theProgressIndicator.ShowProgress(20, XmlLangDictionary.Get("PROGRESS_WRITETPLMEMBERS", "Write Template Members..."));
                     Tpl theTemplate = mTemplateItems[theIndex];
