@@ -2375,34 +2375,34 @@ namespace Dalie64.DcaApp
             {
                 return;
             }
-            Int32 type_flags = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeTestResult);
+            Int32 itemSize = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeTestResult);
             int pos = 0;
-            byte[] itemBytes = new byte[type_flags];
+            byte[] itemBytes = new byte[itemSize];
             for (int i = 0; i < DevECG.MAX_ECG_COUNT; i++)
             {
                 DevECG theDevEcg = DevECGs[i];
                 if (!DevECG.IsValid((byte)theDevEcg.ShortAddress))
                 {
-                    pos += type_flags;
+                    pos += itemSize;
                     continue;
                 }
                 if (theDevEcg.Type != 1 && theDevEcg.Type != 129)
                 {
-                    pos += type_flags;
+                    pos += itemSize;
                     continue;
                 }
                 ECG theEcg = ECGs[theDevEcg.ShortAddress];
                 if (!theEcg.IsAssigned || theEcg.DeviceEcg != theDevEcg)
                 {
-                    pos += type_flags;
+                    pos += itemSize;
                     continue;
                 }
-                Array.Copy(results, pos, itemBytes, 0, type_flags);
+                Array.Copy(results, pos, itemBytes, 0, itemSize);
                 UIAction.DoInvoke(new System.Action(() => {
                     Report.addReportItem(i, theEcg.Index, theEcg.DisplayName, ref itemBytes);
                 }));
 
-                pos += type_flags;
+                pos += itemSize;
             }
             itemBytes = null;
             theProgressIndicator.ShowProgress(100, XmlLangDictionary.Get("PROGRESS_RDREPORTDATA", "Read device test results..."));
