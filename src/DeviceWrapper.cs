@@ -2370,7 +2370,7 @@ namespace Dalie64.DcaApp
                 }
             }));
 
-            byte[] results = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeTestResult, (ushort)DevECG.MAX_ECG_COUNT);
+            byte[] results = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeTestResult, DevECG.MAX_ECG_COUNT);
             if (results.Length != DeviceConnection.ByteCountTotal(DeviceConnection.PropertyType.PropertyTypeTestResult))
             {
                 return;
