@@ -132,7 +132,7 @@ namespace Dalie64.DcaApp
                     numBytes = DeviceWrapper.MAX_SCENES * DevECG.MAX_ECG_COUNT * ByteCount(theType); // 214
                     break;
                 case PropertyType.PropertyTypeEFX_Step:
-                    numBytes = 500 * ByteCount(theType); // 216
+                    numBytes = DeviceWrapper.MAX_EFFECT_STEPS * ByteCount(theType); // 216
                     break;
                 case PropertyType.PropertyTypeEFX_Mode:
                     numBytes = DeviceWrapper.MAX_EFFECTS * ByteCount(theType); // 217
