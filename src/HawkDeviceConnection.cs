@@ -280,13 +280,12 @@ namespace Dalie64.DcaApp
             }
             PropType theType = DataType(type);
             uint theByteCount = theType.GetByteCountForReadAccess();
-            byte[] theBytes = mDeviceManagement.ReadProperty(ObjIndex,
-                                                            (byte)type,
-                                                            theType,
-                                                            index,
-                                                            count,
-                                                            theByteCount);
-            return theBytes;
+            return mDeviceManagement.ReadProperty(ObjIndex,
+                                                  (byte)type,
+                                                  theType,
+                                                  index,
+                                                  count,
+                                                  theByteCount);
         }
 
         public override bool WritePropertyTableSize(PropertyType type, int size)
