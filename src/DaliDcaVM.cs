@@ -20,7 +20,7 @@ namespace Dalie64.DcaApp
             mProject = theProject;
 
             mDevices = theDevices.Select(device => new ChannelManager(device) ).ToList();
-            LanguageContext.Instance.SetFactory(Dalie64.Localization.XmlLangDictionary.LoadDictionary).Culture = Thread.CurrentThread.CurrentUICulture; ;
+            LanguageContext.Instance.SetFactory(Dalie64.Localization.XmlLangDictionary.LoadDictionary).Culture = Thread.CurrentThread.CurrentUICulture;
         }
 
         #region IProgressIndicator
