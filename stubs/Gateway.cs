@@ -236,7 +236,7 @@ namespace Dalie64.Stubs
             }
             switch (thePropertyId)
             {
-                case 202: case 203: case 204: case 205: case 219: case 221: case 224: return 64;
+                case 202: case 203: case 204: case 205: case 219: case 221: case 224: return Slots;
                 case 206: return 80;
                 case 207: case 208: case 209: case 211: case 213: case 217: case 226: case 228: return 16;
                 case 210: case 218: case 227: return 1;
