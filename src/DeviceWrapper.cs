@@ -816,7 +816,7 @@ namespace Dalie64.DcaApp
                     {
                         try
                         {
-                            attr = effectNode.Attributes["index"];
+                            attr = effectNode.Attributes[ControllerItem.XML_ATTR_INDEX];
                             if (attr != null && !String.IsNullOrEmpty(attr.Value) &&
                                 int.TryParse(attr.Value, out theValue) && theValue >= 0 && theValue < Effects.Count)
                             {
@@ -996,7 +996,7 @@ namespace Dalie64.DcaApp
                     {
                         try
                         {
-                            XmlAttribute attr = effectNode.Attributes["index"];
+                            XmlAttribute attr = effectNode.Attributes[ControllerItem.XML_ATTR_INDEX];
                             if (attr != null && !String.IsNullOrEmpty(attr.Value) &&
                                 int.TryParse(attr.Value, out theValue) && theValue >= 0 && theValue < Effects.Count)
                             {
@@ -1230,10 +1230,10 @@ namespace Dalie64.DcaApp
             try
             {
                 Trace.Enter("WriteScenes");
-                byte[] sceneNames = new byte[DeviceConnection.ByteCountTotal(DeviceConnection.PropertyType.PropertyTypeScene_DimmTime)];
+                byte[] sceneFadeTimes = new byte[DeviceConnection.ByteCountTotal(DeviceConnection.PropertyType.PropertyTypeScene_DimmTime)];
                 byte[] sceneItems = new byte[DeviceConnection.ByteCountTotal(DeviceConnection.PropertyType.PropertyTypeScene_ItemValue)];
                 byte[] sceneKnxMap = new byte[DeviceConnection.ByteCountTotal(DeviceConnection.PropertyType.PropertyTypeScene_KnxMap)];
-                int sceneNamesIndex = 0;
+                int sceneItemIndex = 0;
                 bool ecgGroups = false;
                 UInt64 _lockedCellMask = 0;
 
@@ -1252,7 +1252,7 @@ namespace Dalie64.DcaApp
                 }
 
                 progressIndicator.ShowProgress(10, XmlLangDictionary.Get("PROGRESS_CONNECTDEVICE", "Connecting to device..."));
-                using (MemoryStream sceneNamesStream = new MemoryStream(sceneNames))
+                using (MemoryStream sceneFadeTimesStream = new MemoryStream(sceneFadeTimes))
                 using (MemoryStream sceneStream = new MemoryStream(sceneItems))
                 {
                     for (int i = 0; i < MAX_SCENES; i++)
@@ -1260,7 +1260,7 @@ namespace Dalie64.DcaApp
                         Scene theScene = Scenes[i];
                         byte[] bytes = theScene.ToPropertyBytes();
 
-                        sceneNamesStream.Write(bytes, 0, bytes.Length);
+                        sceneFadeTimesStream.Write(bytes, 0, bytes.Length);
 
                         /* check and set knx scene number */
                         if (mapKnx && theScene.KnxSceneNumber > 0 && theScene.KnxSceneNumber <= 64) {
@@ -1312,17 +1312,17 @@ namespace Dalie64.DcaApp
                                 {
                                     bytes = sceneItem.ToPropertyBytes(i);
                                     sceneStream.Write(bytes, 0, bytes.Length);
-                                    sceneNamesIndex++;
+                                    sceneItemIndex++;
                                 }
                             }
                         }
                     }
                 }
                 Int32 itemSize = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeScene_ItemValue);
-                Int32 sceneItemsEndOffset = sceneNamesIndex * itemSize;
+                Int32 sceneItemsEndOffset = sceneItemIndex * itemSize;
                 if (sceneItemsEndOffset < sceneItems.Length)
                 {
-                    sceneNamesIndex++;
+                    sceneItemIndex++;
                     /* Need to send an incomplete row to set the final index */
                     for (int i = 0; i < itemSize && sceneItemsEndOffset < sceneItems.Length; i++)
                     {
@@ -1340,13 +1340,13 @@ namespace Dalie64.DcaApp
                         Thread.Sleep(250);
                     }
 
-                    connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_KnxMap, sceneKnxMap, Dalie64.DcaApp.DeviceWrapper.MAX_SCENES);
+                    connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_KnxMap, sceneKnxMap, MAX_SCENES);
                 }
                 Thread.Sleep(500);
-                connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_DimmTime, sceneNames, Dalie64.DcaApp.DeviceWrapper.MAX_SCENES);
+                connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_DimmTime, sceneFadeTimes, MAX_SCENES);
                 progressIndicator.ShowProgress(50);
                 Thread.Sleep(500);
-                connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_ItemValue, sceneItems, (ushort)sceneNamesIndex);
+                connection.WriteProperty(DeviceConnection.PropertyType.PropertyTypeScene_ItemValue, sceneItems, (ushort)sceneItemIndex);
                 progressIndicator.ShowProgress(95);
                 return true;
             }
@@ -1406,7 +1406,7 @@ namespace Dalie64.DcaApp
                     }
 
                     UInt16 idxBytes = bytes[0];
-                    if (idxBytes < Dalie64.DcaApp.DeviceWrapper.MAX_SCENES)
+                    if (idxBytes < MAX_SCENES)
                     {
                         Scene scene = Scenes[idxBytes];
 
@@ -1591,7 +1591,7 @@ namespace Dalie64.DcaApp
                 progressIndicator.ShowProgress(10, XmlLangDictionary.Get("PROGRESS_CONNECTDEVICE", "Connecting to device..."));
                 using (MemoryStream stepsStream = new MemoryStream(efxSteps))
                 {
-                    for (int i = 0; i < MAX_SCENES; i++)
+                    for (int i = 0; i < MAX_EFFECTS; i++)
                     {
                         Effect theEffect = Effects[i];
 
@@ -1623,14 +1623,14 @@ namespace Dalie64.DcaApp
                     }
                 }
                 Int32 itemSize = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeEFX_Step);
-                Int32 sceneItemsEndOffset = stepIndex * itemSize;
-                if (sceneItemsEndOffset < efxSteps.Length)
+                Int32 stepsEndOffset = stepIndex * itemSize;
+                if (stepsEndOffset < efxSteps.Length)
                 {
                     stepIndex++;
                     /* Need to send an incomplete row to set the final index */
-                    for (int i = 0; i < itemSize && sceneItemsEndOffset < efxSteps.Length; i++)
+                    for (int i = 0; i < itemSize && stepsEndOffset < efxSteps.Length; i++)
                     {
-                        efxSteps[sceneItemsEndOffset++] = 0xFF;
+                        efxSteps[stepsEndOffset++] = 0xFF;
                     }
                 }
 
@@ -1693,7 +1693,7 @@ namespace Dalie64.DcaApp
                     }
 
                     UInt16 idxBytes = bytes[0];
-                    if (idxBytes < Dalie64.DcaApp.DeviceWrapper.MAX_EFFECTS)
+                    if (idxBytes < MAX_EFFECTS)
                     {
                         Effect efx = Effects[idxBytes];
 
@@ -1995,10 +1995,9 @@ namespace Dalie64.DcaApp
             {
                 theProgressIndicator.ShowProgress(10, XmlLangDictionary.Get("PROGRESS_CONNECTDEVICE", "Connecting to device..."));
                 Trace.Enter("WriteTemplateTestCommand");
-                if (theTarget == 0)
+                if (theTarget == ETSParameters.TargetMode.Template)
                 {
                     theProgressIndicator.ShowProgress(20, XmlLangDictionary.Get("PROGRESS_WRITETPLMEMBERS", "Write Template Members..."));
-                    Int32 actualSize = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeColourC_Assign);
                     Tpl theTemplate = mTemplateItems[theIndex];
 
                     theProgressIndicator.ShowProgress(50);
@@ -2371,39 +2370,39 @@ namespace Dalie64.DcaApp
                 }
             }));
 
-            byte[] results = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeTestResult, (ushort)DevECG.MAX_ECG_COUNT);
+            byte[] results = theConnection.ReadProperty(DeviceConnection.PropertyType.PropertyTypeTestResult, DevECG.MAX_ECG_COUNT);
             if (results.Length != DeviceConnection.ByteCountTotal(DeviceConnection.PropertyType.PropertyTypeTestResult))
             {
                 return;
             }
-            Int32 type_flags = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeTestResult);
+            Int32 itemSize = DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeTestResult);
             int pos = 0;
-            byte[] itemBytes = new byte[type_flags];
+            byte[] itemBytes = new byte[itemSize];
             for (int i = 0; i < DevECG.MAX_ECG_COUNT; i++)
             {
                 DevECG theDevEcg = DevECGs[i];
                 if (!DevECG.IsValid((byte)theDevEcg.ShortAddress))
                 {
-                    pos += type_flags;
+                    pos += itemSize;
                     continue;
                 }
                 if (theDevEcg.Type != 1 && theDevEcg.Type != 129)
                 {
-                    pos += type_flags;
+                    pos += itemSize;
                     continue;
                 }
                 ECG theEcg = ECGs[theDevEcg.ShortAddress];
                 if (!theEcg.IsAssigned || theEcg.DeviceEcg != theDevEcg)
                 {
-                    pos += type_flags;
+                    pos += itemSize;
                     continue;
                 }
-                Array.Copy(results, pos, itemBytes, 0, type_flags);
+                Array.Copy(results, pos, itemBytes, 0, itemSize);
                 UIAction.DoInvoke(new System.Action(() => {
                     Report.addReportItem(i, theEcg.Index, theEcg.DisplayName, ref itemBytes);
                 }));
 
-                pos += type_flags;
+                pos += itemSize;
             }
             itemBytes = null;
             theProgressIndicator.ShowProgress(100, XmlLangDictionary.Get("PROGRESS_RDREPORTDATA", "Read device test results..."));
@@ -2504,7 +2503,7 @@ namespace Dalie64.DcaApp
                 byte type = eps[pos + 0];
                 byte subType = eps[pos + 1];
                 byte groupIndex = (byte)Group.ToIndex(eps[pos + 2]);
-                byte shortAdress = eps[pos + 3];
+                byte shortAddress = eps[pos + 3];
                 if (theDevEcg.IsAssigned)
                 {
                     ECG theEcg = mECGItems[theDevEcg.ShortAddress];
@@ -2524,14 +2523,14 @@ namespace Dalie64.DcaApp
                             }
                         }
                     }
-                    else if (theDevEcg.IsAssigned && theDevEcg.ShortAddress != shortAdress)
+                    else if (theDevEcg.IsAssigned && theDevEcg.ShortAddress != shortAddress)
                     {
                         theEcg.StateFlag = ECG.CommissioningFlag.NotAssigned;
                         if (!abort)
                         {
                             if (theProgressIndicator.ShowMessageBox(
                                 String.Format(XmlLangDictionary.Get("MSG_VERIFY_ADR", "Device ECG ({0}): Verfification error on short address. Expected {1}, received {2}. Abort?"),
-                                    theDevEcg.Index, theDevEcg.ShortAddress, shortAdress),
+                                    theDevEcg.Index, theDevEcg.ShortAddress, shortAddress),
                                     XmlLangDictionary.Get("DIALOG_CAPTION_VERIFY", "Verify"),
                                     MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                             {
@@ -2573,9 +2572,9 @@ namespace Dalie64.DcaApp
                             ECG.CommissioningFlag.Assigned : ECG.CommissioningFlag.NotAssigned;
                     }
                 }
-                else if (DevECG.IsValid(shortAdress) && theDevEcg.GroupIndex != groupIndex)
+                else if (DevECG.IsValid(shortAddress) && theDevEcg.GroupIndex != groupIndex)
                 {
-                    mECGItems[shortAdress].StateFlag = (groupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.NotPresent : ECG.CommissioningFlag.NotAssigned;
+                    mECGItems[shortAddress].StateFlag = (groupIndex == Group.GROUP_MISSING) ? ECG.CommissioningFlag.NotPresent : ECG.CommissioningFlag.NotAssigned;
                     if (!abort)
                     {
                         if (theProgressIndicator.ShowMessageBox(
@@ -2696,7 +2695,7 @@ namespace Dalie64.DcaApp
                     int type = eps[pos];
                     byte subType = eps[pos + 1];
                     int groupIndex = Group.ToIndex(eps[pos + 2]);
-                    int shortAdress = eps[pos + 3];
+                    int shortAddress = eps[pos + 3];
                     pos += DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeEVG_Prop);
                     if (!Group.IsValid(groupIndex))
                     {
@@ -2711,7 +2710,7 @@ namespace Dalie64.DcaApp
                     {
                         theDevEcg.Type = type;
                         theDevEcg.SubType = subType;
-                        theDevEcg.ShortAddress = shortAdress;
+                        theDevEcg.ShortAddress = shortAddress;
                         theDevEcg.GroupIndex = groupIndex;
                         ListDeviceEcg(theDevEcg);
                         continue;
@@ -2727,7 +2726,7 @@ namespace Dalie64.DcaApp
                                 if (theEcg.StateFlag == ECG.CommissioningFlag.Assigned || theEcg.StateFlag == ECG.CommissioningFlag.PlanAssign)
                                 {
                                     if (theEcg.StateFlag == ECG.CommissioningFlag.Assigned &&
-                                        (theDevEcg.GroupIndex != groupIndex || theDevEcg.ShortAddress != shortAdress || theDevEcg.Type != type || theDevEcg.SubType != subType))
+                                        (theDevEcg.GroupIndex != groupIndex || theDevEcg.ShortAddress != shortAddress || theDevEcg.Type != type || theDevEcg.SubType != subType))
                                     {
                                         string errMessage = String.Format(
                                             XmlLangDictionary.Get("MSGBOX_VALIDATION_ERR", "Validation error on ECG {0}.\nDo you want to overwrite ECG data?"), theEcg.Number);
@@ -2745,7 +2744,7 @@ namespace Dalie64.DcaApp
                                         {
                                             theDevEcg.Type = type;
                                             theDevEcg.SubType = subType;
-                                            theDevEcg.ShortAddress = shortAdress;
+                                            theDevEcg.ShortAddress = shortAddress;
                                             theDevEcg.GroupIndex = groupIndex;
                                             AssignEcg(theEcg, theDevEcg);
                                             continue;
@@ -2758,7 +2757,7 @@ namespace Dalie64.DcaApp
                             {
                                 theDevEcg.Type = type;
                                 theDevEcg.SubType = subType;
-                                theDevEcg.ShortAddress = shortAdress;
+                                theDevEcg.ShortAddress = shortAddress;
                                 theDevEcg.GroupIndex = Group.GROUP_UNASSIGNED;
                                 ListDeviceEcg(theDevEcg);
                                 continue;
@@ -2768,7 +2767,7 @@ namespace Dalie64.DcaApp
                         theDevEcg.Init();
                         theDevEcg.Type = type;
                         theDevEcg.SubType = subType;
-                        theDevEcg.ShortAddress = shortAdress;
+                        theDevEcg.ShortAddress = shortAddress;
                         theDevEcg.GroupIndex = Group.GROUP_UNASSIGNED;
                         ListDeviceEcg(theDevEcg);
                     }
@@ -2880,7 +2879,7 @@ namespace Dalie64.DcaApp
                     int type = eps[pos];
                     byte subType = eps[pos + 1];
                     int groupIndex = Group.ToIndex(eps[pos + 2]);
-                    int shortAdress = eps[pos + 3];
+                    int shortAddress = eps[pos + 3];
                     pos += DeviceConnection.ByteCount(DeviceConnection.PropertyType.PropertyTypeEVG_Prop);
                     if (!Group.IsValid(groupIndex))
                     {
@@ -2895,7 +2894,7 @@ namespace Dalie64.DcaApp
                     {
                         theDevEcg.Type = type;
                         theDevEcg.SubType = subType;
-                        theDevEcg.ShortAddress = shortAdress;
+                        theDevEcg.ShortAddress = shortAddress;
                         theDevEcg.GroupIndex = groupIndex;
                         if (groupIndex == Group.GROUP_SINGLE && theDevEcg.ShortAddress < DevECG.MAX_ECG_COUNT)
                         {
@@ -2914,7 +2913,7 @@ namespace Dalie64.DcaApp
                     {
                         theDevEcg.Type = type;
                         theDevEcg.SubType = subType;
-                        theDevEcg.ShortAddress = shortAdress;
+                        theDevEcg.ShortAddress = shortAddress;
                         theDevEcg.GroupIndex = groupIndex;
                         if (theDevEcg.ShortAddress < DevECG.MAX_ECG_COUNT)
                         {
