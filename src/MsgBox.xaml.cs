@@ -15,12 +15,12 @@ namespace Dalie64.DcaApp
 
             this.Message = theMessage;
             this.Title = theCaption;
-            this.Loaded += new RoutedEventHandler(Confirm_Loaded);
+            this.Loaded += new RoutedEventHandler(MsgBox_Loaded);
         }
 
         public string Message { get; private set; }
 
-        void Confirm_Loaded(object sender, RoutedEventArgs e)
+        void MsgBox_Loaded(object sender, RoutedEventArgs e)
         {
             Window owner = Application.Current.MainWindow;
             this.Left = owner.Left + ((owner.Width - this.ActualWidth) / 2);
