@@ -24,25 +24,25 @@ namespace Dalie64.DcaApp
             // Get the name and version
             textVersion.Text = "Version: " + thisApp.GetName().Version;
             // Get custom attributes from the assembly
-            Object[] objArray = thisApp.GetCustomAttributes(typeof(AssemblyCompanyAttribute), true);
-            if ((objArray != null) && (objArray.Length > 0))
+            Object[] attributes = thisApp.GetCustomAttributes(typeof(AssemblyCompanyAttribute), true);
+            if ((attributes != null) && (attributes.Length > 0))
             {
-                textCompany.Text = ((AssemblyCompanyAttribute)objArray[0]).Company;
+                textCompany.Text = ((AssemblyCompanyAttribute)attributes[0]).Company;
             }
-            objArray = thisApp.GetCustomAttributes(typeof(AssemblyProductAttribute), true);
-            if ((objArray != null) && (objArray.Length > 0))
+            attributes = thisApp.GetCustomAttributes(typeof(AssemblyProductAttribute), true);
+            if ((attributes != null) && (attributes.Length > 0))
             {
-                textName.Text = ((AssemblyProductAttribute)objArray[0]).Product;
+                textName.Text = ((AssemblyProductAttribute)attributes[0]).Product;
             }
-            objArray = thisApp.GetCustomAttributes(typeof(AssemblyTitleAttribute), true);
-            if ((objArray != null) && (objArray.Length > 0))
+            attributes = thisApp.GetCustomAttributes(typeof(AssemblyTitleAttribute), true);
+            if ((attributes != null) && (attributes.Length > 0))
             {
-                Title = ((AssemblyTitleAttribute)objArray[0]).Title;
+                Title = ((AssemblyTitleAttribute)attributes[0]).Title;
             }
-            objArray = thisApp.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true);
-            if ((objArray != null) && (objArray.Length > 0))
+            attributes = thisApp.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true);
+            if ((attributes != null) && (attributes.Length > 0))
             {
-                textCopyright.Text = "Copyright: " + ((AssemblyCopyrightAttribute)objArray[0]).Copyright;
+                textCopyright.Text = "Copyright: " + ((AssemblyCopyrightAttribute)attributes[0]).Copyright;
             }
             
         }
