@@ -151,7 +151,7 @@ namespace Dalie64.DcaApp
 				}
 			};
 			task.RunWorkerCompleted += this.BackgroundWorker_LoadDataCompleted;
-			(this.toolBar as ToolBar).IsEnabled = false;
+			this.toolBar.IsEnabled = false;
 			task.RunWorkerAsync(this.DataContext);
 		}
 
@@ -164,7 +164,7 @@ namespace Dalie64.DcaApp
 		private void BackgroundWorker_LoadDataCompleted(object theWorker, RunWorkerCompletedEventArgs theArguments)
 		{
 			this.ContentView = this.CommissioningView;
-			(this.toolBar as ToolBar).IsEnabled = true;
+			this.toolBar.IsEnabled = true;
 		}
 
 		public bool IsCommissionActive
@@ -258,9 +258,9 @@ namespace Dalie64.DcaApp
 				if (mContentView != null)
 				{
 					this.contentView.Content = mContentView;
-					(mContentView as FrameworkElement).MinHeight = mMinContentHeight;
-					(mContentView as FrameworkElement).HorizontalAlignment = HorizontalAlignment.Stretch;
-					(mContentView as FrameworkElement).VerticalAlignment = VerticalAlignment.Stretch;
+					mContentView.MinHeight = mMinContentHeight;
+					mContentView.HorizontalAlignment = HorizontalAlignment.Stretch;
+					mContentView.VerticalAlignment = VerticalAlignment.Stretch;
 					if (mContentView == mScenesView)
 					{
 						(mScenesView as ScenesView).RebuildEcgTree();
@@ -454,17 +454,17 @@ namespace Dalie64.DcaApp
 			if ((saveDialog.ShowDialog() == true) && (!string.IsNullOrEmpty(saveDialog.FileName)))
 			{
 
-				ProgressTask importTask = new ProgressTask(this.DataContext as DaliDcaVM);
+				ProgressTask exportTask = new ProgressTask(this.DataContext as DaliDcaVM);
 
-				importTask.DoWork += (worker, param) =>
+				exportTask.DoWork += (worker, param) =>
 				{
 					ChannelManager box = (param.Argument as DaliDcaVM).ActiveDevice;
 					XmlDocument saveDoc = box.ActiveChannel.Serialize();
 					saveDoc.Save(saveDialog.FileName);
 				};
-				importTask.RunWorkerCompleted += this.BackgroundWork_Completed;
+				exportTask.RunWorkerCompleted += this.BackgroundWork_Completed;
 				this.IsEnabled = false;
-				importTask.RunWorkerAsync(this.DataContext);
+				exportTask.RunWorkerAsync(this.DataContext);
 			}
 		}
 
