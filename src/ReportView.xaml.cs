@@ -250,8 +250,8 @@ namespace Dalie64.DcaApp
             if (bEnabled)
             {
                 Dalie64.DcaApp.Reports.ReportItem selectedItem = dgReport.SelectedItem as Dalie64.DcaApp.Reports.ReportItem;
-                if (selectedItem != null  &&  selectedItem.Index >= 0  &&  selectedItem.Index < 64)
-                    bEnabled = manager.ActiveChannel.DevECGs[selectedItem.Index].Type == 1;
+                if (selectedItem != null  &&  selectedItem.Index >= 0  &&  selectedItem.Index < DevECG.MAX_ECG_COUNT)
+                    bEnabled = manager.ActiveChannel.DevECGs[selectedItem.Index].Type == (Int32)DevECG.LampType.Emergency;
                 else
                 	bEnabled = false;
             }
