@@ -127,7 +127,7 @@ namespace Dalie64.DcaApp
       else if (theItem.Item is ECG ecg)
       {
         // check for the groups visible light
-        if (ecg.GroupIndex >= Group.MAX_GROUP_COUNT && ecg.Type != 129)
+        if (ecg.GroupIndex >= Group.MAX_GROUP_COUNT && ecg.Type != (int)DevECG.LampType.NotSwitchableEmergency)
         {
           mSelectableEcgs.SortedInsert(theItem.Item);
           OnPropertyChanged(nameof(SelectableEcgs));
@@ -173,7 +173,7 @@ namespace Dalie64.DcaApp
         foreach (var ecg in (DataContext as ChannelManager).ActiveChannel.FxECGs)
         {
           // and that they are not already included
-          if (ecg.GroupIndex >= Group.MAX_GROUP_COUNT && ecg.Type != 129 && !curScene.ContainsItem(ecg))
+          if (ecg.GroupIndex >= Group.MAX_GROUP_COUNT && ecg.Type != (int)DevECG.LampType.NotSwitchableEmergency && !curScene.ContainsItem(ecg))
           {
             mSelectableEcgs.Add(ecg);
           }
@@ -312,7 +312,7 @@ namespace Dalie64.DcaApp
           return;
         }
         DragDropEffects effects = DragDropEffects.Move;
-        DragDropEffects res = DragDrop.DoDragDrop(dgScenes as DependencyObject, selItem, effects);
+        DragDropEffects res = DragDrop.DoDragDrop(dgScenes, selItem, effects);
         if (res != DragDropEffects.None)
         {
           // code to re-select our dragged item
@@ -666,7 +666,7 @@ namespace Dalie64.DcaApp
               cm.ActiveChannel.SendCommand(new CommandExtProp()
               {
                 CmdFunc = item.ColorValue.CurrentType.ToDeviceExtCommand(),
-                Target = (byte)((item.Item is Group) ? TargetMode.Group : TargetMode.Ecg),
+                Target = (item.Item is Group) ? TargetMode.Group : TargetMode.Ecg,
                 ColorVal = item.ColorValue.ColorToProperty(),
                 Index = (byte)item.ItemIndex,
                 MembersHi = 0,
@@ -827,7 +827,7 @@ namespace Dalie64.DcaApp
         {
           // and that they are not already included
           if ((ecg.GroupIndex >= Group.GROUP_SINGLE) && 
-            (ecg.Type != 129) && 
+            (ecg.Type != (int)DevECG.LampType.NotSwitchableEmergency) && 
             !scene.ContainsItem(ecg))
           {
             mSelectableEcgs.Add(ecg);
