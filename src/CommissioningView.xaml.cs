@@ -487,18 +487,18 @@ namespace Dalie64.DcaApp
 
     private void CmdExecFuncTest_Execute(object sender, ExecutedRoutedEventArgs e)
     {
-      DevECG eCG = null;
+      DevECG deviceEcg = null;
       if (e.OriginalSource is StackPanel)
-        eCG = treeViewDeviceItems.SelectedItem as DevECG;
+        deviceEcg = treeViewDeviceItems.SelectedItem as DevECG;
       else if (e.OriginalSource == dataGrid1)
       {
         var ecg = (dataGrid1.SelectedItem as ECG);
         if((ecg != null) && ecg.IsAssigned )
-          eCG = ecg.DeviceEcg;
+          deviceEcg = ecg.DeviceEcg;
       }
-      if (eCG != null)
+      if (deviceEcg != null)
       {
-        Exec_FuncTest(eCG);
+        Exec_FuncTest(deviceEcg);
       }
       e.Handled = true;
     }
@@ -627,7 +627,7 @@ namespace Dalie64.DcaApp
         ContextMenu ctxMenu = (ContextMenu)this.Resources["ecgContextMenu"];
         (ctxMenu.Items[ctxMenu.Items.Count - 2] as MenuItem).Visibility = ecg.HasGroup ? Visibility.Visible : Visibility.Collapsed;
         (ctxMenu.Items[ctxMenu.Items.Count - 1] as MenuItem).Visibility = Visibility.Collapsed;
-        (ctxMenu.Items[ctxMenu.Items.Count - 4] as MenuItem).Visibility = ecg.IsAssigned ? (ecg.DeviceEcg as DevECG).IdentSearchVisibility : Visibility.Collapsed;
+        (ctxMenu.Items[ctxMenu.Items.Count - 4] as MenuItem).Visibility = ecg.IsAssigned ? ecg.DeviceEcg.IdentSearchVisibility : Visibility.Collapsed;
       }
       else
         e.Handled = true;
