@@ -339,7 +339,7 @@ namespace Dalie64.DcaApp
 				step = (e.OriginalSource as FrameworkElement).DataContext as EffectStep;
 			}
 
-			e.CanExecute = step != null && step.SettingFlag != SettingFlags.KeepColor && step.ColorValue.CurrentType!=ColorPicker.Base.ColorValueType.None && (int)(step.ColorValue.CurrentType)>=1;
+			e.CanExecute = step != null && step.SettingFlag != SettingFlags.KeepColor && step.ColorValue.CurrentType!=ColorPicker.Base.ColorValueType.None && step.ColorValue.CurrentType>=ColorPicker.Base.ColorValueType.ColorXY;
 
 			e.Handled = true;
 		}
@@ -612,12 +612,12 @@ namespace Dalie64.DcaApp
 							}
 						}
 
-						if (step.SettingFlag != SettingFlags.KeepColor && step.IsColorItem && step.ColorValue.CurrentType != ColorPicker.Base.ColorValueType.None && (int)(step.ColorValue.CurrentType) > 0)
+						if (step.SettingFlag != SettingFlags.KeepColor && step.IsColorItem && step.ColorValue.CurrentType != ColorPicker.Base.ColorValueType.None && step.ColorValue.CurrentType >= ColorPicker.Base.ColorValueType.ColorXY)
 						{
 							ETSParameters.CommandExtProp cmd = new ETSParameters.CommandExtProp
 							{
 								CmdFunc = step.ColorValue.CurrentType.ToDeviceExtCommand(),
-								Target = (byte)(step.Item as Group != null ? 2 : 1),
+								Target = step.Item as Group != null ? ETSParameters.TargetMode.Group : ETSParameters.TargetMode.Ecg,
 								ColorVal = step.ColorValue.ColorToProperty(),
 								Index = (byte)step.ItemIndex,
 								MembersHi = 0
@@ -643,7 +643,7 @@ namespace Dalie64.DcaApp
 		{
 			Object[] args = (Object[])param.Argument;
 			ChannelManager manager = args[0] as ChannelManager;
-			bool execStop=(bool)args[1];
+			bool start=(bool)args[1];
 
 			if (manager != null)
 			{
@@ -655,7 +655,7 @@ namespace Dalie64.DcaApp
 						{
 							Cmd = ETSParameters.DeviceCommand.StartStopEffect,
 							Param1 = (byte)manager.ActiveChannel.ActiveEffect.Index,
-							Param2 = (byte)(execStop?0x01:0x00),
+							Param2 = (byte)(start?0x01:0x00),
 						};
 						manager.ActiveChannel.SendCommand(cmd, conn);
 					}
