@@ -518,7 +518,7 @@ namespace Dalie64.DcaApp
                                     myConn.WriteProperty(DeviceConnection.PropertyType.PropertyTypeColourC_Assign, myTplData, (UInt16)(myTplCmd.TplIndex + 1), 1);
 
                                     // send color control data via multicast on group communication object to the RGBW actor
-                                    CommandExtProp myProp = new CommandExtProp { CmdFunc = (ETSParameters.DeviceExtCommand)myTplCmd.CmdFunc, Target = 0, ColorVal = Utils.ColorToProperty(myTplCmd.CmdValue), Index = (Byte)myTplCmd.TplIndex, MembersHi = 0 };
+                                    CommandExtProp myProp = new CommandExtProp { CmdFunc = (ETSParameters.DeviceExtCommand)myTplCmd.CmdFunc, Target = TargetMode.Template, ColorVal = Utils.ColorToProperty(myTplCmd.CmdValue), Index = (Byte)myTplCmd.TplIndex, MembersHi = 0 };
                                     myMgr.ActiveChannel.SendCommand(myProp, myConn);
                                 }
                             }
@@ -724,7 +724,7 @@ namespace Dalie64.DcaApp
 
         #region o Event-Handler fuer das DataGrid-Control
 
-        void ComboBox_Loaded(Object sender, RoutedEventArgs e)
+        void ColourFadeCombo_Loaded(Object sender, RoutedEventArgs e)
         {
             ComboBox myBox = sender as ComboBox;
             var myCmd = myBox.DataContext as TplCmd;
@@ -736,7 +736,7 @@ namespace Dalie64.DcaApp
             }
         }
 
-        void ComboBox2_Loaded(Object sender, RoutedEventArgs e)
+        void ValueFadeCombo_Loaded(Object sender, RoutedEventArgs e)
         {
             ComboBox myBox = sender as ComboBox;
             var myCmd = myBox.DataContext as TplCmd;
