@@ -107,7 +107,7 @@ namespace Dalie64.DcaApp
             }
             else if (mProgressIndicator != null)
             {
-                return ((IMessageDisplay)mProgressIndicator).ShowMessageBox(theMessage, (theCaption == null) ? string.Empty : theCaption, theButtons, theIcon);
+                return mProgressIndicator.ShowMessageBox(theMessage, (theCaption == null) ? string.Empty : theCaption, theButtons, theIcon);
             }
             return MessageBoxResult.None;
         }
