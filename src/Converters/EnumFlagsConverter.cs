@@ -9,11 +9,11 @@ namespace Dalie64.DcaApp.Converters
 
         public Object Convert(Object theValue, Type theTargetType, Object theParameter, System.Globalization.CultureInfo theCulture)
         {
-            Int32 divisor = (Int32)theParameter;
+            Int32 mask = (Int32)theParameter;
 
             mTargetValue = (Int32)theValue;
 
-            return (divisor & mTargetValue) != 0;
+            return (mask & mTargetValue) != 0;
         }
 
         public Object ConvertBack(Object theValue, Type theTargetType, Object theParameter, System.Globalization.CultureInfo theCulture)
