@@ -31,22 +31,20 @@ namespace Dalie64.DcaApp.Converters
                     value = new List<Object> { values[i] };
                 }
 
-                IEnumerable itemValue = value;
-
                 String header = XmlLangDictionary.Get(folderNames[i], folderNames[i]);
                 if (header != String.Empty)
                 {
                     var folderItem = new FolderItem
                     {
                         DisplayName = header,
-                        Items = itemValue
+                        Items = value
                     };
                     folderItems.Add(folderItem);
                 }
                 else
                 {
-                    foreach (var _fi in itemValue)
-                        folderItems.Add(_fi);
+                    foreach (var item in value)
+                        folderItems.Add(item);
                 }
             }
 
