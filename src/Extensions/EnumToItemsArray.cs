@@ -32,7 +32,6 @@ namespace Dalie64.DcaApp.Extensions
                  (provideValueTarget.TargetProperty is DependencyProperty))
             {
                 targetObject = (DependencyObject)provideValueTarget.TargetObject;
-                DependencyProperty targetProperty = (DependencyProperty)provideValueTarget.TargetProperty;
             }
             else
             {
