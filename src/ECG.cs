@@ -46,7 +46,7 @@ namespace Dalie64.DcaApp
             /// </summary>
             TypeChanged = 4, 
             /// <summary>
-            /// System Design Tool (ETS) data has changed.
+            /// Sub device type (SDT) has changed.
             /// </summary>
             SDTChanged = 8
         }
@@ -128,12 +128,12 @@ namespace Dalie64.DcaApp
             {
                 ParameterInstanceRef param = ETSParameter[ETSParameters.NORM_PARAM_CCT];
                
-                if (param != null && Type == 8) {
+                if (param != null && Type == (int)DevECG.LampType.Coloured) {
                     switch (Convert.ToUInt32(param.Value)) {
-                        case 4: return ColorValueType.ColorTemperature;
-                        case 5: return ColorValueType.ColorXY;
-                        case 6: return ColorValueType.ColorRGBW;
-                        case 7: return ColorValueType.ColorRGB;
+                        case (uint)ColorPickers.CCT.TW5CCT: return ColorValueType.ColorTemperature;
+                        case (uint)ColorPickers.CCT.RGB16CCT: return ColorValueType.ColorXY;
+                        case (uint)ColorPickers.CCT.RGBW8CCT: return ColorValueType.ColorRGBW;
+                        case (uint)ColorPickers.CCT.RGB8CCT: return ColorValueType.ColorRGB;
                         case 8: return ColorValueType.ColorHSV;
                         case 9: return ColorValueType.ColorHSVW;
                         default: return ColorValueType.NoColor;
@@ -148,42 +148,42 @@ namespace Dalie64.DcaApp
         public ColorValue InitColor 
         {
             get { 
-                ColorValue _val = new ColorValue(DefaultColorType, DefaultColorType);
+                ColorValue colorValue = new ColorValue(DefaultColorType, DefaultColorType);
 
                 try {
-                    switch (_val.CurrentType) {
+                    switch (colorValue.CurrentType) {
                         case ColorValueType.ColorXY: {
                             float X = Convert.ToSingle(ETSParameter[ETSParameters.NORM_PARAM_COLORX].Value);
                             float Y = Convert.ToSingle(ETSParameter[ETSParameters.NORM_PARAM_COLORY].Value);
-                            _val.XY = new YXY { X = X, Y2 = Y, Y1 = 1.0f };
+                            colorValue.XY = new YXY { X = X, Y2 = Y, Y1 = 1.0f };
                             break;
                         }
                         case ColorValueType.ColorTemperature: 
-                            _val.Temperature = Convert.ToUInt16(ETSParameter[ETSParameters.NORM_PARAM_COLORT].Value);
+                            colorValue.Temperature = Convert.ToUInt16(ETSParameter[ETSParameters.NORM_PARAM_COLORT].Value);
                             break;
                         case ColorValueType.ColorRGB:
-                            _val.Color = (Color)ETSParameter[ETSParameters.NORM_PARAM_COLORRGB].Value;
+                            colorValue.Color = (Color)ETSParameter[ETSParameters.NORM_PARAM_COLORRGB].Value;
                             break;
                         case ColorValueType.ColorRGBW: {
                             Color RGB = (Color)ETSParameter[ETSParameters.NORM_PARAM_COLORRGB].Value;
-                            _val.RGBW = new RGBW { R = RGB.R, G = RGB.G, B = RGB.B, W = Convert.ToByte(ETSParameter[ETSParameters.NORM_PARAM_COLORWHITE].Value) };
+                            colorValue.RGBW = new RGBW { R = RGB.R, G = RGB.G, B = RGB.B, W = Convert.ToByte(ETSParameter[ETSParameters.NORM_PARAM_COLORWHITE].Value) };
                             break;
                         }
                         case ColorValueType.ColorHSV: {
                             Color RGB = (Color)ETSParameter[ETSParameters.NORM_PARAM_COLORHUE].Value;
-                            _val.HSV = ColorSpaces.ColorToHSB(RGB);
+                            colorValue.HSV = ColorSpaces.ColorToHSB(RGB);
                             break;
                         }
                         case ColorValueType.ColorHSVW: {
                             Color RGB = (Color)ETSParameter[ETSParameters.NORM_PARAM_COLORHUE].Value;
-                            _val.HSV = ColorSpaces.ColorToHSB(RGB, Convert.ToByte(ETSParameter[ETSParameters.NORM_PARAM_COLORWHITE].Value));
+                            colorValue.HSV = ColorSpaces.ColorToHSB(RGB, Convert.ToByte(ETSParameter[ETSParameters.NORM_PARAM_COLORWHITE].Value));
                             break;
                         }
                     }
                 }
                 catch { }
 
-                return _val;
+                return colorValue;
             }
         }
 
@@ -333,7 +333,7 @@ namespace Dalie64.DcaApp
         {
             get {
                 ParameterInstanceRef param = ETSParameter[ETSParameters.NORM_PARAM_EMCBAT];
-                return param == null ? false : param.IsActive && (Convert.ToByte(param.Value) != (Byte)0);
+                return param == null ? false : param.IsActive && (Convert.ToByte(param.Value) != 0);
             }
         }
         
@@ -350,7 +350,7 @@ namespace Dalie64.DcaApp
         /// </summary>
         public bool IsEmergencyLamp
         {
-          get { return ((Type & 0xF) == 1); }
+          get { return ((Type & 0xF) == (int)DevECG.LampType.Emergency); }
         }
 
         /// <summary>
@@ -366,7 +366,7 @@ namespace Dalie64.DcaApp
         /// </summary>
         public bool IsColorLed
         {
-            get { return Type == 8; }
+            get { return Type == (int)DevECG.LampType.Coloured; }
         }
         
         /// <summary>
@@ -376,16 +376,16 @@ namespace Dalie64.DcaApp
         {
             get {
                    
-                 Int32 _index = Type;
+                 Int32 imageNumber = Type;
 
-                 if (_index >= 0) 
+                 if (imageNumber >= 0) 
                  {
-                    _index &= 0xF;
+                    imageNumber &= 0xF;
                     if (IsEmergencyLamp)
                     {
-                        if (Type == 129)
+                        if (Type == (int)DevECG.LampType.NotSwitchableEmergency)
                         {
-                            _index = 0x51;
+                            imageNumber = 81;
                         }
                     }
                     else if (IsColorLed)
@@ -393,12 +393,12 @@ namespace Dalie64.DcaApp
                         switch (DefaultColorType)
                         {
                             case ColorValueType.ColorTemperature:
-                                _index = 28;
+                                imageNumber = 28;
                                 break;
                         }
                 
                     }
-                     return String.Format(IMAGE_RESOURCE_PATH + "/png/ltyp-{0}.png", _index);
+                     return String.Format(IMAGE_RESOURCE_PATH + "/png/ltyp-{0}.png", imageNumber);
                  }
                  else 
                  {
@@ -579,7 +579,7 @@ namespace Dalie64.DcaApp
         public bool MatchType(DevECG theDeviceEcg)
         {
             return (Type != -1) ? 
-                    (theDeviceEcg.Type == 1 && IsEmergencyLamp) || (theDeviceEcg.Type != 1 && !IsEmergencyLamp) : true;
+                    (theDeviceEcg.Type == (int)DevECG.LampType.Emergency && IsEmergencyLamp) || (theDeviceEcg.Type != (int)DevECG.LampType.Emergency && !IsEmergencyLamp) : true;
         }
 
         /// <summary>
@@ -787,14 +787,14 @@ namespace Dalie64.DcaApp
             // If a device has been assigned to this group, restore it
             if (attr != null && !String.IsNullOrEmpty(attr.Value))
             {
-                if (int.TryParse(attr.Value, out Int32 dalaIdx) && DevECG.IsValid(dalaIdx))
+                if (int.TryParse(attr.Value, out Int32 devEcgIndex) && DevECG.IsValid(devEcgIndex))
                 {
-                    DevECG devECG = theDevice.DevECGs[dalaIdx];
+                    DevECG devECG = theDevice.DevECGs[devEcgIndex];
                     devECG.InitWithOldXml(theDevice, theElement);
 
                     if (devECG.LongAddress != 0xFFFFFF) 
                     {
-                        ShortAddress = dalaIdx;
+                        ShortAddress = devEcgIndex;
                         DeviceEcg = devECG;
                         StateFlag = CommissioningFlag.Assigned;
                     }
