@@ -609,17 +609,17 @@ namespace Dalie64.DcaApp
             if (IsColorLed && (SubType & (Byte)SubTypeFlags.TC) != 0)
             {
                 tAttr = element.Attributes["min-ctemp"];
-                UInt16 tUInt16Val;
-                if (tAttr != null && !String.IsNullOrEmpty(tAttr.Value) && UInt16.TryParse(tAttr.Value, out tUInt16Val))
+                UInt16 tMinColorTemp;
+                if (tAttr != null && !String.IsNullOrEmpty(tAttr.Value) && UInt16.TryParse(tAttr.Value, out tMinColorTemp))
                 {
-                    MinColorTemp = tUInt16Val;
+                    MinColorTemp = tMinColorTemp;
                 }
 
                 tAttr = element.Attributes["max-ctemp"];
-                UInt16 tUInt16Val2;
-                if (tAttr != null && !String.IsNullOrEmpty(tAttr.Value) && UInt16.TryParse(tAttr.Value, out tUInt16Val2))
+                UInt16 tMaxColorTemp;
+                if (tAttr != null && !String.IsNullOrEmpty(tAttr.Value) && UInt16.TryParse(tAttr.Value, out tMaxColorTemp))
                 {
-                    MaxColorTemp = tUInt16Val2;
+                    MaxColorTemp = tMaxColorTemp;
                 }
             }
         }
@@ -688,16 +688,16 @@ namespace Dalie64.DcaApp
             if (IsColorLed && (SubType & (Byte)SubTypeFlags.TC) != 0)
             {
                 tAttr = theElement.Attributes["minColorTemp"];
-                UInt16 tUint16Val;
-                if (tAttr != null && !String.IsNullOrEmpty(tAttr.Value) && UInt16.TryParse(tAttr.Value, out tUint16Val))
+                UInt16 tMinColorTemp;
+                if (tAttr != null && !String.IsNullOrEmpty(tAttr.Value) && UInt16.TryParse(tAttr.Value, out tMinColorTemp))
                 {
-                    MinColorTemp = tUint16Val;
+                    MinColorTemp = tMinColorTemp;
                 }
                 tAttr = theElement.Attributes["maxColorTemp"];
-                UInt16 tUint16Val2;
-                if (tAttr != null && !String.IsNullOrEmpty(tAttr.Value) && UInt16.TryParse(tAttr.Value, out tUint16Val2))
+                UInt16 tMaxColorTemp;
+                if (tAttr != null && !String.IsNullOrEmpty(tAttr.Value) && UInt16.TryParse(tAttr.Value, out tMaxColorTemp))
                 {
-                    MaxColorTemp = tUint16Val2;
+                    MaxColorTemp = tMaxColorTemp;
                 }
             }
         }
