@@ -112,8 +112,8 @@ namespace Dalie64.DcaApp
         {
             get
             {
-                ParameterInstanceRef Color = ETSParameter[ETSParameters.NORM_PARAM_CCT];
-                return (Color != null) && Color.IsActive && ((uint)Color.Value != 0);
+                ParameterInstanceRef param = ETSParameter[ETSParameters.NORM_PARAM_CCT];
+                return (param != null) && param.IsActive && ((uint)param.Value != 0);
             }
         }
 
@@ -122,18 +122,18 @@ namespace Dalie64.DcaApp
             get
             {
                 ColorValueType type = ColorValueType.None;
-                ParameterInstanceRef Color = ETSParameter[ETSParameters.NORM_PARAM_CCT];
-                if ((Color == null) || !Color.IsActive)
+                ParameterInstanceRef param = ETSParameter[ETSParameters.NORM_PARAM_CCT];
+                if ((param == null) || !param.IsActive)
                     return type;
-                switch (Convert.ToUInt32(Color.Value))
+                switch (Convert.ToUInt32(param.Value))
                 {
                     case (uint) ColorPickers.CCT.TW5CCT:
                         type = ColorValueType.ColorTemperature;
                         break;
                     case (uint) ColorPickers.CCT.RGB8CCT:
-                        Color = ETSParameter[ETSParameters.NORM_PARAM_RGBINTYP];
-                        if ((Color != null) &&
-                            (Convert.ToUInt32(Color.Value) == 2))
+                        param = ETSParameter[ETSParameters.NORM_PARAM_RGBINTYP];
+                        if ((param != null) &&
+                            (Convert.ToUInt32(param.Value) == 2))
                         {
                             type = ColorValueType.ColorHSV;
                         }
@@ -143,9 +143,9 @@ namespace Dalie64.DcaApp
                         }
                         break;
                     case (uint) ColorPickers.CCT.RGBW8CCT:
-                        Color = ETSParameter[ETSParameters.NORM_PARAM_RGBWINTYP];
-                        if ((Color != null) &&
-                            (Convert.ToUInt32(Color.Value) == 2))
+                        param = ETSParameter[ETSParameters.NORM_PARAM_RGBWINTYP];
+                        if ((param != null) &&
+                            (Convert.ToUInt32(param.Value) == 2))
                         {
                             type = ColorValueType.ColorHSVW;
                         }
@@ -169,49 +169,48 @@ namespace Dalie64.DcaApp
         {
             get
             {
-                System.Drawing.Color Color;
-                ColorValue Color_Value = new ColorValue(DefaultColorType, DefaultColorType);
-                ColorValueType Color_Type = Color_Value.CurrentType;
+                System.Drawing.Color rgb;
+                ColorValue colorValue = new ColorValue(DefaultColorType, DefaultColorType);
 
-                switch (Color_Type)
+                switch (colorValue.CurrentType)
                 {
                     case ColorValueType.ColorXY:
-                        float xy_x = Convert.ToSingle(ETSParameter[ETSParameters.NORM_PARAM_COLORX].Value);
-                        float xy_y = Convert.ToSingle(ETSParameter[ETSParameters.NORM_PARAM_COLORY].Value);
-                        Color_Value.XY = new ColorPicker.Base.ColorSpaces.YXY()
+                        float x = Convert.ToSingle(ETSParameter[ETSParameters.NORM_PARAM_COLORX].Value);
+                        float y = Convert.ToSingle(ETSParameter[ETSParameters.NORM_PARAM_COLORY].Value);
+                        colorValue.XY = new ColorPicker.Base.ColorSpaces.YXY()
                         {
-                            X = xy_x,
-                            Y2 = xy_y,
+                            X = x,
+                            Y2 = y,
                             Y1 = 1.0f
                         };
                         break;
                     case ColorValueType.ColorTemperature:
-                        Color_Value.Temperature = Convert.ToUInt16(ETSParameter[ETSParameters.NORM_PARAM_COLORT].Value);
+                        colorValue.Temperature = Convert.ToUInt16(ETSParameter[ETSParameters.NORM_PARAM_COLORT].Value);
                         break;
                     case ColorValueType.ColorRGB:
-                        Color_Value.Color = (System.Drawing.Color)ETSParameter[ETSParameters.NORM_PARAM_COLORRGB].Value;
+                        colorValue.Color = (System.Drawing.Color)ETSParameter[ETSParameters.NORM_PARAM_COLORRGB].Value;
                         break;
                     case ColorValueType.ColorRGBW:
-                        Color = (System.Drawing.Color)ETSParameter[ETSParameters.NORM_PARAM_COLORRGB].Value;
-                        Color_Value.RGBW = new ColorPicker.Base.ColorSpaces.RGBW()
+                        rgb = (System.Drawing.Color)ETSParameter[ETSParameters.NORM_PARAM_COLORRGB].Value;
+                        colorValue.RGBW = new ColorPicker.Base.ColorSpaces.RGBW()
                         {
-                            R = Color.R,
-                            G = Color.G,
-                            B = Color.B,
+                            R = rgb.R,
+                            G = rgb.G,
+                            B = rgb.B,
                             W = Convert.ToByte(ETSParameter[ETSParameters.NORM_PARAM_COLORWHITE].Value),
                         };
                         break;
                     case ColorValueType.ColorHSV:
-                        Color = (System.Drawing.Color)ETSParameter[ETSParameters.NORM_PARAM_COLORHUE].Value;
-                        Color_Value.HSV = ColorPicker.Base.ColorSpaces.ColorToHSB(Color);
+                        rgb = (System.Drawing.Color)ETSParameter[ETSParameters.NORM_PARAM_COLORHUE].Value;
+                        colorValue.HSV = ColorPicker.Base.ColorSpaces.ColorToHSB(rgb);
                         break;
                     case ColorValueType.ColorHSVW:
-                        Color = (System.Drawing.Color)ETSParameter[ETSParameters.NORM_PARAM_COLORHUE].Value;
+                        rgb = (System.Drawing.Color)ETSParameter[ETSParameters.NORM_PARAM_COLORHUE].Value;
                         byte white = Convert.ToByte(ETSParameter[ETSParameters.NORM_PARAM_COLORWHITE].Value);
-                        Color_Value.HSV = ColorPicker.Base.ColorSpaces.ColorToHSB(Color, white);
+                        colorValue.HSV = ColorPicker.Base.ColorSpaces.ColorToHSB(rgb, white);
                         break;
                 }
-                return Color_Value;
+                return colorValue;
             }
         }
 
