@@ -301,26 +301,26 @@ namespace Dalie64.DcaApp
             }
         }
 
-        public Firmware GetFirmware(DeviceConnection TheConnection = null)
+        public Firmware GetFirmware(DeviceConnection theConnection = null)
         {
             if (!mFirmware.IsValid)
             {
-                bool isLocalConn = TheConnection == null;
+                bool isLocalConn = theConnection == null;
                 if (isLocalConn)
                 {
-                    TheConnection = GetConnection();
+                    theConnection = GetConnection();
                 }
-                if (TheConnection != null)
+                if (theConnection != null)
                 {
                     try
                     {
-                        mFirmware.buildFromArray(TheConnection.ReadFirmwareProperty());
+                        mFirmware.buildFromArray(theConnection.ReadFirmwareProperty());
                     }
                     finally
                     {
                         if (isLocalConn)
                         {
-                            TheConnection.Dispose();
+                            theConnection.Dispose();
                         }
                     }
                 }
