@@ -88,12 +88,12 @@ namespace Dalie64.DcaApp.Reports
 
             if (theData != null && theData.Length >= 10)
             {
-                LampCount        = (byte)((theData[0] >= 0 && theData[0] <= 64) ? theData[0] : 0);
-                EcgCount         = (byte)((theData[1] >= 0 && theData[1] <= 64) ? theData[1] : 0);
-                ConverterCount   = (byte)((theData[2] >= 0 && theData[2] <= 64) ? theData[2] : 0);
-                LampErrorCount   = (byte)((theData[3] >= 0 && theData[3] <= 64) ? theData[3] : 0);
-                EcgErrorCount    = (byte)((theData[4] >= 0 && theData[4] <= 64) ? theData[4] : 0);
-                ConverterErrorCount = (byte)((theData[5] >= 0 && theData[5] <= 64) ? theData[5] : 0);
+                LampCount        = (byte)((theData[0] >= 0 && theData[0] <= DevECG.MAX_ECG_COUNT) ? theData[0] : 0);
+                EcgCount         = (byte)((theData[1] >= 0 && theData[1] <= DevECG.MAX_ECG_COUNT) ? theData[1] : 0);
+                ConverterCount   = (byte)((theData[2] >= 0 && theData[2] <= DevECG.MAX_ECG_COUNT) ? theData[2] : 0);
+                LampErrorCount   = (byte)((theData[3] >= 0 && theData[3] <= DevECG.MAX_ECG_COUNT) ? theData[3] : 0);
+                EcgErrorCount    = (byte)((theData[4] >= 0 && theData[4] <= DevECG.MAX_ECG_COUNT) ? theData[4] : 0);
+                ConverterErrorCount = (byte)((theData[5] >= 0 && theData[5] <= DevECG.MAX_ECG_COUNT) ? theData[5] : 0);
 
                 LampFailRate      = (int)Math.Round(((theData[6] & 0xFF) * 100d) / 255);
                 EcgFailRate       = (int)Math.Round(((theData[7] & 0xFF) * 100d) / 255);
