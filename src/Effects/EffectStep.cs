@@ -242,9 +242,9 @@ namespace Dalie64.DcaApp.Effects
             int indexValue;
             if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out indexValue)) theIndex = indexValue;
             if (theIndex >= 0 && theType != null) {
-                if (theType == typeof(Group) && theIndex < 16)
+                if (theType == typeof(Group) && theIndex < Group.MAX_GROUP_COUNT)
                     Item = theDevice.Groups[theIndex];
-                else if (theType == typeof(ECG) && theIndex < 64)
+                else if (theType == typeof(ECG) && theIndex < DevECG.MAX_ECG_COUNT)
                     Item = theDevice.ECGs[theIndex];
             }
             if (mItem != null) {
@@ -305,9 +305,9 @@ namespace Dalie64.DcaApp.Effects
             int indexValue;
             if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out indexValue)) theIndex = indexValue;
             if (theIndex >= 0 && theType != null) {
-                if (theType == typeof(Group) && theIndex < 16)
+                if (theType == typeof(Group) && theIndex < Group.MAX_GROUP_COUNT)
                     Item = theDevice.Groups[theIndex];
-                else if (theType == typeof(ECG) && theIndex < 64)
+                else if (theType == typeof(ECG) && theIndex < DevECG.MAX_ECG_COUNT)
                     Item = theDevice.ECGs[theIndex];
             }
             if (mItem != null) {

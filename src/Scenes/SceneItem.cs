@@ -292,11 +292,11 @@ namespace Dalie64.DcaApp.Scenes
 
             if (iItemIndex >= 0 && tp != null)
             {
-                if (tp == typeof(Group) && iItemIndex < 0x10)
+                if (tp == typeof(Group) && iItemIndex < Group.MAX_GROUP_COUNT)
                 {
                     Item = theDevice.Groups[iItemIndex];
                 }
-                else if (tp == typeof(ECG) && iItemIndex < 0x40)
+                else if (tp == typeof(ECG) && iItemIndex < DevECG.MAX_ECG_COUNT)
                 {
                     Item = theDevice.ECGs[iItemIndex];
                 }
@@ -391,11 +391,11 @@ namespace Dalie64.DcaApp.Scenes
 
             if (iItemIndex >= 0 && tp != null)
             {
-                if (tp == typeof(Group) && iItemIndex < 0x10)
+                if (tp == typeof(Group) && iItemIndex < Group.MAX_GROUP_COUNT)
                 {
                     Item = theDevice.Groups[iItemIndex];
                 }
-                else if (tp == typeof(ECG) && iItemIndex < 0x40)
+                else if (tp == typeof(ECG) && iItemIndex < DevECG.MAX_ECG_COUNT)
                 {
                     Item = theDevice.ECGs[iItemIndex];
                 }
