@@ -244,7 +244,7 @@ namespace Dalie64.DcaApp.Scenes
 
             elem.Attributes.Append(attr);
 
-            if( (mColoredValue.CurrentType != ColorValueType.None) && ((int)mColoredValue.CurrentType >= 1) )
+            if( (mColoredValue.CurrentType != ColorValueType.None) && (mColoredValue.CurrentType >= ColorValueType.ColorXY) )
             {
                 attr = doc.CreateAttribute("color-type");
                 attr.Value = Convert.ToString((int)mColoredValue.CurrentType);
@@ -448,20 +448,20 @@ namespace Dalie64.DcaApp.Scenes
                         ColorValueType defType = devColor.DefaultColorType;
 
                         mColoredValue.CurrentType = defType;
-                        if ((int)mColoredValue.CurrentType == 0)
+                        if (mColoredValue.CurrentType == ColorValueType.NoColor)
                         {
                             mColoredValue.CurrentType = ColorValueType.None;
 
-                            if ((int)oldType >= 1 && oldType != ColorValueType.None)
+                            if (oldType >= ColorValueType.ColorXY && oldType != ColorValueType.None)
                             {
                                 SettingFlag = SettingFlags.None;
                                 NotifyPropertyChanged("IsColorItem");
                             }
                         }
 
-                        if ((int)oldType == 0 || oldType == ColorValueType.None)
+                        if (oldType == ColorValueType.NoColor || oldType == ColorValueType.None)
                         {
-                            if ((int)defType >= 1 && defType != ColorValueType.None)
+                            if (defType >= ColorValueType.ColorXY && defType != ColorValueType.None)
                             {
                                 devColor.InitColor.CopyTo(ColorValue);
                                 NotifyPropertyChanged("IsColorItem");
