@@ -72,7 +72,7 @@ namespace Dalie64.DcaApp.Effects
         {
             get {
                 if (mItem != null) {
-                    if (mItem is Group == true) return (mItem as Group).HasColorECG;
+                    if (mItem is Group) return (mItem as Group).HasColorECG;
                     else return (mItem as ECG).IsColorLed;
                 }
                 return false;
@@ -235,7 +235,7 @@ namespace Dalie64.DcaApp.Effects
                 try {
                     theType = Type.GetType(attr.Value, true);
                 } catch {
-                    theType = (attr.Value.EndsWith("ECG") == true) ? typeof(ECG) : typeof(Group);
+                    theType = attr.Value.EndsWith("ECG") ? typeof(ECG) : typeof(Group);
                 }
             }
             attr = element.Attributes["itemindex"];
@@ -261,9 +261,6 @@ namespace Dalie64.DcaApp.Effects
                     if (attr != null && !string.IsNullOrEmpty(attr.Value)) {
                         mColoredValue.FromStrings(attr.Value.Split(';'));
                     }
-                    var item = mItem as IColorItem;
-                    if (item != null && mColoredValue.CurrentType != item.DefaultColorType) {                        
-                    }
                 } else if (IsColorItem) {
                     mColoredValue.CurrentType = (mItem as IColorItem).DefaultColorType;
                 }
@@ -288,11 +285,11 @@ namespace Dalie64.DcaApp.Effects
             if (element == null || element.Name != GetType().Name) return;
             XmlAttribute attr = element.Attributes["itemtype"];
             if (attr != null && !string.IsNullOrEmpty(attr.Value)) {
-                if (attr.Value.EndsWith("ECG") == true)
+                if (attr.Value.EndsWith("ECG"))
                     theType = typeof(ECG);
-                else if (attr.Value.EndsWith("Group") == true)
+                else if (attr.Value.EndsWith("Group"))
                     theType = typeof(Group);
-                else if (attr.Value.EndsWith("Delay") == true) {
+                else if (attr.Value.EndsWith("Delay")) {
                     attr = element.Attributes["time"];
                     if (attr != null && !string.IsNullOrEmpty(attr.Value)) {
                         Scenes.TimeSpanEnum theValue;
