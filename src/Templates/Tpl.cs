@@ -309,8 +309,7 @@ namespace Dalie64.DcaApp.Templates {
 
 		public virtual System.Xml.XmlElement ToXml( DeviceWrapper theDevice, XmlDocument doc ) {
 			XmlElement tpl = doc.CreateElement( GetType().Name );
-			XmlAttribute attr = null;
-			attr = doc.CreateAttribute( "index" );
+			XmlAttribute attr = doc.CreateAttribute( "index" );
 			attr.Value = this.Index.ToString();
 			tpl.Attributes.Append( attr );
 			attr = doc.CreateAttribute( "mode" );

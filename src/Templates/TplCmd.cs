@@ -470,8 +470,7 @@ namespace Dalie64.DcaApp.Templates
             }
             else
             {
-                byte x = (byte)((byte)mDaysOfWeek & ~((byte)TheDay));
-                mDaysOfWeek = (Weekdays)x;
+                mDaysOfWeek = (Weekdays)(byte)((byte)mDaysOfWeek & ~((byte)TheDay));
             }
             return this;
         }
@@ -562,8 +561,7 @@ namespace Dalie64.DcaApp.Templates
         public virtual XmlElement ToXml(DeviceWrapper theDevice, XmlDocument doc)
         {
             XmlElement element = doc.CreateElement(GetType().Name);
-            XmlAttribute attr = null;
-            attr = doc.CreateAttribute("func");
+            XmlAttribute attr = doc.CreateAttribute("func");
             attr.Value = mFunc.ToString();
             element.Attributes.Append(attr);
             attr = doc.CreateAttribute("value");
