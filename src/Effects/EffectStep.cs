@@ -72,7 +72,7 @@ namespace Dalie64.DcaApp.Effects
         {
             get {
                 if (mItem != null) {
-                    if (mItem is Group == true) return (mItem as Group).HasColorECG;
+                    if (mItem is Group) return (mItem as Group).HasColorECG;
                     else return (mItem as ECG).IsColorLed;
                 }
                 return false;
@@ -235,16 +235,16 @@ namespace Dalie64.DcaApp.Effects
                 try {
                     theType = Type.GetType(attr.Value, true);
                 } catch {
-                    theType = (attr.Value.EndsWith("ECG") == true) ? typeof(ECG) : typeof(Group);
+                    theType = attr.Value.EndsWith("ECG") ? typeof(ECG) : typeof(Group);
                 }
             }
             attr = element.Attributes["itemindex"];
             int indexValue;
             if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out indexValue)) theIndex = indexValue;
             if (theIndex >= 0 && theType != null) {
-                if (theType == typeof(Group) && theIndex < 16)
+                if (theType == typeof(Group) && theIndex < Group.MAX_GROUP_COUNT)
                     Item = theDevice.Groups[theIndex];
-                else if (theType == typeof(ECG) && theIndex < 64)
+                else if (theType == typeof(ECG) && theIndex < DevECG.MAX_ECG_COUNT)
                     Item = theDevice.ECGs[theIndex];
             }
             if (mItem != null) {
@@ -260,9 +260,6 @@ namespace Dalie64.DcaApp.Effects
                     attr = element.Attributes["color"];
                     if (attr != null && !string.IsNullOrEmpty(attr.Value)) {
                         mColoredValue.FromStrings(attr.Value.Split(';'));
-                    }
-                    var item = mItem as IColorItem;
-                    if (item != null && mColoredValue.CurrentType != item.DefaultColorType) {                        
                     }
                 } else if (IsColorItem) {
                     mColoredValue.CurrentType = (mItem as IColorItem).DefaultColorType;
@@ -288,11 +285,11 @@ namespace Dalie64.DcaApp.Effects
             if (element == null || element.Name != GetType().Name) return;
             XmlAttribute attr = element.Attributes["itemtype"];
             if (attr != null && !string.IsNullOrEmpty(attr.Value)) {
-                if (attr.Value.EndsWith("ECG") == true)
+                if (attr.Value.EndsWith("ECG"))
                     theType = typeof(ECG);
-                else if (attr.Value.EndsWith("Group") == true)
+                else if (attr.Value.EndsWith("Group"))
                     theType = typeof(Group);
-                else if (attr.Value.EndsWith("Delay") == true) {
+                else if (attr.Value.EndsWith("Delay")) {
                     attr = element.Attributes["time"];
                     if (attr != null && !string.IsNullOrEmpty(attr.Value)) {
                         Scenes.TimeSpanEnum theValue;
@@ -305,9 +302,9 @@ namespace Dalie64.DcaApp.Effects
             int indexValue;
             if (attr != null && !string.IsNullOrEmpty(attr.Value) && int.TryParse(attr.Value, out indexValue)) theIndex = indexValue;
             if (theIndex >= 0 && theType != null) {
-                if (theType == typeof(Group) && theIndex < 16)
+                if (theType == typeof(Group) && theIndex < Group.MAX_GROUP_COUNT)
                     Item = theDevice.Groups[theIndex];
-                else if (theType == typeof(ECG) && theIndex < 64)
+                else if (theType == typeof(ECG) && theIndex < DevECG.MAX_ECG_COUNT)
                     Item = theDevice.ECGs[theIndex];
             }
             if (mItem != null) {
