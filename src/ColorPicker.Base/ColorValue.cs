@@ -341,10 +341,10 @@ namespace ColorPicker.Base
 						return HSB_ToColor(mHSV);
 					case ColorValueType.ColorRGB:
 					case ColorValueType.ColorRGBW:
-						byte b = RGBW.R;
+						byte r = RGBW.R;
 						byte g = RGBW.G;
-						byte r = RGBW.B;
-						return Color.FromArgb(0xFF, b, g, r);
+						byte b = RGBW.B;
+						return Color.FromArgb(0xFF, r, g, b);
 					case ColorValueType.ColorTemperature:
 						return Temperature_ToColor(Temperature);
 					case ColorValueType.ColorXY:
@@ -365,12 +365,9 @@ namespace ColorPicker.Base
 						break;
 					case ColorValueType.ColorRGB:
 					case ColorValueType.ColorRGBW:
-						byte result = value.R;
-						byte result2 = value.G;
-						byte result3 = value.B;
-						mRGBW.R = result;
-						mRGBW.G = result2;
-						mRGBW.B = result3;
+						mRGBW.R = value.R;
+						mRGBW.G = value.G;
+						mRGBW.B = value.B;
 						break;
 					case ColorValueType.ColorTemperature:
 						Temperature = (ushort)ColorSpaces.ColorToTemperature(value);
