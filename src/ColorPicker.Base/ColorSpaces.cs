@@ -53,8 +53,8 @@ namespace ColorPicker.Base
 
     public static Color ContrastColor(Color color)
     {
-      var num = color.R * 0.299 + color.G * 0.587 + color.B * 0.114;
-      var val = 1.0 - num / byte.MaxValue >= 0.5 ? 250 : 5;
+      var luminance = color.R * 0.299 + color.G * 0.587 + color.B * 0.114;
+      var val = 1.0 - luminance / byte.MaxValue >= 0.5 ? 250 : 5;
       return Color.FromArgb(val, val, val);
     }
 
@@ -113,18 +113,18 @@ namespace ColorPicker.Base
     public static ColorSpaces.CMYK ColorToCMYK(Color c)
     {
       var cmyk = new ColorSpaces.CMYK();
-      var num = 1f;
+      var k = 1f;
       cmyk.C = (float)((byte) ~c.R) / byte.MaxValue;
-      if ((double) num > (double)cmyk.C)
-        num = cmyk.C;
+      if ((double) k > (double)cmyk.C)
+        k = cmyk.C;
       cmyk.M = (float)((byte) ~c.G) / byte.MaxValue;
-      if ((double) num > (double)cmyk.M)
-        num = cmyk.M;
+      if ((double) k > (double)cmyk.M)
+        k = cmyk.M;
       cmyk.Y = (float)((byte) ~c.B) / byte.MaxValue;
-      if ((double) num > (double)cmyk.Y)
-        num = cmyk.Y;
-      if ((double) num > 0.0)
-        cmyk.K = num;
+      if ((double) k > (double)cmyk.Y)
+        k = cmyk.Y;
+      if ((double) k > 0.0)
+        cmyk.K = k;
       return cmyk;
     }
 
@@ -142,93 +142,93 @@ namespace ColorPicker.Base
         theTemperature = 1000;
       else if (theTemperature > 10000)
         theTemperature = 10000;
-      var num1 = theTemperature / 100.0;
-      double num2;
-      if (num1 < 66.0)
+      var temp = theTemperature / 100.0;
+      double red;
+      if (temp < 66.0)
       {
-        num2 = byte.MaxValue;
+        red = byte.MaxValue;
       }
       else
       {
-        var num3 = num1 - 55.0;
-        num2 = 351.97690566805693 + 0.114206453784165 * num3 - 40.25366309332127 * Math.Log(num3);
-        if (num2 < 0.0)
-          num2 = 0.0;
-        if (num2 > byte.MaxValue)
-          num2 = byte.MaxValue;
+        var x = temp - 55.0;
+        red = 351.97690566805693 + 0.114206453784165 * x - 40.25366309332127 * Math.Log(x);
+        if (red < 0.0)
+          red = 0.0;
+        if (red > byte.MaxValue)
+          red = byte.MaxValue;
       }
-      double num4;
-      if (num1 < 66.0)
+      double green;
+      if (temp < 66.0)
       {
-        var num3 = num1 - 2.0;
-        num4 = -155.25485562709179 - 0.44596950469579133 * num3 + 104.49216199393888 * Math.Log(num3);
-        if (num4 < 0.0)
-          num4 = 0.0;
-        if (num4 > byte.MaxValue)
-          num4 = byte.MaxValue;
+        var x = temp - 2.0;
+        green = -155.25485562709179 - 0.44596950469579133 * x + 104.49216199393888 * Math.Log(x);
+        if (green < 0.0)
+          green = 0.0;
+        if (green > byte.MaxValue)
+          green = byte.MaxValue;
       }
       else
       {
-        var num3 = num1 - 50.0;
-        num4 = 325.4494125711974 + 0.07943456536662342 * num3 - 28.0852963507957 * Math.Log(num3);
-        if (num4 < 0.0)
-          num4 = 0.0;
-        if (num4 > byte.MaxValue)
-          num4 = byte.MaxValue;
+        var x = temp - 50.0;
+        green = 325.4494125711974 + 0.07943456536662342 * x - 28.0852963507957 * Math.Log(x);
+        if (green < 0.0)
+          green = 0.0;
+        if (green > byte.MaxValue)
+          green = byte.MaxValue;
       }
-      double num5;
-      if (num1 >= 66.0)
+      double blue;
+      if (temp >= 66.0)
       {
-        num5 = byte.MaxValue;
+        blue = byte.MaxValue;
       }
-      else if (num1 <= 20.0)
+      else if (temp <= 20.0)
       {
-        num5 = 0.0;
+        blue = 0.0;
       }
       else
       {
-        var num3 = num1 - 10.0;
-        num5 = -254.76935184120902 + 0.8274096064007395 * num3 + 115.67994401066147 * Math.Log(num3);
-        if (num5 < 0.0)
-          num5 = 0.0;
-        if (num5 > byte.MaxValue)
-          num5 = byte.MaxValue;
+        var x = temp - 10.0;
+        blue = -254.76935184120902 + 0.8274096064007395 * x + 115.67994401066147 * Math.Log(x);
+        if (blue < 0.0)
+          blue = 0.0;
+        if (blue > byte.MaxValue)
+          blue = byte.MaxValue;
       }
-      return Color.FromArgb(((float)num2).Round(), ((float)num4).Round(), ((float)num5).Round());
+      return Color.FromArgb(((float)red).Round(), ((float)green).Round(), ((float)blue).Round());
     }
 
     public static int ColorToTemperature(Color theColor)
     {
-      float num1 = 0.0f;
-      float num2 = 0.0f;
-      var num3 = 0.4f;
-      var num4 = 1000f;
-      var num5 = 10000f;
-      var num6 = theColor.R == (byte)0 ? (byte)1 : theColor.R;
-      while ((double)num5 - (double)num4 > (double)num3)
+      float previous = 0.0f;
+      float temperature = 0.0f;
+      var precision = 0.4f;
+      var lower = 1000f;
+      var upper = 10000f;
+      var targetRed = theColor.R == (byte)0 ? (byte)1 : theColor.R;
+      while ((double)upper - (double)lower > (double)precision)
       {
-        num2 = (float)(((double)num5 + (double)num4) * 0.5);
-        if ((double)num1 != (double)num2)
+        temperature = (float)(((double)upper + (double)lower) * 0.5);
+        if ((double)previous != (double)temperature)
         {
-          var color = ColorSpaces.Temperature_ToColor((int)num2);
-          var num7 = color.R == (byte)0 ? (byte)1 : color.R;
-          if ((double)color.B / num7 >= (double)theColor.B / num6)
+          var color = ColorSpaces.Temperature_ToColor((int)temperature);
+          var red = color.R == (byte)0 ? (byte)1 : color.R;
+          if ((double)color.B / red >= (double)theColor.B / targetRed)
           {
-            if ((double)num2 >= (double)num4)
-              num5 = num2;
+            if ((double)temperature >= (double)lower)
+              upper = temperature;
             else
-              num4 = num2;
+              lower = temperature;
           }
-          else if ((double)num2 <= (double)num5)
-            num4 = num2;
+          else if ((double)temperature <= (double)upper)
+            lower = temperature;
           else
-            num5 = num2;
-          num1 = num2;
+            upper = temperature;
+          previous = temperature;
         }
         else
           break;
       }
-      return num2.Round();
+      return temperature.Round();
     }
 
     private static float Max(float a, float b)
@@ -270,12 +270,12 @@ namespace ColorPicker.Base
 
       internal static void ToColorSpace(Color color, ref ColorSpaces.XYZ item)
       {
-        var num1 = ColorSpaces.XyzConverter.PivotRgb(color.R / (float)byte.MaxValue);
-        var num2 = ColorSpaces.XyzConverter.PivotRgb(color.G / (float)byte.MaxValue);
-        var num3 = ColorSpaces.XyzConverter.PivotRgb(color.B / (float)byte.MaxValue);
-        item.X = (float)((double)num1 * 0.412400001287461 + (double)num2 * 0.357600003480911 + (double)num3 * 0.180499997735023);
-        item.Y = (float)((double)num1 * 0.212599992752075 + (double)num2 * 0.715200006961823 + (double)num3 * 0.0722000002861023);
-        item.Z = (float)((double)num1 * 0.0193000007420778 + (double)num2 * 0.119200003147125 + (double)num3 * 0.949500024318695);
+        var r = ColorSpaces.XyzConverter.PivotRgb(color.R / (float)byte.MaxValue);
+        var g = ColorSpaces.XyzConverter.PivotRgb(color.G / (float)byte.MaxValue);
+        var b = ColorSpaces.XyzConverter.PivotRgb(color.B / (float)byte.MaxValue);
+        item.X = (float)((double)r * 0.412400001287461 + (double)g * 0.357600003480911 + (double)b * 0.180499997735023);
+        item.Y = (float)((double)r * 0.212599992752075 + (double)g * 0.715200006961823 + (double)b * 0.0722000002861023);
+        item.Z = (float)((double)r * 0.0193000007420778 + (double)g * 0.119200003147125 + (double)b * 0.949500024318695);
       }
 
       internal static void ToColorSpace(Color color, ref ColorSpaces.XY item)
@@ -310,24 +310,24 @@ namespace ColorPicker.Base
 
       internal static Color ToColor(ColorSpaces.XYZ item)
       {
-        var num1 = item.X;
-        var num2 = item.Y;
-        var num3 = item.Z;
-        var num4 = (float)((double)num1 * 3.24060010910034 + (double)num2 * -1.53720003366470 + (double)num3 * -0.498599988222122);
-        var num5 = (float)((double)num1 * -0.968899965286255 + (double)num2 * 1.87579998970032 + (double)num3 * 0.0414999984204769);
-        var num6 = (float)((double)num1 * 0.0557000003755093 + (double)num2 * -0.203999999165535 + (double)num3 * 1.05700004100800);
-        var num7 = (double)num4 <= 0.0 ? 0.0f : ((double)num4 > 0.00313079985231161 ? (float)(1.05499994754791 * (double)Math.Pow(num4, 0.416666656732559) - 0.0549999997019768) : 12.9200000762939f * num4);
-        var num8 = (double)num5 <= 0.0 ? 0.0f : ((double)num5 > 0.00313079985231161 ? (float)(1.05499994754791 * (double)Math.Pow(num5, 0.416666656732559) - 0.0549999997019768) : 12.9200000762939f * num5);
-        var num9 = (double)num6 <= 0.0 ? 0.0f : ((double)num6 > 0.00313079985231161 ? (float)(1.05499994754791 * (double)Math.Pow(num6, 0.416666656732559) - 0.0549999997019768) : 12.9200000762939f * num6);
-        return Color.FromArgb(ColorSpaces.XyzConverter.ToRgbRange(num7), ColorSpaces.XyzConverter.ToRgbRange(num8), ColorSpaces.XyzConverter.ToRgbRange(num9));
+        var x = item.X;
+        var y = item.Y;
+        var z = item.Z;
+        var linearR = (float)((double)x * 3.24060010910034 + (double)y * -1.53720003366470 + (double)z * -0.498599988222122);
+        var linearG = (float)((double)x * -0.968899965286255 + (double)y * 1.87579998970032 + (double)z * 0.0414999984204769);
+        var linearB = (float)((double)x * 0.0557000003755093 + (double)y * -0.203999999165535 + (double)z * 1.05700004100800);
+        var r = (double)linearR <= 0.0 ? 0.0f : ((double)linearR > 0.00313079985231161 ? (float)(1.05499994754791 * (double)Math.Pow(linearR, 0.416666656732559) - 0.0549999997019768) : 12.9200000762939f * linearR);
+        var g = (double)linearG <= 0.0 ? 0.0f : ((double)linearG > 0.00313079985231161 ? (float)(1.05499994754791 * (double)Math.Pow(linearG, 0.416666656732559) - 0.0549999997019768) : 12.9200000762939f * linearG);
+        var b = (double)linearB <= 0.0 ? 0.0f : ((double)linearB > 0.00313079985231161 ? (float)(1.05499994754791 * (double)Math.Pow(linearB, 0.416666656732559) - 0.0549999997019768) : 12.9200000762939f * linearB);
+        return Color.FromArgb(ColorSpaces.XyzConverter.ToRgbRange(r), ColorSpaces.XyzConverter.ToRgbRange(g), ColorSpaces.XyzConverter.ToRgbRange(b));
       }
 
       private static int ToRgbRange(float n)
       {
-        var num = byte.MaxValue * (double)n;
-        if (double.IsNaN(num) || num < 0.0)
+        var scaled = byte.MaxValue * (double)n;
+        if (double.IsNaN(scaled) || scaled < 0.0)
           return 0;
-        return num > byte.MaxValue ? byte.MaxValue : (int)num;
+        return scaled > byte.MaxValue ? byte.MaxValue : (int)scaled;
       }
 
       private static float PivotRgb(float n)
@@ -344,10 +344,10 @@ namespace ColorPicker.Base
       {
         var theItem = new ColorSpaces.XYZ();
         ColorSpaces.XyzConverter.ToColorSpace(color, ref theItem);
-        var num = theItem.Sum();
+        var sum = theItem.Sum();
         item.Y1 = theItem.Y;
-        item.X = num.NearBy(0.0f) ? 0.0f : theItem.X / num;
-        item.Y2 = num.NearBy(0.0f) ? 0.0f : theItem.Y / num;
+        item.X = sum.NearBy(0.0f) ? 0.0f : theItem.X / sum;
+        item.Y2 = sum.NearBy(0.0f) ? 0.0f : theItem.Y / sum;
       }
 
       internal static Color ToColor(ColorSpaces.YXY item)
@@ -365,25 +365,25 @@ namespace ColorPicker.Base
     {
       internal static void ToColorSpace(Color theColor, ref ColorSpaces.HSL theItem)
       {
-        var num1 = theColor.R / (float)byte.MaxValue;
-        var num2 = theColor.G / (float)byte.MaxValue;
-        var num3 = theColor.B / (float)byte.MaxValue;
-        var a = ColorSpaces.Max(ColorSpaces.Max(num1, num2), num3);
-        var b = ColorSpaces.Min(ColorSpaces.Min(num1, num2), num3);
-        var num4 = a - b;
+        var r = theColor.R / (float)byte.MaxValue;
+        var g = theColor.G / (float)byte.MaxValue;
+        var b = theColor.B / (float)byte.MaxValue;
+        var max = ColorSpaces.Max(ColorSpaces.Max(r, g), b);
+        var min = ColorSpaces.Min(ColorSpaces.Min(r, g), b);
+        var delta = max - min;
         theItem.H = 0.0f;
-        theItem.L = (a + b) / 2f;
-        if ((double)num4 != 0.0)
+        theItem.L = (max + min) / 2f;
+        if ((double)delta != 0.0)
         {
-          theItem.S = (double)theItem.L > 0.5 ? num4 / (2f - a - b) : num4 / (a + b);
-          float num5;
-          if ((double)num1 == (double)a)
-            num5 = (float)(((double)num2 - (double)num3) / (double)num4 + ((double)num2 < (double)num3 ? 6.0 : 0.0));
-          else if ((double)num2 == (double)a)
-            num5 = (float)(2.0 + ((double)num3 - (double)num1) / (double)num4);
+          theItem.S = (double)theItem.L > 0.5 ? delta / (2f - max - min) : delta / (max + min);
+          float hue;
+          if ((double)r == (double)max)
+            hue = (float)(((double)g - (double)b) / (double)delta + ((double)g < (double)b ? 6.0 : 0.0));
+          else if ((double)g == (double)max)
+            hue = (float)(2.0 + ((double)b - (double)r) / (double)delta);
           else
-            num5 = (float)(4.0 + ((double)num1 - (double)num2) / (double)num4);
-          theItem.H = num5 / 6f;
+            hue = (float)(4.0 + ((double)r - (double)g) / (double)delta);
+          theItem.H = hue / 6f;
         }
         else
           theItem.S = 0.0f;
@@ -391,22 +391,22 @@ namespace ColorPicker.Base
 
       internal static Color ToColor(ColorSpaces.HSL theItem)
       {
-        float a;
+        float r;
+        float g;
         float b;
-        float c;
         if (theItem.S.NearBy(0.0f))
         {
-          c = b = (a = theItem.L);
+          b = g = (r = theItem.L);
         }
         else
         {
-          var num1 = (double)theItem.L < 0.5 ? theItem.L * (1f + theItem.S) : (float)((double)theItem.L + (double)theItem.S - (double)theItem.L * (double)theItem.S);
-          var num2 = 2f * theItem.L - num1;
-          a = ColorSpaces.HslConverter.Hue2Rgb(num2, num1, theItem.H + 0.333333343f);
-          b = ColorSpaces.HslConverter.Hue2Rgb(num2, num1, theItem.H);
-          c = ColorSpaces.HslConverter.Hue2Rgb(num2, num1, theItem.H - 0.333333343f);
+          var q = (double)theItem.L < 0.5 ? theItem.L * (1f + theItem.S) : (float)((double)theItem.L + (double)theItem.S - (double)theItem.L * (double)theItem.S);
+          var p = 2f * theItem.L - q;
+          r = ColorSpaces.HslConverter.Hue2Rgb(p, q, theItem.H + 0.333333343f);
+          g = ColorSpaces.HslConverter.Hue2Rgb(p, q, theItem.H);
+          b = ColorSpaces.HslConverter.Hue2Rgb(p, q, theItem.H - 0.333333343f);
         }
-        return Color.FromArgb((a * byte.MaxValue).Round(), (b * byte.MaxValue).Round(), (c * byte.MaxValue).Round());
+        return Color.FromArgb((r * byte.MaxValue).Round(), (g * byte.MaxValue).Round(), (b * byte.MaxValue).Round());
       }
 
       internal static float Hue2Rgb(float p, float q, float t)
@@ -429,50 +429,50 @@ namespace ColorPicker.Base
     {
       internal static void ToColorSpace(Color theColor, ref ColorSpaces.HSB theItem)
       {
-        var num1 = theColor.R / (float)byte.MaxValue;
-        var num2 = theColor.G / (float)byte.MaxValue;
-        var num3 = theColor.B / (float)byte.MaxValue;
-        var a = ColorSpaces.Max(ColorSpaces.Max(num1, num2), num3);
-        var b = ColorSpaces.Min(ColorSpaces.Min(num1, num2), num3);
-        var num4 = a - b;
+        var r = theColor.R / (float)byte.MaxValue;
+        var g = theColor.G / (float)byte.MaxValue;
+        var b = theColor.B / (float)byte.MaxValue;
+        var max = ColorSpaces.Max(ColorSpaces.Max(r, g), b);
+        var min = ColorSpaces.Min(ColorSpaces.Min(r, g), b);
+        var delta = max - min;
         theItem.H = 0.0f;
-        theItem.B = a;
-        theItem.S = (double)a == 0.0 ? 0.0f : num4 / a;
-        if ((double)num4 == 0.0)
+        theItem.B = max;
+        theItem.S = (double)max == 0.0 ? 0.0f : delta / max;
+        if ((double)delta == 0.0)
           return;
-        float num5;
-        if ((double)num1 == (double)a)
-          num5 = (float)(((double)num2 - (double)num3) / (double)num4 + ((double)num2 < (double)num3 ? 6.0 : 0.0));
-        else if ((double)num2 == (double)a)
-          num5 = (float)(2.0 + ((double)num3 - (double)num1) / (double)num4);
+        float hue;
+        if ((double)r == (double)max)
+          hue = (float)(((double)g - (double)b) / (double)delta + ((double)g < (double)b ? 6.0 : 0.0));
+        else if ((double)g == (double)max)
+          hue = (float)(2.0 + ((double)b - (double)r) / (double)delta);
         else
-          num5 = (float)(4.0 + ((double)num1 - (double)num2) / (double)num4);
-        theItem.H = num5 / 6f;
+          hue = (float)(4.0 + ((double)r - (double)g) / (double)delta);
+        theItem.H = hue / 6f;
       }
 
       internal static Color ToColor(ColorSpaces.HSB theItem)
       {
-        var num1 = theItem.H * 6f;
-        var intVal = Convert.ToInt32(Math.Floor(num1)) % 6;
-        var n = num1 - (float)Math.Floor(num1);
-        var num2 = theItem.B * (float)byte.MaxValue;
-        var num3 = num2 * (1f - theItem.S);
-        var num4 = num2 * (1f - n * theItem.S);
-        var num5 = num2 * (1f - (1f - n) * theItem.S);
-        switch (intVal)
+        var h = theItem.H * 6f;
+        var sector = Convert.ToInt32(Math.Floor(h)) % 6;
+        var n = h - (float)Math.Floor(h);
+        var v = theItem.B * (float)byte.MaxValue;
+        var p = v * (1f - theItem.S);
+        var q = v * (1f - n * theItem.S);
+        var t = v * (1f - (1f - n) * theItem.S);
+        switch (sector)
         {
             case 0:
-            return Color.FromArgb(num2.Round(), num5.Round(), num3.Round());
+            return Color.FromArgb(v.Round(), t.Round(), p.Round());
             case 1:
-            return Color.FromArgb(num4.Round(), num2.Round(), num3.Round());
+            return Color.FromArgb(q.Round(), v.Round(), p.Round());
             case 2:
-            return Color.FromArgb(num3.Round(), num2.Round(), num5.Round());
+            return Color.FromArgb(p.Round(), v.Round(), t.Round());
             case 3:
-            return Color.FromArgb(num3.Round(), num4.Round(), num2.Round());
+            return Color.FromArgb(p.Round(), q.Round(), v.Round());
             case 4:
-            return Color.FromArgb(num5.Round(), num3.Round(), num2.Round());
+            return Color.FromArgb(t.Round(), p.Round(), v.Round());
             default:
-            return Color.FromArgb(num2.Round(), num3.Round(), num4.Round());
+            return Color.FromArgb(v.Round(), p.Round(), q.Round());
         }
       }
     }
@@ -766,10 +766,10 @@ namespace ColorPicker.Base
 
       public void ToYXY(ref ColorSpaces.YXY theXY)
       {
-        var num = this.Sum();
+        var sum = this.Sum();
         theXY.Y1 = this.Y;
-        theXY.X = this.IsNull() ? 0.0f : this.X / num;
-        theXY.Y2 = this.IsNull() ? 0.0f : this.Y / num;
+        theXY.X = this.IsNull() ? 0.0f : this.X / sum;
+        theXY.Y2 = this.IsNull() ? 0.0f : this.Y / sum;
       }
 
       public override bool Equals(object obj)
@@ -847,10 +847,10 @@ namespace ColorPicker.Base
       {
         var theItem = new ColorSpaces.XYZ();
         ColorSpaces.XyzConverter.ToColorSpace(color, ref theItem);
-        var num = theItem.Sum();
+        var sum = theItem.Sum();
         item.Y1 = theItem.Y;
-        item.X = num.NearBy(0.0f) ? 0.0f : theItem.X / num;
-        item.Y2 = num.NearBy(0.0f) ? 0.0f : theItem.Y / num;
+        item.X = sum.NearBy(0.0f) ? 0.0f : theItem.X / sum;
+        item.Y2 = sum.NearBy(0.0f) ? 0.0f : theItem.Y / sum;
       }
 
       internal static Color ToColor(ColorSpaces.YXY item)
