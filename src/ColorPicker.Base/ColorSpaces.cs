@@ -138,10 +138,10 @@ namespace ColorPicker.Base
 
     public static Color Temperature_ToColor(int theTemperature)
     {
-      if (theTemperature < 1000)
-        theTemperature = 1000;
-      else if (theTemperature > 10000)
-        theTemperature = 10000;
+      if (theTemperature < ColorValue.MIN_TEMPERATURE)
+        theTemperature = ColorValue.MIN_TEMPERATURE;
+      else if (theTemperature > ColorValue.MAX_TEMPERATURE)
+        theTemperature = ColorValue.MAX_TEMPERATURE;
       var temp = theTemperature / 100.0;
       double red;
       if (temp < 66.0)
