@@ -10,7 +10,7 @@ namespace ColorPicker.Base
    {
       private struct ColorRecord
       {
-         public UInt16 TemperaturIdx;
+         public UInt16 TemperatureIdx;
          public ColorSpaces.XY XY;
          public byte R;
          public byte G;
@@ -45,11 +45,11 @@ namespace ColorPicker.Base
                      {
                         mLowerIndex = i;
                      }
-                     rec.TemperaturIdx = (UInt16)(i - mLowerIndex);
+                     rec.TemperatureIdx = (UInt16)(i - mLowerIndex);
                   }
                   else
                   {
-                     rec.TemperaturIdx = (UInt16)idx;
+                     rec.TemperatureIdx = (UInt16)idx;
                   }
 
                   float x;
@@ -96,7 +96,7 @@ namespace ColorPicker.Base
       {
          if ((mColorTable != null) && (mColorTable.Count > 0))
          {
-            int result = (int)((theTemperature / mTemperatureScale) - mLowerIndex);
+            int result = (theTemperature / mTemperatureScale) - mLowerIndex;
             if (result < 0)
             {
                return 0;
@@ -115,7 +115,7 @@ namespace ColorPicker.Base
 
       public Color ToColor(UInt16 theTemperature)
       {
-         UInt16 idx = (UInt16)((theTemperature - 1000) / mTemperatureScale);
+         UInt16 idx = (UInt16)((theTemperature - ColorValue.MIN_TEMPERATURE) / mTemperatureScale);
          if ((idx >= 0) && (idx < mColorTable.Count))
          {
             ColorRecord record = mColorTable[idx];
@@ -126,7 +126,7 @@ namespace ColorPicker.Base
 
       public ColorSpaces.XY ToXY(UInt16 theTemperature)
       {
-         UInt16 idx = (UInt16)((theTemperature - 1000) / mTemperatureScale);
+         UInt16 idx = (UInt16)((theTemperature - ColorValue.MIN_TEMPERATURE) / mTemperatureScale);
          if ((idx >= 0) && (idx < mColorTable.Count))
          {
             return mColorTable[idx].XY;
