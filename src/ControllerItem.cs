@@ -252,7 +252,7 @@ namespace Dalie64.DcaApp
         protected virtual void EtsParameters_OnPropertyChanged(object sender, ValueChangedEventArgs e)
         {
             // here we got only one property (e.g. Name, Description, Output) - but due to inheritance we may have different getters
-            foreach (var prop in ETSParameters.GetEffectedProperties(Utils.ExtractParamName(e.Parameter)))
+            foreach (var prop in ETSParameters.GetAffectedProperties(Utils.ExtractParamName(e.Parameter)))
             {
                 NotifyPropertyChanged(prop);
             }

@@ -609,7 +609,7 @@ namespace Dalie64.DcaApp
         /// </summary>
         internal void UpdateECGListItems(ECG theEcg)
         {
-            if (theEcg.GroupIndex < Group.GROUP_SINGLE || theEcg.Type == 129)
+            if (theEcg.GroupIndex < Group.GROUP_SINGLE || theEcg.Type == (int)DevECG.LampType.NotSwitchableEmergency)
             {
                 FxECGs.Remove(theEcg);
             }
@@ -803,7 +803,7 @@ namespace Dalie64.DcaApp
                     theEcg.OnGroupChanged += HandleEcg_PropertyChanged;
                     theEcg.OnMappingChanged += HandleEcg_PropertyChanged;
 
-                    if (theEcg.GroupIndex >= Group.GROUP_SINGLE && theEcg.Type != 129)
+                    if (theEcg.GroupIndex >= Group.GROUP_SINGLE && theEcg.Type != (int)DevECG.LampType.NotSwitchableEmergency)
                     {
                         FxECGs.Add(theEcg);
                     }
@@ -2386,7 +2386,7 @@ namespace Dalie64.DcaApp
                     pos += itemSize;
                     continue;
                 }
-                if (theDevEcg.Type != 1 && theDevEcg.Type != 129)
+                if (theDevEcg.Type != (int)DevECG.LampType.Emergency && theDevEcg.Type != (int)DevECG.LampType.NotSwitchableEmergency)
                 {
                     pos += itemSize;
                     continue;

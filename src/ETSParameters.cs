@@ -133,7 +133,7 @@ namespace Dalie64.DcaApp
       }
     }
 
-    public static IEnumerable<string> GetEffectedProperties(string theParameterName)
+    public static IEnumerable<string> GetAffectedProperties(string theParameterName)
     {
       if (theParameterName == NORM_PARAM_NAME)
         return (PARAM_NAME_DEPENDENCY);
